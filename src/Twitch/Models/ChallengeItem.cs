@@ -1,0 +1,14 @@
+namespace Versus.Twitch.Models
+{
+    using Versus.Twitch.Enums;
+
+    /// <summary>
+    /// Its Status is Versus.Twitch.Enums.ChallengeStatus, a different type from
+    /// ChallengeModel.Status.
+    /// </summary>
+    public class ChallengeItem
+    {
+        public ChallengeStatus Status { get; set; }
+        public string Key { get; set; }
+    }
+}
