@@ -8,7 +8,6 @@ using ChatCore.Models.Twitch;
 using ChatCore.Services;
 using ChatCore.Services.Twitch;
 using Versus.Twitch.Enums;
-using Versus.Twitch.Helpers;
 using Logger = UnityEngine.Logger;
 
 #endregion

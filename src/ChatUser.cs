@@ -2,6 +2,7 @@ using System;
 using ChatCore.Models.Twitch;
 using Newtonsoft.Json;
 using Versus.Extensions;
+using Versus.Misc;
 using Versus.Twitch.Enums;
 
 namespace Versus
@@ -10,6 +11,8 @@ namespace Versus
     {
         public int Id { get; internal set; }
         public string UserName { get; internal set; }
+        [DynamicText(Name = "user")]
+        [DynamicText(Name = "displayname")]
         public string DisplayName { get; internal set; }
 
         public UserLevel UserLevel { get; internal set; }

@@ -1,6 +1,6 @@
 using BeatSaberMarkupLanguage;
 using BeatSaberMarkupLanguage.Components;
-using BeatSaberMarkupLanguage.Utilities;
+using static BeatSaberMarkupLanguage.Utilities;
 using HMUI;
 using IPA.Utilities;
 using Polyglot;

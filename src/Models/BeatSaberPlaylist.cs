@@ -49,7 +49,7 @@ namespace Versus.Models
         {
             // Normal mode is left out of the name, so SteamId 123, Normal, new gives
             // "123.{difficulty}.new.vslist"; other modes add ".{mode}" after the id.
-            var file = Path.Combine(Plugin.PlaylistPath, $"{SteamId}{(GameMode == GameMode.Normal ? "" : $".{GameMode}")}.{Difficulty}{(this.New ? ".new" : "")}.vslist");
+            var file = Path.Combine(Plugin.PlaylistPath, $"{SteamId}{(GameMode == GameMode.Standard ? "" : $".{GameMode}")}.{Difficulty}{(this.New ? ".new" : "")}.vslist");
             // Properties are written camelCase and null properties are omitted.
             var playlistString = JsonConvert.SerializeObject(this, new JsonSerializerSettings()
             {
@@ -61,7 +61,7 @@ namespace Versus.Models
 
         public void DeleteIfExists()
         {
-            var file = Path.Combine(Plugin.PlaylistPath, $"vs.{SteamId}{(GameMode == GameMode.Normal ? "" : $".{GameMode}")}.{Difficulty}{(this.New ? ".new" : "")}.vslist");
+            var file = Path.Combine(Plugin.PlaylistPath, $"vs.{SteamId}{(GameMode == GameMode.Standard ? "" : $".{GameMode}")}.{Difficulty}{(this.New ? ".new" : "")}.vslist");
             if (File.Exists(file))
                 File.Delete(file);
         }
@@ -73,8 +73,8 @@ namespace Versus.Models
         public static void DeletePlaylists(ulong steamId, GameMode mode, BeatmapDifficulty difficulty)
         {
             var fileNames = new List<string>();
-            fileNames.Add(Path.Combine(Plugin.PlaylistPath, $"{steamId}{(mode == GameMode.Normal ? "" : $".{mode}")}.{difficulty}.vslist"));
-            fileNames.Add(Path.Combine(Plugin.PlaylistPath, $"{steamId}{(mode == GameMode.Normal ? "" : $".{mode}")}.{difficulty}.new.vslist"));
+            fileNames.Add(Path.Combine(Plugin.PlaylistPath, $"{steamId}{(mode == GameMode.Standard ? "" : $".{mode}")}.{difficulty}.vslist"));
+            fileNames.Add(Path.Combine(Plugin.PlaylistPath, $"{steamId}{(mode == GameMode.Standard ? "" : $".{mode}")}.{difficulty}.new.vslist"));
 
             foreach (var fn in fileNames)
                 if(File.Exists(fn))

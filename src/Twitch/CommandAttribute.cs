@@ -1,6 +1,5 @@
 using System;
 using Versus.Enums;
-using Versus.Handlers;
 using Versus.Models;
 using Versus.Twitch.Enums;
 using Versus.Twitch.Models;

@@ -24,7 +24,7 @@ namespace Versus.Twitch.Models
         public GameMode GameMode { get; set; }
         [JsonIgnore] public string FormattedModifiers => this.Modifiers.ToString();
         [JsonIgnore] public string FormattedModifiersShort => Misc.Utilities.ModifiersToShortString(this.Modifiers);
-        [JsonIgnore] public string FormattedGameMode => this.GameMode != GameMode.Solo ? $" in {this.GameMode} mode" : string.Empty;
+        [JsonIgnore] public string FormattedGameMode => this.GameMode != GameMode.Standard ? $" in {this.GameMode} mode" : string.Empty;
         public string SongName { get; set; }
         public string SongSubname { get; set; }
         public decimal Rating { get; set; }

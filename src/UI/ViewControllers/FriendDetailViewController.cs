@@ -19,6 +19,7 @@ using Versus.Extensions;
 using Versus.Misc;
 using Steamworks;
 using Versus.VersusRepo.Models;
+using Utilities = Versus.Misc.Utilities;
 
 namespace Versus.UI.ViewControllers
 {

@@ -148,7 +148,7 @@ namespace Versus.Twitch.UI.ViewControllers
             }
             // Standard picks the plain "concede" string. Any other mode appends its lower-cased
             // enum name, so a string with that suffixed key must exist for every mode.
-            string gameMode = _selectedChallenge.GameMode == Challenge.GameModeEnum.Standard ? string.Empty : _selectedChallenge.GameMode.ToString().ToLowerInvariant();
+            string gameMode = _selectedChallenge.GameMode == Versus.Enums.GameMode.Standard ? string.Empty : _selectedChallenge.GameMode.ToString().ToLowerInvariant();
             var message = DynamicText.Parse(Plugin.strings["concede" + gameMode], _selectedChallenge);
             _twitchChallenge.SendChatMessage(message);
 
@@ -347,7 +347,7 @@ namespace Versus.Twitch.UI.ViewControllers
             if (token.IsCancellationRequested)
                 return;
 
-            string gameMode = challenge.GameMode == Challenge.GameModeEnum.Standard ? string.Empty : challenge.GameMode.ToString().ToLowerInvariant();
+            string gameMode = challenge.GameMode == Versus.Enums.GameMode.Standard ? string.Empty : challenge.GameMode.ToString().ToLowerInvariant();
             var message = DynamicText.Parse(Plugin.strings["accept" + gameMode], challenge);
             _twitchChallenge.SendChatMessage(message);
             // The challenge becomes current and then leaves the pending list. The earlier

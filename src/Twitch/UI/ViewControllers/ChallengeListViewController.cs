@@ -272,7 +272,7 @@ namespace Versus.Twitch.UI.ViewControllers
             combinedHintText.Append($"Challenged by {info.Username}{formattedNewline}");
             combinedHintText.Append($"Difficulty {Misc.Utilities.DifficultyToString(info.Difficulty)}{formattedNewline}");
 
-            if (info.GameMode != GameMode.Solo)
+            if (info.GameMode != GameMode.Standard)
             {
                 combinedHintText.Append($"{info.GameMode}{formattedNewline}");
             }
