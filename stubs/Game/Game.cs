@@ -293,8 +293,14 @@ public class SoloFreePlayFlowCoordinator : LevelSelectionFlowCoordinator
 public class MainFlowCoordinator : FlowCoordinator
 {
     public MainMenuViewController mainMenu;
+    public SoloFreePlayFlowCoordinator solo;
     protected override void DidActivate(bool firstActivation, bool addedToHierarchy, bool screenSystemEnabling)
     {
+        if (firstActivation)
+        {
+            mainMenu.didFinishEvent += (vc, button) => { if (button == MainMenuViewController.MenuButton.SoloFreePlay) PresentFlowCoordinator(solo); };
+            solo.didFinishEvent += fc => DismissFlowCoordinator(solo);
+        }
         if (addedToHierarchy) ProvideInitialViewControllers(mainMenu);
     }
 }

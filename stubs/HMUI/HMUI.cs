@@ -115,6 +115,8 @@ namespace HMUI
     {
         internal readonly List<ViewController> viewControllers = new List<ViewController>();
         public IReadOnlyList<ViewController> ViewControllers => viewControllers;
+        /// <summary>The view controllers a scene puts in this navigation controller.</summary>
+        public void ViewControllersForScene(params ViewController[] vcs) { viewControllers.Clear(); viewControllers.AddRange(vcs); }
     }
 
     public abstract class FlowCoordinator : MonoBehaviour

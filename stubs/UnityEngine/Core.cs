@@ -15,7 +15,12 @@ namespace UnityEngine
         internal static readonly List<Object> Live = new List<Object>();
         internal bool destroyed;
         private string _name = "";
-        public string name { get => _name; set => _name = value ?? ""; }
+        /// <summary>A component's name is its game object's, as in Unity.</summary>
+        public string name
+        {
+            get => this is Component c && c.go != null ? c.go.name : _name;
+            set { if (this is Component c && c.go != null) c.go.name = value; else _name = value ?? ""; }
+        }
         public HideFlags hideFlags { get; set; }
 
         public Object() { lock (Live) Live.Add(this); }
@@ -71,6 +76,7 @@ namespace UnityEngine
         {
             map ??= new Dictionary<Object, Object>();
             var root = CopyObjects(original, map);
+            root.name = original.name + "(Clone)";
             foreach (var copy in map.Values.ToList()) Remap(copy, map);
             root.transform.SetParent(parent, false);
             foreach (var go in map.Values.OfType<GameObject>().ToList()) go.Awaken();
@@ -243,7 +249,8 @@ namespace UnityEngine
 
         internal IEnumerable<GameObject> Walk(bool includeInactive)
         {
-            if (!includeInactive && !activeInHierarchy) yield break;
+            // As in Unity, an object switched off itself is skipped; the parents above the start don't count.
+            if (!includeInactive && !activeSelf_) yield break;
             yield return this;
             foreach (var ch in _transform.children.ToList())
                 foreach (var g in ch.gameObject.Walk(includeInactive)) yield return g;
@@ -377,6 +384,7 @@ namespace UnityEngine
     public static class Lifecycle
     {
         internal static readonly List<Coroutine> Coroutines = new List<Coroutine>();
+        public static void Reset() => Coroutines.Clear();
         private static readonly Dictionary<(Type, string), MethodInfo> Cache = new Dictionary<(Type, string), MethodInfo>();
 
         public static void Call(Component c, string message)
