@@ -247,13 +247,13 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => Walk(includeInactive).SelectMany(g => g.components.OfType<T>()).ToArray();
         public T[] GetComponents<T>() => components.OfType<T>().ToArray();
 
+        /// <summary>The object and its descendants; without includeInactive, children switched off themselves are skipped.</summary>
         internal IEnumerable<GameObject> Walk(bool includeInactive)
         {
-            // As in Unity, an object switched off itself is skipped; the parents above the start don't count.
-            if (!includeInactive && !activeSelf_) yield break;
             yield return this;
             foreach (var ch in _transform.children.ToList())
-                foreach (var g in ch.gameObject.Walk(includeInactive)) yield return g;
+                if (includeInactive || ch.gameObject.activeSelf_)
+                    foreach (var g in ch.gameObject.Walk(includeInactive)) yield return g;
         }
 
         public static GameObject Find(string name) => Resources.FindObjectsOfTypeAll<GameObject>().FirstOrDefault(g => g.name == name && g.activeInHierarchy);
