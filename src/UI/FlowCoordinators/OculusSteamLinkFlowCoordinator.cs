@@ -37,6 +37,7 @@ namespace Versus.UI.FlowCoordinators
             if (firstActivation && addedToHierarchy)
             {
                 SetTitle("Versus Playlist Generator", ViewController.AnimationType.In);
+                showBackButton = true;
             }
 
             // Runs on every activation, so the stack is reset to only the link view.
@@ -48,7 +49,7 @@ namespace Versus.UI.FlowCoordinators
         protected override void BackButtonWasPressed(ViewController topViewController)
         {
             // Dismissal goes through the main flow coordinator, with the method invoked by name.
-            _mainFlowCoordinator.InvokeMethod("DismissFlowCoordinator", this, null, false);
+            _mainFlowCoordinator.InvokeMethod("DismissFlowCoordinator", this, ViewController.AnimationDirection.Horizontal, null, false);
         }
     }
 }
