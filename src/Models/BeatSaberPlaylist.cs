@@ -47,7 +47,7 @@ namespace Versus.Models
 
         public void Save()
         {
-            // Normal mode is left out of the name, so SteamId 123, Normal, new gives
+            // Standard mode is left out of the name, so SteamId 123, Standard, new gives
             // "123.{difficulty}.new.vslist"; other modes add ".{mode}" after the id.
             var file = Path.Combine(Plugin.PlaylistPath, $"{SteamId}{(GameMode == GameMode.Standard ? "" : $".{GameMode}")}.{Difficulty}{(this.New ? ".new" : "")}.vslist");
             // Properties are written camelCase and null properties are omitted.
@@ -61,7 +61,7 @@ namespace Versus.Models
 
         public void DeleteIfExists()
         {
-            var file = Path.Combine(Plugin.PlaylistPath, $"vs.{SteamId}{(GameMode == GameMode.Standard ? "" : $".{GameMode}")}.{Difficulty}{(this.New ? ".new" : "")}.vslist");
+            var file = Path.Combine(Plugin.PlaylistPath, $"{SteamId}{(GameMode == GameMode.Standard ? "" : $".{GameMode}")}.{Difficulty}{(this.New ? ".new" : "")}.vslist");
             if (File.Exists(file))
                 File.Delete(file);
         }

@@ -35,7 +35,7 @@ namespace Stubs
                     case "wait": Wait(double.Parse(arg, CultureInfo.InvariantCulture)); break;
                     case "click": Click(arg); break;
                     case "back": Back(); break;
-                    case "row": Row(int.Parse(arg)); break;
+                    case "row": { var p = arg.Split(' '); Row(int.Parse(p[p.Length - 1]), p.Length > 1 ? p[0] : null); break; }
                     case "pick": { var i = arg.LastIndexOf(' '); Pick(arg.Substring(0, i), int.Parse(arg.Substring(i + 1))); break; }
                     case "settings": OpenSettings(); break;
                     case "set": { var i = arg.IndexOf(' '); SetValue(arg.Substring(0, i), arg.Substring(i + 1)); break; }
@@ -124,10 +124,12 @@ namespace Stubs
             Top.__PressBack();
         }
 
-        /// <summary>Selects a row of the first table on screen.</summary>
-        public void Row(int n)
+        /// <summary>Selects a row of the first list on screen, or of the list on the given screen (main, left, right).</summary>
+        public void Row(int n, string screen = null)
         {
-            var table = Visible<TableView>().FirstOrDefault(t => t.isActiveAndEnabled && t.dataSource != null) ?? throw new InvalidOperationException("no list on screen");
+            var root = screen == null || Top == null ? null : (screen.ToLowerInvariant() switch { "left" => Top.leftScreenViewController, "right" => Top.rightScreenViewController, _ => Top.mainViewController });
+            var tables = root == null ? Visible<TableView>() : Flatten(root).SelectMany(v => v.GetComponentsInChildren<TableView>());
+            var table = tables.FirstOrDefault(t => t.isActiveAndEnabled && t.dataSource != null) ?? throw new InvalidOperationException("no list on screen");
             table.__ClickRow(n);
         }
 

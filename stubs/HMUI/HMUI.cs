@@ -372,7 +372,7 @@ namespace HMUI
     {
         private TableView _tableView;
         public event Action<DropdownWithTableView, int> didSelectCellWithIdxEvent;
-        public int selectedIndex { get; private set; } = -1;
+        public int selectedIndex { get; private set; }
         public void SelectCellWithIdx(int idx) { selectedIndex = idx; }
         /// <summary>A player picks a row of the open dropdown.</summary>
         public void __Pick(int idx) { if (!enabled) return; selectedIndex = idx; didSelectCellWithIdxEvent?.Invoke(this, idx); }

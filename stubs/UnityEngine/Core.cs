@@ -297,14 +297,13 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             var c = new Coroutine(this, routine);
-            coroutines.Add(c);
-            Lifecycle.Coroutines.Add(c);
+            lock (Lifecycle.Coroutines) { coroutines.Add(c); Lifecycle.Coroutines.Add(c); }
             c.Step();
             return c;
         }
         public void StopCoroutine(IEnumerator routine)
         {
-            foreach (var c in coroutines.Where(c => c.root == routine).ToList()) c.Stop();
+            lock (Lifecycle.Coroutines) foreach (var c in coroutines.Where(c => c.root == routine).ToList()) c.Stop();
         }
         public void StopCoroutine(Coroutine routine) => routine?.Stop();
         public void StopAllCoroutines() { foreach (var c in coroutines.ToList()) c.Stop(); }
@@ -351,7 +350,7 @@ namespace UnityEngine
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; root = routine; _stack.Push(routine); }
 
-        internal void Stop() { done = true; owner.coroutines.Remove(this); }
+        internal void Stop() { done = true; lock (Lifecycle.Coroutines) owner.coroutines.Remove(this); }
 
         internal void Step()
         {
@@ -384,7 +383,7 @@ namespace UnityEngine
     public static class Lifecycle
     {
         internal static readonly List<Coroutine> Coroutines = new List<Coroutine>();
-        public static void Reset() => Coroutines.Clear();
+        public static void Reset() { lock (Coroutines) Coroutines.Clear(); }
         private static readonly Dictionary<(Type, string), MethodInfo> Cache = new Dictionary<(Type, string), MethodInfo>();
 
         public static void Call(Component c, string message)
@@ -418,12 +417,9 @@ namespace UnityEngine
             }
             foreach (var b in live)
                 if (!b.destroyed && b.started && b.isActiveAndEnabled) Call(b, "Update");
-            foreach (var c in Coroutines.ToList())
-            {
-                if (c.done) { Coroutines.Remove(c); continue; }
-                c.Step();
-                if (c.done) Coroutines.Remove(c);
-            }
+            List<Coroutine> running;
+            lock (Coroutines) { Coroutines.RemoveAll(c => c.done); running = Coroutines.ToList(); }
+            foreach (var c in running) c.Step();
         }
     }
 
