@@ -181,6 +181,34 @@ namespace Versus
                     ))
             );
 
+            harmony.Patch(
+                typeof(AnnotatedBeatmapLevelCollectionTableCell)
+                .GetMethod(
+                name: "SetData",
+                bindingAttr: BindingFlags.Instance | BindingFlags.Public
+            ),
+                postfix: new HarmonyLib.HarmonyMethod(
+                    typeof(PlaylistTableCell_SetDataFromPack)
+                    .GetMethod(
+                        "Postfix",
+                        BindingFlags.Static | BindingFlags.Public
+                    ))
+            );
+
+            harmony.Patch(
+                typeof(AnnotatedBeatmapLevelCollectionTableCell)
+                .GetMethod(
+                name: "RefreshAvailabilityAsync",
+                bindingAttr: BindingFlags.Instance | BindingFlags.Public
+            ),
+                prefix: new HarmonyLib.HarmonyMethod(
+                    typeof(PlaylistTableCell_RefreshAvailabilityAsync)
+                    .GetMethod(
+                        "Prefix",
+                        BindingFlags.Static | BindingFlags.Public
+                    ))
+            );
+
             // Only attempted when Song Browser is loaded, so its types are never touched
             // otherwise.
             if (SongBrowserPluginPresent) Versus.Misc.SongBrowserStuff.ApplyPatch(harmony);

@@ -173,7 +173,7 @@ namespace Stubs
                 if (Top == Scene.MainFlow)
                     foreach (var m in MenuButtons.instance.buttons) sb.AppendLine($"  [mod button] {m.Text}{(m.Interactable ? "" : " (disabled)")}");
                 foreach (var (screen, vc) in new[] { ("main", Top.mainViewController), ("left", Top.leftScreenViewController), ("right", Top.rightScreenViewController), ("bottom", Top.bottomScreenViewController) })
-                    if (vc != null) foreach (var shown in Flatten(vc).Where(v => !(v is NavigationController))) Describe(sb, screen, shown.gameObject);
+                    if (vc != null) Describe(sb, screen, vc.gameObject);
             }
             foreach (var f in Resources.FindObjectsOfTypeAll<BeatSaberMarkupLanguage.FloatingScreen.FloatingScreen>().Where(f => f.gameObject.activeInHierarchy))
                 Describe(sb, "floating", f.gameObject);
@@ -195,8 +195,13 @@ namespace Stubs
             var text = go.GetComponent<TMP_Text>();
             var table = go.GetComponent<TableView>();
             var dropdown = go.GetComponent<SimpleTextDropdown>();
-            var vc = go.GetComponent<ViewController>();
-            if (vc != null && !(vc is NavigationController) && depth > 1 && !vc.isActivated) return;
+            var categories = go.GetComponent<SelectLevelCategoryViewController>();
+            if (categories != null)
+                sb.AppendLine($"{pad}[categories] {string.Join(" | ", categories.shownCategories.Select(c => (c.levelCategory == categories.selectedLevelCategory ? "*" : "") + c.localizedKey))}");
+            var levels = go.GetComponent<LevelCollectionTableView>();
+            if (levels != null)
+                foreach (var l in IPA.Utilities.ReflectionUtil.GetField<IPreviewBeatmapLevel[], LevelCollectionTableView>(levels, "_previewBeatmapLevels"))
+                    sb.AppendLine($"{pad}[level] {l.songName} - {l.songAuthorName}");
             if (button != null)
             {
                 var hint = go.GetComponent<HoverHint>();
@@ -220,6 +225,8 @@ namespace Stubs
                 return;
             }
             foreach (Transform child in go.transform) Walk(sb, child.gameObject, depth + 1);
+            if (go.GetComponent<NavigationController>() is NavigationController nav)
+                foreach (var vc in nav.ViewControllers.Where(v => !v.transform.IsChildOf(go.transform))) Walk(sb, vc.gameObject, depth + 1);
         }
     }
 }

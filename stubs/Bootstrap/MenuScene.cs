@@ -154,6 +154,12 @@ namespace Stubs
             s.GameplaySetup.SetField("_gameplayModifiersPanelController", s.Modifiers);
             s.Results = View<ResultsViewController>(t, "ResultsViewController");
 
+            s.LevelFiltering.packList = s.Packs.transform;
+            s.Categories.didSelectLevelCategoryEvent += (vc, category) => s.LevelFiltering.UpdateSecondChildControllerContent(category);
+            s.LevelFiltering.packsForCategory = PacksOf;
+            Text(s.LevelDetail.transform, "LevelName");
+            s.Solo.categories = s.Categories;
+            s.Solo.filtering = s.LevelFiltering;
             s.MainFlow.solo = s.Solo;
             s.Solo.levelSelection = s.LevelSelection;
             s.Solo.gameplaySetup = s.GameplaySetup;
@@ -188,6 +194,26 @@ namespace Stubs
                 s.LevelCollectionNavigation, s.LevelCollection, s.PackDetail, s.LevelDetail, s.GameplaySetup, s.Results, s.Preview, s.PlayerData })
                 Bind(container, c);
             return s;
+        }
+
+        /// <summary>The game's packs of a category: its soundtrack, and the custom levels SongCore loaded.</summary>
+        private static IReadOnlyList<IBeatmapLevelPack> PacksOf(SelectLevelCategoryViewController.LevelCategory category)
+        {
+            var packs = new List<IBeatmapLevelPack>();
+            var C = SelectLevelCategoryViewController.LevelCategory.CustomSongs;
+            if (category == SelectLevelCategoryViewController.LevelCategory.OstAndExtras || category == SelectLevelCategoryViewController.LevelCategory.All)
+                packs.Add(new BeatmapLevelPack { packID = "OstVol1", packName = "Original Soundtrack Vol. 1", beatmapLevelCollection = new BeatmapLevelCollection(new IPreviewBeatmapLevel[]
+                {
+                    new PreviewBeatmapLevel { levelID = "BuiltInSongOne", songName = "Built-in Song One", songAuthorName = "Studio Artist" },
+                    new PreviewBeatmapLevel { levelID = "BuiltInSongTwo", songName = "Built-in Song Two", songAuthorName = "Studio Artist" },
+                }) });
+            if (category == C || category == SelectLevelCategoryViewController.LevelCategory.All)
+            {
+                var levels = SongCore.Loader.CustomLevels.Values.OrderBy(l => l.songName).ToArray();
+                if (levels.Length > 0 || category == C)
+                    packs.Add(new CustomBeatmapLevelPack("custom_levelpack_CustomLevels", "Custom Levels", "Custom Levels", null, new CustomBeatmapLevelCollection(levels)));
+            }
+            return packs;
         }
 
         private static void Bind(DiContainer container, Component c) =>

@@ -78,6 +78,30 @@ public class CustomPreviewBeatmapLevel : IBeatmapLevel
     public Task<AudioClip> GetPreviewAudioClipAsync(CancellationToken cancellationToken) => Task.FromResult(new AudioClip { name = songName });
 }
 
+/// <summary>A level that ships with the game.</summary>
+public class PreviewBeatmapLevel : IBeatmapLevel
+{
+    public string levelID { get; set; }
+    public string songName { get; set; }
+    public string songSubName { get; set; } = "";
+    public string songAuthorName { get; set; }
+    public string levelAuthorName { get; set; } = "";
+}
+
+public class BeatmapLevelCollection : IBeatmapLevelCollection
+{
+    public IPreviewBeatmapLevel[] beatmapLevels { get; }
+    public BeatmapLevelCollection(IPreviewBeatmapLevel[] levels) { beatmapLevels = levels; }
+}
+
+public class BeatmapLevelPack : IBeatmapLevelPack
+{
+    public string packID { get; set; }
+    public string packName { get; set; }
+    public string collectionName => packName;
+    public IBeatmapLevelCollection beatmapLevelCollection { get; set; }
+}
+
 public class CustomBeatmapLevelCollection : IBeatmapLevelCollection
 {
     public IPreviewBeatmapLevel[] beatmapLevels { get; }
@@ -210,7 +234,29 @@ public class LevelFilteringNavigationController : NavigationController
     public GameObject noDataInfo => _currentNoDataInfoPrefab;
     public Func<SelectLevelCategoryViewController.LevelCategory, IReadOnlyList<IBeatmapLevelPack>> packsForCategory = c => new IBeatmapLevelPack[0];
 
-    public void ShowPacksInSecondChildController(IReadOnlyList<IBeatmapLevelPack> beatmapLevelPacks) => shownPacks = beatmapLevelPacks.ToList();
+    /// <summary>Where the pack cells go: the pack list of level selection.</summary>
+    public Transform packList;
+
+    /// <summary>Builds a cell per pack, as the pack list does; with no packs it shows the no-data view.</summary>
+    public void ShowPacksInSecondChildController(IReadOnlyList<IBeatmapLevelPack> beatmapLevelPacks)
+    {
+        shownPacks = beatmapLevelPacks.ToList();
+        if (packList == null) return;
+        foreach (Transform child in packList) Destroy(child.gameObject);
+        if (shownPacks.Count == 0 && _currentNoDataInfoPrefab != null)
+        {
+            var info = Instantiate(_currentNoDataInfoPrefab, packList, false);
+            info.SetActive(true);
+        }
+        foreach (var pack in shownPacks)
+        {
+            var go = new GameObject("PackCell");
+            go.transform.SetParent(packList, false);
+            var cell = go.AddComponent<AnnotatedBeatmapLevelCollectionTableCell>();
+            cell.SetData(pack);
+            cell.RefreshAvailabilityAsync(new AdditionalContentModel());
+        }
+    }
     public void UpdateCustomSongs() => UpdateSecondChildControllerContent(SelectLevelCategoryViewController.LevelCategory.CustomSongs);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -241,7 +287,14 @@ public class AnnotatedBeatmapLevelCollectionTableCell : TableCell
     public void SetData(IAnnotatedBeatmapLevelCollection annotatedBeatmapLevelCollection)
     {
         _annotatedBeatmapLevelCollection = annotatedBeatmapLevelCollection;
-        _infoText ??= gameObject.AddComponent<TextMeshProUGUI>();
+        if (_infoText == null)
+        {
+            var name = new GameObject("PackName").AddComponent<TextMeshProUGUI>();
+            name.transform.SetParent(transform, false);
+            name.text = annotatedBeatmapLevelCollection.collectionName;
+            _infoText = new GameObject("InfoText").AddComponent<TextMeshProUGUI>();
+            _infoText.transform.SetParent(transform, false);
+        }
         _infoText.text = $"Songs {annotatedBeatmapLevelCollection.beatmapLevelCollection.beatmapLevels.Length}";
         availabilityChecked = false;
     }
@@ -274,10 +327,18 @@ public class SoloFreePlayFlowCoordinator : LevelSelectionFlowCoordinator
     public GameplaySetupViewController gameplaySetup;
     public ResultsViewController results;
 
+    public SelectLevelCategoryViewController categories;
+    public LevelFilteringNavigationController filtering;
+
     protected override void DidActivate(bool firstActivation, bool addedToHierarchy, bool screenSystemEnabling)
     {
         if (firstActivation) { SetTitle("Solo", ViewController.AnimationType.In); showBackButton = true; }
-        if (addedToHierarchy) ProvideInitialViewControllers(levelSelection, gameplaySetup);
+        if (!addedToHierarchy) return;
+        ProvideInitialViewControllers(levelSelection, gameplaySetup);
+        var all = new[] { SelectLevelCategoryViewController.LevelCategory.OstAndExtras, SelectLevelCategoryViewController.LevelCategory.MusicPacks,
+            SelectLevelCategoryViewController.LevelCategory.CustomSongs, SelectLevelCategoryViewController.LevelCategory.Favorites, SelectLevelCategoryViewController.LevelCategory.All };
+        categories.Setup(SelectLevelCategoryViewController.LevelCategory.All, all);
+        filtering.UpdateSecondChildControllerContent(SelectLevelCategoryViewController.LevelCategory.All);
     }
 
     protected override void BackButtonWasPressed(ViewController topViewController) => Finish();
@@ -433,6 +494,8 @@ public class StandardLevelDetailViewController : ViewController
     {
         level = previewBeatmapLevel;
         this.playButtonText = playButtonText;
+        var title = transform.Find("LevelName")?.GetComponent<TextMeshProUGUI>();
+        if (title != null) title.text = previewBeatmapLevel == null ? "" : $"{previewBeatmapLevel.songName} - {previewBeatmapLevel.songAuthorName}";
         var play = GetComponentsInChildren<Button>(true).FirstOrDefault(b => b.name == "ActionButton");
         var text = play?.GetComponentInChildren<TextMeshProUGUI>(true);
         if (text != null) text.text = playButtonText;

@@ -98,6 +98,12 @@ namespace Stubs
 
         partial void MapGame(WebApplication app)
         {
+            app.MapGet("/cover/{key}", (string key) =>
+            {
+                if (!Data.Songs.Any(s => s.Key.Equals(key, StringComparison.OrdinalIgnoreCase))) return Results.NotFound();
+                var path = System.IO.Path.Combine(_folder, "covers", System.IO.Path.GetFileName(key) + ".png");
+                return Results.Bytes(System.IO.File.Exists(path) ? System.IO.File.ReadAllBytes(path) : BlankPng, "image/png");
+            });
             app.MapPost("/api/user/compare", async (HttpContext c) => { var b = await Body(c); return Ok(Compare(Caller(c), b)); });
         }
     }

@@ -146,7 +146,7 @@ namespace Versus.Tests
 
             Assert.Contains("Ignored songs on Expert", game.Do("click Versus Playlist", "row 1"));
             Assert.Contains("No Ignored Songs", game.Do("row left 0", "click VersusFriendIgnoredRemove"));
-            Assert.Empty(JArray.Parse(File.ReadAllText(game.Data("friends.json"))).Single(f => (ulong)f["steamId"] == Alice)["ignored"]["Expert"] ?? new JArray());
+            Assert.Empty(JArray.Parse(File.ReadAllText(game.Data("friends.json"))).Single(f => (ulong)f["steamId"] == Alice)["ignored"]["expert"] ?? new JArray());
 
             Assert.Contains("Globally Ignored Songs", game.Do("row 0"));
             Assert.Contains("No Ignored Songs", game.Do("row left 0", "click VersusGlobalIgnoreRemove"));
