@@ -62,6 +62,16 @@ public interface IDifficultyBeatmap
     IDifficultyBeatmapSet parentDifficultyBeatmapSet { get; }
 }
 
+public class DifficultyBeatmapSet : IDifficultyBeatmapSet { public BeatmapCharacteristicSO beatmapCharacteristic { get; set; } }
+
+public class DifficultyBeatmap : IDifficultyBeatmap
+{
+    public IBeatmapLevel level { get; set; }
+    public BeatmapDifficulty difficulty { get; set; }
+    public BeatmapData beatmapData { get; set; }
+    public IDifficultyBeatmapSet parentDifficultyBeatmapSet { get; set; }
+}
+
 public class CustomPreviewBeatmapLevel : IBeatmapLevel
 {
     public string levelID { get; set; }
@@ -393,7 +403,7 @@ public class PersistentSingleton<T> : MonoBehaviour where T : MonoBehaviour
 
 public class PlayerData
 {
-    public BeatmapDifficulty lastSelectedBeatmapDifficulty { get; private set; }
+    public BeatmapDifficulty lastSelectedBeatmapDifficulty { get; private set; } = BeatmapDifficulty.Expert;
     public BeatmapCharacteristicSO lastSelectedBeatmapCharacteristic { get; private set; }
     public void SetLastSelectedBeatmapDifficulty(BeatmapDifficulty d) => lastSelectedBeatmapDifficulty = d;
     public void SetLastSelectedBeatmapCharacteristic(BeatmapCharacteristicSO c) => lastSelectedBeatmapCharacteristic = c;

@@ -96,8 +96,60 @@ namespace Stubs
             return new { comparison };
         }
 
+        private static readonly string[] Characteristics = { "Standard", "NoArrows", "OneSaber", "360Degree", "90Degree", "Lightshow", "Lawless" };
+        public static string Characteristic(JToken t) => t == null ? "Standard" : t.Type == JTokenType.Integer ? Characteristics[(int)t] : (string)t;
+
+        private ScoreData.Score BestOn(ulong steamId, string hash, string difficulty, string characteristic, string mode)
+        {
+            var all = Data.Scores.Where(s => s.SteamId == steamId && s.Hash.Equals(hash, StringComparison.OrdinalIgnoreCase) && s.Difficulty == difficulty && s.Characteristic == characteristic && s.GameMode == mode);
+            return IsGolf(mode) ? all.OrderBy(s => s.Value).FirstOrDefault() : all.OrderByDescending(s => s.Value).FirstOrDefault();
+        }
+
+        private static object Entry(ScoreData.Score s, int id) => new { scoreId = id, steamId = s.SteamId, score = s.Value };
+
+        /// <summary>The player's own score, the friends (and the Twitch favourite) already beaten, and those still ahead.</summary>
+        private object Played(ScoreData.Player me, JObject b)
+        {
+            string hash = (string)b["hash"], difficulty = Difficulty(b["difficulty"]), characteristic = Characteristic(b["characteristic"]), mode = Mode(b["gameMode"]);
+            bool golf = IsGolf(mode);
+            var mine = BestOn(me.SteamId, hash, difficulty, characteristic, mode);
+            var others = me.Friends.ToList();
+            ulong favourite = (ulong?)b["twitchFavouriteSteamId"] ?? 0;
+            if (favourite != 0) others.Add(favourite);
+            var theirs = others.Distinct().Select(f => BestOn(f, hash, difficulty, characteristic, mode)).Where(s => s != null).ToList();
+            bool Ahead(ScoreData.Score s) => mine == null || (golf ? s.Value < mine.Value : s.Value > mine.Value);
+            return new
+            {
+                me = mine == null ? null : Entry(mine, Data.Scores.IndexOf(mine)),
+                beaten = theirs.Where(s => !Ahead(s)).Select(s => Entry(s, Data.Scores.IndexOf(s))),
+                toBeat = theirs.Where(Ahead).Select(s => Entry(s, Data.Scores.IndexOf(s)))
+            };
+        }
+
+        /// <summary>Keeps the upload when it betters the player's score there (lower in golf).</summary>
+        private void Upload(ScoreData.Player me, JObject b)
+        {
+            var e = (JObject)b["Score"];
+            var score = new ScoreData.Score
+            {
+                SteamId = me.SteamId, Hash = (string)e["SongHash"], Difficulty = Difficulty(e["Difficulty"]), Characteristic = Characteristic(e["Characteristic"]),
+                GameMode = Mode(e["GameMode"]), Value = (int)e["Score"], MaxScore = (int)e["MaxScore"], RawScore = (int)e["RawScore"], MaxRawScore = (int)e["MaxRawScore"],
+                Modifiers = (int)e["Modifiers"], FullCombo = (int)e["FullCombo"], CutCount = (int)e["CutCount"], NoteCount = (int)e["NoteCount"]
+            };
+            lock (Data)
+            {
+                var old = BestOn(me.SteamId, score.Hash, score.Difficulty, score.Characteristic, score.GameMode);
+                if (old != null && (IsGolf(score.GameMode) ? old.Value <= score.Value : old.Value >= score.Value)) return;
+                if (old != null) Data.Scores.Remove(old);
+                Data.Scores.Add(score);
+                Save();
+            }
+        }
+
         partial void MapGame(WebApplication app)
         {
+            app.MapPost("/api/played", async (HttpContext c) => { var b = await Body(c); return Ok(Played(Caller(c), b)); });
+            app.MapPost("/api/user/score", async (HttpContext c) => { var b = await Body(c); Upload(Caller(c), b); return Reply(new { success = true }); });
             app.MapGet("/cover/{key}", (string key) =>
             {
                 if (!Data.Songs.Any(s => s.Key.Equals(key, StringComparison.OrdinalIgnoreCase))) return Results.NotFound();

@@ -13,35 +13,7 @@ namespace Versus.Tests
     {
         private const ulong Me = 1001, Alice = 1002;
 
-        private static (string hash, byte[] info, byte[] map) Level(string name)
-        {
-            var info = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new
-            {
-                _songName = name, _songSubName = "", _songAuthorName = "Artist", _levelAuthorName = "Mapper",
-                _difficultyBeatmapSets = new[] { new { _beatmapCharacteristicName = "Standard", _difficultyBeatmaps = new[] { new { _difficulty = "Expert", _beatmapFilename = "Expert.dat" } } } }
-            }));
-            var map = Encoding.UTF8.GetBytes("{\"_notes\":[],\"_name\":\"" + name + "\"}");
-            return (System.Convert.ToHexString(SHA1.HashData(info.Concat(map).ToArray())), info, map);
-        }
-
-        private static string Install(TestGame game, string folder, (string hash, byte[] info, byte[] map) level)
-        {
-            var dir = Path.Combine(game.Folder, "Beat Saber_Data", "CustomLevels", folder);
-            Directory.CreateDirectory(dir);
-            File.WriteAllBytes(Path.Combine(dir, "info.dat"), level.info);
-            File.WriteAllBytes(Path.Combine(dir, "Expert.dat"), level.map);
-            return dir;
-        }
-
-        private static void Zip(string path, (string hash, byte[] info, byte[] map) level)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
-            using (var s = zip.CreateEntry("info.dat").Open()) s.Write(level.info);
-            using (var s = zip.CreateEntry("Expert.dat").Open()) s.Write(level.map);
-        }
-
-        private static readonly (string hash, byte[] info, byte[] map) One = Level("Song One"), Two = Level("Song Two"), Three = Level("Song Three"), Four = Level("Song Four");
+        private static readonly (string hash, byte[] info, byte[] map) One = TestLevels.Level("Song One"), Two = TestLevels.Level("Song Two"), Three = TestLevels.Level("Song Three"), Four = TestLevels.Level("Song Four");
 
         private static object Item((string hash, byte[] info, byte[] map) level, string key, string name) =>
             new { hash = level.hash, songKey = System.Convert.ToInt32(key, 16), songName = name, songSubName = "", songAuthorName = "Artist", levelAuthorName = "Mapper" };
@@ -52,9 +24,9 @@ namespace Versus.Tests
             var game = new TestGame()
                 .WithJson("host.json", new { steam = new { id = Me, name = "Player", friends = new[] { new { id = Alice, name = "Alice" } } }, beatSaverFolder = "zips" })
                 .WithJson("scores.json", new { players = new[] { new { steamId = Me, name = "Player" }, new { steamId = Alice, name = "Alice" } }, songs = new[] { new { hash = Three.hash, key = "5e6f", name = "Song Three" } } });
-            Install(game, "1a2b (Song One - Mapper)", One);
-            Install(game, "3c4d (Song Two - Mapper)", Two);
-            Zip(Path.Combine(game.Folder, "zips", "5e6f.zip"), Three);
+            TestLevels.Install(game, "1a2b (Song One - Mapper)", One);
+            TestLevels.Install(game, "3c4d (Song Two - Mapper)", Two);
+            TestLevels.Zip(Path.Combine(game.Folder, "zips", "5e6f.zip"), Three);
             var songs = new[] { Item(One, "1a2b", "Song One"), Item(Two, "3c4d", "Song Two"), Item(Three, "5e6f", "Song Three") }.ToList();
             if (withFour) songs.Insert(2, Item(Four, "7a8b", "Song Four"));
             if (withList)
@@ -140,7 +112,7 @@ namespace Versus.Tests
         {
             using var game = Game(withFour: true);
             var cache = Path.Combine(game.Folder, "zipcache");
-            Zip(Path.Combine(cache, $"1a2b_{One.hash}.zip"), One);
+            TestLevels.Zip(Path.Combine(cache, $"1a2b_{One.hash}.zip"), One);
             Plugin.cfg.LocalFileCache = cache;
             Directory.Delete(Path.Combine(game.Folder, "Beat Saber_Data", "CustomLevels", "1a2b (Song One - Mapper)"), true);
             SongCore.Loader.Instance.RefreshSongs();
