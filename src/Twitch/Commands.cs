@@ -128,12 +128,12 @@ namespace Versus.Twitch
                 if (!IgnoredSongs.IsIgnored(songInfo))
                 {
                     IgnoredSongs.IgnoreSong(songInfo);
-                    var message = Plugin.strings["ignorechallenge"].Parse(challenge);
+                    var message = Plugin.strings["ignorechallenge"].Parse(twitchUser, challenge);
                     _twitchChallenge.SendChatMessage(message);
                 }
                 else
                 {
-                    var message = Plugin.strings["alreadyignored"].Parse(challenge);
+                    var message = Plugin.strings["alreadyignored"].Parse(twitchUser, challenge);
                     _twitchChallenge.SendChatMessage(message);
                 }
             }
@@ -142,7 +142,7 @@ namespace Versus.Twitch
         [Command("/vs/clear", MinLevel = UserLevel.Moderator)]
         public void ClearChallenges(ChatUser twitchUser)
         {
-            var challenges = _twitchChallenge.Challenges.Challenges;
+            var challenges = _twitchChallenge.Challenges.All();
             _twitchChallenge.Challenges.Clear();
 
             // Dequeuing runs only when SRM integration is enabled and the mod is present. It goes

@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using HMUI;
+using IPA.Utilities;
 using UnityEngine;
+using UnityEngine.UI;
+using Versus.Extensions;
 using Versus.Misc;
 using Versus.Twitch.Models;
 using Versus.Twitch.UI.FlowCoordinators;
@@ -21,6 +25,12 @@ namespace Versus.Twitch
         private Commands _commands;
         [Inject]
         private TwitchChallengeFlowCoordinator _challengeFlowCoordinator;
+        [Inject]
+        private SoloFreePlayFlowCoordinator _soloFreePlayFlowCoordinator;
+        [Inject]
+        private LevelSelectionNavigationController _levelSelectionNavigationController;
+
+        private Button _challengesButton;
 
         public ChallengeList Challenges { get; private set; }
         public ChallengeModel CurrentChallenge { get; private set; }
@@ -37,6 +47,17 @@ namespace Versus.Twitch
         public void Start()
         {
             if (ChatCorePresent && cfg.TwitchChallenges) StartChat();
+            _challengesButton = _levelSelectionNavigationController.rectTransform.CreateUIButton("VersusChallengesButton", "PracticeButton", new Vector2(-50f, 41f), new Vector2(30f, 7f), OpenChallenges);
+            UpdateChallengeUI();
+        }
+
+        /// <summary>
+        /// The challenge screens open from level selection, through the flow coordinator their back
+        /// button dismisses them with.
+        /// </summary>
+        private void OpenChallenges()
+        {
+            _soloFreePlayFlowCoordinator.InvokeMethod<object, SoloFreePlayFlowCoordinator>("PresentFlowCoordinator", _challengeFlowCoordinator, null, ViewController.AnimationDirection.Horizontal, false, false);
         }
 
         public void OnDestroy()
@@ -112,8 +133,15 @@ namespace Versus.Twitch
             ChallengeLevel = null;
         }
 
+        /// <summary>
+        /// The level-selection button shows the number of pending challenges, while Twitch challenges
+        /// are on.
+        /// </summary>
         public void UpdateChallengeUI()
         {
+            if (_challengesButton == null) return;
+            _challengesButton.gameObject.SetActive(ChatCorePresent && cfg.TwitchChallenges);
+            _challengesButton.SetButtonText($"Challenges ({Challenges.Count})");
         }
     }
 }

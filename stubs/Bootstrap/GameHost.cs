@@ -155,6 +155,7 @@ namespace Stubs
             Menu = new DiContainer(App);
             BeatSaberMarkupLanguage.BeatSaberUI.DiContainer = Menu;
             Scene = MenuScene.Build(Menu);
+            Scene.LevelFiltering.levelTable.levelSelected = SelectLevel;
             SongCore.Loader.Instance.RefreshSongs();
             Zenjector.Install(Menu, zenjector.Menu);
             Scene.MainFlow.__PresentAsRoot();
@@ -184,6 +185,7 @@ namespace Stubs
             SongCore.Collections.Capabilities.Clear();
             SongRequestManager.RequestQueue.Songs.Clear();
             SongRequestManager.RequestBot.RequestTracker.Clear();
+            while (SongRequestManager.RequestBot.UnverifiedRequestQueue.TryDequeue(out _)) { }
             ChatCore.ChatCoreInstance.Create().StopTwitchServices();
         }
 

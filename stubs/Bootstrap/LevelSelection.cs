@@ -9,7 +9,7 @@ namespace Stubs
 {
     public partial class GameHost
     {
-        public IAnnotatedBeatmapLevelCollection SelectedPack { get; private set; }
+        public IAnnotatedBeatmapLevelCollection SelectedPack => Scene.Packs.selectedAnnotatedBeatmapLevelCollection;
         public IPreviewBeatmapLevel SelectedLevel { get; private set; }
 
         partial void GameAction(string verb, string arg, ref bool handled)
@@ -38,7 +38,6 @@ namespace Stubs
             var shown = Scene.Categories.shownCategories.ToList();
             int i = shown.FindIndex(c => string.Equals(c.localizedKey, name, StringComparison.OrdinalIgnoreCase) || string.Equals(c.levelCategory.ToString(), name, StringComparison.OrdinalIgnoreCase));
             if (i < 0) throw new InvalidOperationException($"no category '{name}'; there are: {string.Join(", ", shown.Select(c => c.localizedKey))}");
-            SelectedPack = null;
             Scene.CategoryControl.Click(i);
         }
 
@@ -50,11 +49,6 @@ namespace Stubs
             var pack = packs.FirstOrDefault(p => string.Equals(p.collectionName, name, StringComparison.OrdinalIgnoreCase))
                 ?? packs.FirstOrDefault(p => p.collectionName.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0)
                 ?? throw new InvalidOperationException($"no pack '{name}'");
-            SelectedPack = pack;
-            SelectedLevel = null;
-            Scene.Packs.selectedAnnotatedBeatmapLevelCollection = pack;
-            Scene.LevelCollection.GetField<LevelCollectionTableView, LevelCollectionViewController>("_levelCollectionTableView")
-                .SetField("_previewBeatmapLevels", pack.beatmapLevelCollection.beatmapLevels);
             Scene.LevelFiltering.__SelectCollection(pack);
         }
 
@@ -67,6 +61,12 @@ namespace Stubs
                 string.Equals(l.songName, nameOrHash, StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(SongCore.Collections.hashForLevelID(l.levelID), nameOrHash, StringComparison.OrdinalIgnoreCase))
                 ?? throw new InvalidOperationException($"no level '{nameOrHash}' in {SelectedPack.collectionName}");
+            SelectLevel(level);
+        }
+
+        /// <summary>What the game does when a level of the list is selected.</summary>
+        private void SelectLevel(IPreviewBeatmapLevel level)
+        {
             SelectedLevel = level;
             Scene.LevelDetail.SetData(SelectedPack as IBeatmapLevelPack, level, true, false, false, false, Polyglot.Localization.Get("BUTTON_PLAY"), BeatmapDifficultyMask.All, new BeatmapCharacteristicSO[0]);
             BS_Utils.Utilities.BSEvents.RaiseLevelSelected(Scene.LevelCollection, level);

@@ -123,8 +123,9 @@ namespace Stubs
             s.LevelCollectionNavigation = View<LevelCollectionNavigationController>(s.LevelSelection.transform, "LevelCollectionNavigationController");
             s.LevelCollection = View<LevelCollectionViewController>(s.LevelCollectionNavigation.transform, "LevelCollectionViewController");
             var tableView = View<LevelCollectionTableView>(s.LevelCollection.transform, "LevelCollectionTableView");
-            tableView.gameObject.SetActive(true);
             tableView.SetField("_tableView", Child(tableView.transform, "TableView").AddComponent<TableView>());
+            tableView.gameObject.SetActive(true);
+            s.LevelFiltering.levelTable = tableView;
             s.LevelCollection.SetField("_levelCollectionTableView", tableView);
             s.PackDetail = View<LevelPackDetailViewController>(s.LevelCollectionNavigation.transform, "LevelPackDetailViewController");
             Child(s.PackDetail.transform, "Detail");
@@ -155,6 +156,7 @@ namespace Stubs
             s.Results = View<ResultsViewController>(t, "ResultsViewController");
 
             s.LevelFiltering.packList = s.Packs.transform;
+            s.LevelFiltering.packsView = s.Packs;
             s.Categories.didSelectLevelCategoryEvent += (vc, category) => s.LevelFiltering.UpdateSecondChildControllerContent(category);
             s.LevelFiltering.packsForCategory = PacksOf;
             Text(s.LevelDetail.transform, "LevelName");

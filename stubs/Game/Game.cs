@@ -207,6 +207,16 @@ public class LevelCollectionTableView : MonoBehaviour
     private IPreviewBeatmapLevel[] _previewBeatmapLevels = new IPreviewBeatmapLevel[0];
     private bool _showLevelPackHeader;
     private TableView _tableView;
+    public IReadOnlyList<IPreviewBeatmapLevel> levels => _previewBeatmapLevels;
+    /// <summary>What selecting a level of the list does: the level detail and the level-selected event.</summary>
+    public Action<IPreviewBeatmapLevel> levelSelected;
+
+    public void SetLevels(IPreviewBeatmapLevel[] levels) => _previewBeatmapLevels = levels;
+
+    public void Awake()
+    {
+        if (_tableView != null) _tableView.didSelectCellWithIdxEvent += (t, idx) => levelSelected?.Invoke(_previewBeatmapLevels[idx - (_showLevelPackHeader ? 1 : 0)]);
+    }
 }
 
 public class LevelCollectionViewController : ViewController
@@ -251,6 +261,8 @@ public class LevelFilteringNavigationController : NavigationController
     public void ShowPacksInSecondChildController(IReadOnlyList<IBeatmapLevelPack> beatmapLevelPacks)
     {
         shownPacks = beatmapLevelPacks.ToList();
+        if (packsView != null) packsView.selectedAnnotatedBeatmapLevelCollection = null;
+        levelTable?.SetLevels(new IPreviewBeatmapLevel[0]);
         if (packList == null) return;
         foreach (Transform child in packList) Destroy(child.gameObject);
         if (shownPacks.Count == 0 && _currentNoDataInfoPrefab != null)
@@ -267,7 +279,12 @@ public class LevelFilteringNavigationController : NavigationController
             cell.RefreshAvailabilityAsync(new AdditionalContentModel());
         }
     }
-    public void UpdateCustomSongs() => UpdateSecondChildControllerContent(SelectLevelCategoryViewController.LevelCategory.CustomSongs);
+    /// <summary>Shows the custom songs and selects their pack.</summary>
+    public void UpdateCustomSongs()
+    {
+        UpdateSecondChildControllerContent(SelectLevelCategoryViewController.LevelCategory.CustomSongs);
+        __SelectCollection(shownPacks.FirstOrDefault());
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateSecondChildControllerContent(SelectLevelCategoryViewController.LevelCategory levelCategory)
@@ -276,9 +293,16 @@ public class LevelFilteringNavigationController : NavigationController
         ShowPacksInSecondChildController(packsForCategory(levelCategory));
     }
 
-    /// <summary>A pack picked in the pack list.</summary>
-    public void __SelectCollection(IAnnotatedBeatmapLevelCollection collection) =>
+    public AnnotatedBeatmapLevelCollectionsViewController packsView;
+    public LevelCollectionTableView levelTable;
+
+    /// <summary>A pack picked in the pack list: its levels fill the level list.</summary>
+    public void __SelectCollection(IAnnotatedBeatmapLevelCollection collection)
+    {
+        if (packsView != null) packsView.selectedAnnotatedBeatmapLevelCollection = collection;
+        levelTable?.SetLevels(collection?.beatmapLevelCollection.beatmapLevels ?? new IPreviewBeatmapLevel[0]);
         didSelectAnnotatedBeatmapLevelCollectionEvent?.Invoke(this, collection, _currentNoDataInfoPrefab, null);
+    }
 }
 
 public class AnnotatedBeatmapLevelCollectionsViewController : ViewController

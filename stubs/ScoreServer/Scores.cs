@@ -30,6 +30,8 @@ namespace Stubs
             public int Value, MaxScore, RawScore, MaxRawScore, Modifiers, FullCombo, CutCount, NoteCount;
         }
         public List<Song> Songs = new List<Song>();
+        /// <summary>The challenge results the plugin reported, as sent.</summary>
+        public List<JObject> ChallengeResults = new List<JObject>();
         public List<Score> Scores = new List<Score>();
     }
 
@@ -146,8 +148,53 @@ namespace Stubs
             }
         }
 
+        private object SongInfo(ScoreData.Song s) => new
+        {
+            songKey = s.Key, hash = s.Hash, songName = s.Name, songSubName = s.SubName, author = s.Author, length = s.Duration, rating = s.Rating,
+            coverUrl = $"{Service}/cover/{s.Key}", downloadUrl = s.DownloadUrl
+        };
+
+        /// <summary>
+        /// A viewer's challenge: the streamer (the caller) against the viewer linked to the Twitch id, on a
+        /// song key, a difficulty (or the viewer's hardest played) and a mode.
+        /// </summary>
+        private object Twitch(ScoreData.Player streamer, JObject b)
+        {
+            object Invalid(int error, object extra = null) => new { valid = false, error, songs = extra };
+            if (streamer.Twitch == null) return Invalid(1);
+            int twitchId = (int)b["twitchId"];
+            var viewer = Data.Players.FirstOrDefault(p => p.Twitch != null && p.Twitch.Id == twitchId);
+            if (viewer == null) return Invalid(2);
+            var key = ((int)b["songKey"]).ToString("x");
+            var songs = Data.Songs.Where(s => s.Key.TrimStart('0').Equals(key, StringComparison.OrdinalIgnoreCase)).ToList();
+            if (songs.Count == 0) return Invalid(3);
+            if (songs.Count > 1) return Invalid(5, songs.Select(SongInfo));
+            var song = songs[0];
+            string mode = Mode(b["gameMode"]);
+            var mine = Data.Scores.Where(s => s.SteamId == viewer.SteamId && s.Hash.Equals(song.Hash, StringComparison.OrdinalIgnoreCase) && s.GameMode == mode);
+            var difficulty = b["difficulty"]?.Type == JTokenType.Null || b["difficulty"] == null ? null : Difficulty(b["difficulty"]);
+            if (difficulty != null) mine = mine.Where(s => s.Difficulty == difficulty);
+            var theirs = mine.OrderByDescending(s => Array.IndexOf(Difficulties, s.Difficulty)).FirstOrDefault();
+            if (theirs == null) return new { valid = false, error = 4, songInfo = SongInfo(song) };
+            var best = BestOn(viewer.SteamId, song.Hash, theirs.Difficulty, theirs.Characteristic, mode);
+            var streamerScore = BestOn(streamer.SteamId, song.Hash, best.Difficulty, best.Characteristic, mode);
+            return new
+            {
+                valid = true, steamId = viewer.SteamId, userScore = streamerScore?.Value ?? 0, twitchUserScore = best.Value,
+                difficulty = Array.IndexOf(Difficulties, best.Difficulty), modifiers = best.Modifiers, gameMode = Modes.First(m => m.Value == mode).Key,
+                songInfo = SongInfo(song), challengeKey = Guid.NewGuid().ToString("N")
+            };
+        }
+
         partial void MapGame(WebApplication app)
         {
+            app.MapPost("/api/twitch", async (HttpContext c) => { var b = await Body(c); return Ok(Twitch(Caller(c), b)); });
+            app.MapPost("/api/twitch/challenges", async (HttpContext c) =>
+            {
+                var b = await Body(c);
+                lock (Data) { Data.ChallengeResults.Add(b); Save(); }
+                return Reply(new { success = true });
+            });
             app.MapPost("/api/played", async (HttpContext c) => { var b = await Body(c); return Ok(Played(Caller(c), b)); });
             app.MapPost("/api/user/score", async (HttpContext c) => { var b = await Body(c); Upload(Caller(c), b); return Reply(new { success = true }); });
             app.MapGet("/cover/{key}", (string key) =>
