@@ -156,6 +156,14 @@ namespace Stubs
             BeatSaberMarkupLanguage.BeatSaberUI.DiContainer = Menu;
             Scene = MenuScene.Build(Menu);
             Scene.LevelFiltering.levelTable.levelSelected = SelectLevel;
+            if (IPA.Loader.PluginManager.GetPlugin("Song Browser") != null)
+            {
+                var songBrowser = new GameObject("SongBrowserApplication").AddComponent<SongBrowser.SongBrowserApplication>();
+                var ui = songBrowser.gameObject.AddComponent<SongBrowser.UI.SongBrowserUI>();
+                IPA.Utilities.ReflectionUtil.SetField(songBrowser, "_songBrowserUI", ui);
+                SongBrowser.SongBrowserApplication.Instance = songBrowser;
+                ui.Follow(Scene.Categories, Scene.LevelFiltering);
+            }
             SongCore.Loader.Instance.RefreshSongs();
             Zenjector.Install(Menu, zenjector.Menu);
             Scene.MainFlow.__PresentAsRoot();

@@ -102,6 +102,13 @@ namespace SongBrowser.UI
 
         public void CancelFilter() { _model.Settings.filterMode = DataAccess.SongFilterMode.None; }
 
+        /// <summary>Song Browser follows the game's level selection: a new category re-applies its collection, a picked pack becomes it.</summary>
+        public void Follow(SelectLevelCategoryViewController categories, LevelFilteringNavigationController filtering)
+        {
+            categories.didSelectLevelCategoryEvent += (vc, category) => { _model.Settings.currentLevelCategoryName = category.ToString(); UpdateLevelCollectionSelection(); };
+            filtering.didSelectAnnotatedBeatmapLevelCollectionEvent += (f, collection, info, characteristic) => SelectLevelCollection(collection);
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SelectLevelCollection(IAnnotatedBeatmapLevelCollection levelCollection) { selectedCollection = levelCollection; _lastLevelCollection = levelCollection; }
 

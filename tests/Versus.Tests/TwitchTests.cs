@@ -43,7 +43,8 @@ namespace Versus.Tests
         {
             int before = game.Log.Length;
             game.Host.Execute($"chat {user} {text}");
-            game.Host.Wait(0.3);
+            game.Host.WaitUntil(() => game.Log.ToString().Substring(before).Contains("[twitch]"), 3);
+            game.Host.Wait(0.2);
             return game.Log.ToString().Substring(before).Split('\n').Where(l => l.StartsWith("[twitch]")).Aggregate("", (a, l) => a + l + "\n");
         }
 
