@@ -206,6 +206,7 @@ namespace Stubs
             Context.Drain();
             Lifecycle.Frame();
             Context.Drain();
+            if (IPA.Loader.PluginManager.GetPluginFromId("SongRequestManager") != null) SongRequestManager.RequestBot.ProcessRequests();
         }
 
         public void Frames(int n) { for (int i = 0; i < n; i++) Frame(); }

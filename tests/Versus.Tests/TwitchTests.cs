@@ -56,8 +56,8 @@ namespace Versus.Tests
             Assert.Contains("they're beating you by 200,000 points!", game.Log.ToString());
             Assert.Equal(V1, (ulong)JObject.Parse(File.ReadAllText(game.Data("challenges.current.json")))["challenges"][0]["steamId"]);
             Assert.Equal("Song One (viewer1 on Expert, Standard)", File.ReadAllText(game.Data("challengelist.txt")).Trim());
-            var request = SongRequestManager.RequestBot.UnverifiedRequestQueue.Single();
-            Assert.Equal("1a2b", request.request);
+            var request = SongRequestManager.RequestQueue.Songs.Single();
+            Assert.Equal("1a2b", request.song["id"]);
             Assert.StartsWith("!challenge from viewer1", request.requestInfo);
             Assert.Contains("Challenges (1)", game.Do("click Solo"));
         }
@@ -141,6 +141,9 @@ namespace Versus.Tests
             Assert.Contains("[twitch]", game.Log.ToString().Substring(before));
             Assert.True(Directory.Exists(Path.Combine(game.Folder, "Beat Saber_Data", "CustomLevels", "5e6f (Song Three - Artist)")));
             Assert.Equal("Song Three", game.Menu<Twitch.TwitchChallenge>().CurrentChallenge.SongName);
+            Assert.Contains("Song Three", Say(game, "viewer1", "!vs current"));
+            Assert.Equal("", Say(game, "viewer1", "!vs ban"));
+            Assert.Contains("Song Three (5e6f) was added to global ignore by mod1", Say(game, "mod1/moderator", "!vs ban"));
         }
 
         [Fact]
@@ -149,6 +152,7 @@ namespace Versus.Tests
             using var game = Game();
             Say(game, "viewer1", "!challenge 1a2b");
             Say(game, "viewer2", "!challenge 5e6f");
+            Assert.Equal(2, SongRequestManager.RequestQueue.Songs.Count);
             OpenChallenge(game);
             game.Do("click VersusChallengeFriendIgnore");
             game.Do("row 0", "click VersusChallengeGlobalIgnore");
@@ -156,6 +160,7 @@ namespace Versus.Tests
             var statuses = game.Host.Server.Data.ChallengeResults.Select(r => (int)r["challenges"][0]["Status"]).ToList();
             Assert.Equal(2, statuses.Distinct().Count());
             Assert.Empty(game.Menu<Twitch.TwitchChallenge>().Challenges.Challenges);
+            Assert.Empty(SongRequestManager.RequestQueue.Songs);
             Assert.Contains(Three.hash, File.ReadAllText(game.Data("ignored.json")));
         }
 
