@@ -59,7 +59,7 @@ namespace Stubs
         public TwitchAccount Twitch = new TwitchAccount();
         public List<string> Mods = new List<string>();
         public bool ClawsEnabled;
-        public string AlternativePlayMode = "BeatSaber";
+        public string AlternativePlayMode = "Normal";
         public string BeatSaverFolder;
         public string ScoreData = "scores.json";
 

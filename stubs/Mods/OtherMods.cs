@@ -199,6 +199,6 @@ namespace Claws
 
 namespace AlternativePlay
 {
-    public enum PlayMode { BeatSaber, Maul, Spear }
+    public enum PlayMode { Normal, Maul, Spear }
     public class ConfigOptions : MonoBehaviour { public PlayMode PlayMode { get; set; } }
 }
