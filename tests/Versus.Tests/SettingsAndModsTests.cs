@@ -85,11 +85,12 @@ namespace Versus.Tests
         }
 
         [Theory]
-        [InlineData(false, "Claws")]
-        [InlineData(true, "ClawsGolf")]
-        public void LevelPlayedWithClawsIsUploadedInThatMode(bool golf, string mode)
+        [InlineData("Claws", "Normal", false, "Claws")]
+        [InlineData("Claws", "Normal", true, "ClawsGolf")]
+        [InlineData("AlternativePlay", "Maul", false, "Maul")]
+        public void LevelPlayedWithAnotherModIsUploadedInItsMode(string mod, string playMode, bool golf, string mode)
         {
-            using var game = Game(new { steam = new { id = Me, name = "Player", friends = new[] { new { id = Alice, name = "Alice" } } }, mods = new[] { "Claws" }, clawsEnabled = true },
+            using var game = Game(new { steam = new { id = Me, name = "Player", friends = new[] { new { id = Alice, name = "Alice" } } }, mods = new[] { mod }, clawsEnabled = true, alternativePlayMode = playMode },
                 new { golfModeEnabled = golf });
             game.Do("click Solo", "category CustomSongs", "pack Custom", "level Song One", "play", "finish 700000");
             Assert.True(game.Host.WaitUntil(() => { lock (game.Host.Server.Data) return game.Host.Server.Data.Scores.Any(s => s.SteamId == Me); }));
