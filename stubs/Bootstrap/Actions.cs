@@ -170,6 +170,7 @@ namespace Stubs
             if (Top != null)
             {
                 sb.AppendLine($"== {(Top.title.Length > 0 ? Top.title : Top.name)}{(Top.showBackButton ? "  (back)" : "")}");
+                if (Top == Scene.MainFlow) sb.AppendLine("  [menu button] Solo");
                 if (Top == Scene.MainFlow)
                     foreach (var m in MenuButtons.instance.buttons) sb.AppendLine($"  [mod button] {m.Text}{(m.Interactable ? "" : " (disabled)")}");
                 foreach (var (screen, vc) in new[] { ("main", Top.mainViewController), ("left", Top.leftScreenViewController), ("right", Top.rightScreenViewController), ("bottom", Top.bottomScreenViewController) })
