@@ -52,10 +52,14 @@ namespace Stubs
             hash = s.Hash, songKey = Convert.ToInt32(s.Key, 16), songName = s.Name, songSubName = s.SubName, songAuthorName = s.Author, levelAuthorName = s.Mapper
         };
 
-        /// <summary>The best score of a player on a song, difficulty and mode: highest, or lowest in golf.</summary>
-        private ScoreData.Score Best(ulong steamId, string hash, string difficulty, string mode)
+        /// <summary>
+        /// The best score of a player on a song, difficulty, mode and characteristic (any when none is
+        /// given): highest, or lowest in golf.
+        /// </summary>
+        private ScoreData.Score Best(ulong steamId, string hash, string difficulty, string mode, string characteristic = null)
         {
-            var all = Data.Scores.Where(s => s.SteamId == steamId && s.Hash.Equals(hash, StringComparison.OrdinalIgnoreCase) && s.Difficulty == difficulty && s.GameMode == mode);
+            var all = Data.Scores.Where(s => s.SteamId == steamId && s.Hash.Equals(hash, StringComparison.OrdinalIgnoreCase) && s.Difficulty == difficulty
+                && s.GameMode == mode && (characteristic == null || s.Characteristic == characteristic));
             return IsGolf(mode) ? all.OrderBy(s => s.Value).FirstOrDefault() : all.OrderByDescending(s => s.Value).FirstOrDefault();
         }
 
@@ -68,7 +72,7 @@ namespace Stubs
             ulong friendId = (ulong)b["friendSteamId"];
             int threshold = (int?)b["threshold"] ?? 0;
             var global = new HashSet<string>(b["globalIgnored"]?.ToObject<List<string>>() ?? new List<string>(), StringComparer.OrdinalIgnoreCase);
-            var friendIgnored = ((JObject)b["friendIgnored"])?.Properties().ToDictionary(p => Difficulty(JToken.FromObject(int.TryParse(p.Name, out var n) ? (object)n : p.Name)),
+            var friendIgnored = ((JObject)b["friendIgnored"])?.Properties().ToDictionary(p => int.TryParse(p.Name, out var n) ? Difficulties[n] : p.Name,
                 p => new HashSet<string>(p.Value.ToObject<List<string>>(), StringComparer.OrdinalIgnoreCase)) ?? new Dictionary<string, HashSet<string>>();
             var friends = friendId == 0 ? me.Friends : new List<ulong> { friendId };
             var comparison = new Dictionary<string, Dictionary<string, object>>();
@@ -101,12 +105,6 @@ namespace Stubs
         private static readonly string[] Characteristics = { "Standard", "NoArrows", "OneSaber", "360Degree", "90Degree", "Lightshow", "Lawless" };
         public static string Characteristic(JToken t) => t == null ? "Standard" : t.Type == JTokenType.Integer ? Characteristics[(int)t] : (string)t;
 
-        private ScoreData.Score BestOn(ulong steamId, string hash, string difficulty, string characteristic, string mode)
-        {
-            var all = Data.Scores.Where(s => s.SteamId == steamId && s.Hash.Equals(hash, StringComparison.OrdinalIgnoreCase) && s.Difficulty == difficulty && s.Characteristic == characteristic && s.GameMode == mode);
-            return IsGolf(mode) ? all.OrderBy(s => s.Value).FirstOrDefault() : all.OrderByDescending(s => s.Value).FirstOrDefault();
-        }
-
         private static object Entry(ScoreData.Score s, int id) => new { scoreId = id, steamId = s.SteamId, score = s.Value };
 
         /// <summary>The player's own score, the friends (and the Twitch favourite) already beaten, and those still ahead.</summary>
@@ -114,11 +112,11 @@ namespace Stubs
         {
             string hash = (string)b["hash"], difficulty = Difficulty(b["difficulty"]), characteristic = Characteristic(b["characteristic"]), mode = Mode(b["gameMode"]);
             bool golf = IsGolf(mode);
-            var mine = BestOn(me.SteamId, hash, difficulty, characteristic, mode);
+            var mine = Best(me.SteamId, hash, difficulty, mode, characteristic);
             var others = me.Friends.ToList();
             ulong favourite = (ulong?)b["twitchFavouriteSteamId"] ?? 0;
             if (favourite != 0) others.Add(favourite);
-            var theirs = others.Distinct().Select(f => BestOn(f, hash, difficulty, characteristic, mode)).Where(s => s != null).ToList();
+            var theirs = others.Distinct().Select(f => Best(f, hash, difficulty, mode, characteristic)).Where(s => s != null).ToList();
             bool Ahead(ScoreData.Score s) => mine == null || (golf ? s.Value < mine.Value : s.Value > mine.Value);
             return new
             {
@@ -140,7 +138,7 @@ namespace Stubs
             };
             lock (Data)
             {
-                var old = BestOn(me.SteamId, score.Hash, score.Difficulty, score.Characteristic, score.GameMode);
+                var old = Best(me.SteamId, score.Hash, score.Difficulty, score.GameMode, score.Characteristic);
                 if (old != null && (IsGolf(score.GameMode) ? old.Value <= score.Value : old.Value >= score.Value)) return;
                 if (old != null) Data.Scores.Remove(old);
                 Data.Scores.Add(score);
@@ -176,8 +174,8 @@ namespace Stubs
             if (difficulty != null) mine = mine.Where(s => s.Difficulty == difficulty);
             var theirs = mine.OrderByDescending(s => Array.IndexOf(Difficulties, s.Difficulty)).FirstOrDefault();
             if (theirs == null) return new { valid = false, error = 4, songInfo = SongInfo(song) };
-            var best = BestOn(viewer.SteamId, song.Hash, theirs.Difficulty, theirs.Characteristic, mode);
-            var streamerScore = BestOn(streamer.SteamId, song.Hash, best.Difficulty, best.Characteristic, mode);
+            var best = Best(viewer.SteamId, song.Hash, theirs.Difficulty, mode, theirs.Characteristic);
+            var streamerScore = Best(streamer.SteamId, song.Hash, best.Difficulty, mode, best.Characteristic);
             return new
             {
                 valid = true, steamId = viewer.SteamId, userScore = streamerScore?.Value ?? 0, twitchUserScore = best.Value,
