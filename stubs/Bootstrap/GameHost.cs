@@ -83,7 +83,6 @@ namespace Stubs
         public readonly MainThreadContext Context = new MainThreadContext();
         public ScoreServer Server { get; private set; }
         public object PluginInstance { get; private set; }
-        public Assembly PluginAssembly { get; private set; }
         public DiContainer App { get; private set; }
         public DiContainer Menu { get; private set; }
         public MenuScene Scene { get; private set; }
@@ -130,7 +129,6 @@ namespace Stubs
             UnityEngine.XR.InputDevices.Attach(oculus ? "Oculus Rift S" : "Valve Index");
             UnityEngine.XR.XRSettings.loadedDeviceName = oculus ? "Oculus" : "OpenVR";
             IPA.Loader.PluginManager.Clear();
-            PluginAssembly = plugin;
             IPA.Loader.PluginManager.Register(plugin);
             foreach (var mod in Settings.Mods) IPA.Loader.PluginManager.Register(mod);
             ChatCore.ChatCoreInstance.Streamer = new ChatCore.Models.Twitch.TwitchUser(JsonConvert.SerializeObject(new

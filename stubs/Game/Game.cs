@@ -72,13 +72,8 @@ public class DifficultyBeatmap : IDifficultyBeatmap
     public IDifficultyBeatmapSet parentDifficultyBeatmapSet { get; set; }
 }
 
-public class CustomPreviewBeatmapLevel : IBeatmapLevel
+public class CustomPreviewBeatmapLevel : PreviewBeatmapLevel
 {
-    public string levelID { get; set; }
-    public string songName { get; set; }
-    public string songSubName { get; set; }
-    public string songAuthorName { get; set; }
-    public string levelAuthorName { get; set; }
     public string customLevelPath { get; set; }
     public float previewStartTime { get; set; }
     public float previewDuration { get; set; } = 10;
@@ -88,7 +83,7 @@ public class CustomPreviewBeatmapLevel : IBeatmapLevel
     public Task<AudioClip> GetPreviewAudioClipAsync(CancellationToken cancellationToken) => Task.FromResult(new AudioClip { name = songName });
 }
 
-/// <summary>A level that ships with the game.</summary>
+/// <summary>A level; one that ships with the game is no CustomPreviewBeatmapLevel.</summary>
 public class PreviewBeatmapLevel : IBeatmapLevel
 {
     public string levelID { get; set; }
@@ -112,20 +107,15 @@ public class BeatmapLevelPack : IBeatmapLevelPack
     public IBeatmapLevelCollection beatmapLevelCollection { get; set; }
 }
 
-public class CustomBeatmapLevelCollection : IBeatmapLevelCollection
+public class CustomBeatmapLevelCollection : BeatmapLevelCollection
 {
-    public IPreviewBeatmapLevel[] beatmapLevels { get; }
-    public CustomBeatmapLevelCollection(CustomPreviewBeatmapLevel[] customPreviewBeatmapLevels) { beatmapLevels = customPreviewBeatmapLevels; }
+    public CustomBeatmapLevelCollection(CustomPreviewBeatmapLevel[] customPreviewBeatmapLevels) : base(customPreviewBeatmapLevels) { }
 }
 
-public class CustomBeatmapLevelPack : IBeatmapLevelPack
+public class CustomBeatmapLevelPack : BeatmapLevelPack
 {
-    public string packID { get; }
-    public string packName { get; }
     public string shortPackName { get; }
-    public string collectionName => packName;
     public Sprite coverImage { get; }
-    public IBeatmapLevelCollection beatmapLevelCollection { get; }
     public CustomBeatmapLevelPack(string packID, string packName, string shortPackName, Sprite coverImage, CustomBeatmapLevelCollection customBeatmapLevelCollection)
     {
         this.packID = packID; this.packName = packName; this.shortPackName = shortPackName; this.coverImage = coverImage;

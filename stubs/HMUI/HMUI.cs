@@ -294,7 +294,6 @@ namespace HMUI
         public event Action<TableView, int> didSelectCellWithIdxEvent;
         public IDataSource dataSource => _dataSource;
         public IReadOnlyList<TableCell> visibleCells => _cells;
-        public int selectedRow => _selected;
 
         public void LazyInit() { _isInitialized = true; }
         public void SetDataSource(IDataSource newDataSource, bool reloadData)
@@ -361,10 +360,9 @@ namespace HMUI
     public class ModalView : MonoBehaviour
     {
         private Zenject.DiContainer _container;
-        public bool isShown { get; private set; }
-        public void Show(bool animated) { isShown = true; gameObject.SetActive(true); }
+        public void Show(bool animated) => gameObject.SetActive(true);
         public void Show(bool animated, bool moveToCenter, Action finishedCallback = null) { Show(animated); finishedCallback?.Invoke(); }
-        public void Hide(bool animated) { isShown = false; gameObject.SetActive(false); }
+        public void Hide(bool animated) => gameObject.SetActive(false);
         public void Hide(bool animated, Action finishedCallback) { Hide(animated); finishedCallback?.Invoke(); }
     }
 
@@ -405,14 +403,7 @@ namespace HMUI
 
     public class ToggleBinder
     {
-        private readonly List<(Toggle, UnityEngine.Events.UnityAction<bool>)> _bindings = new List<(Toggle, UnityEngine.Events.UnityAction<bool>)>();
         public ToggleBinder() { }
-        public void AddBinding(Toggle toggle, Action<bool> action)
-        {
-            UnityEngine.Events.UnityAction<bool> a = v => action(v);
-            toggle.onValueChanged.AddListener(a);
-            _bindings.Add((toggle, a));
-        }
-        public void ClearBindings() { foreach (var (t, a) in _bindings) t.onValueChanged.RemoveListener(a); _bindings.Clear(); }
+        public void AddBinding(Toggle toggle, Action<bool> action) => toggle.onValueChanged.AddListener(v => action(v));
     }
 }

@@ -144,7 +144,7 @@ namespace UnityEngine
                     }
                     else if (v != null && !f.FieldType.IsValueType && f.FieldType != typeof(string) && f.FieldType.Namespace != null
                              && (f.FieldType.Namespace.StartsWith("UnityEngine") || f.FieldType.Namespace.StartsWith("HMUI"))
-                             && !(v is Object) && v.GetType().GetConstructor(Type.EmptyTypes) != null && !(v is Delegate))
+                             && !(v is Object) && v.GetType().GetConstructor(Type.EmptyTypes) != null)
                     {
                         f.SetValue(copy, Activator.CreateInstance(v.GetType()));
                     }
@@ -256,7 +256,6 @@ namespace UnityEngine
                     foreach (var g in ch.gameObject.Walk(includeInactive)) yield return g;
         }
 
-        public static GameObject Find(string name) => Resources.FindObjectsOfTypeAll<GameObject>().FirstOrDefault(g => g.name == name && g.activeInHierarchy);
     }
 
     public class Component : Object
@@ -266,7 +265,6 @@ namespace UnityEngine
         internal List<Coroutine> coroutines = new List<Coroutine>();
         public GameObject gameObject => go;
         public Transform transform => go?.transform;
-        public string tag { get; set; } = "Untagged";
         public T GetComponent<T>() => go.GetComponent<T>();
         public Component GetComponent(Type t) => go.GetComponent(t);
         public T GetComponentInChildren<T>() => go.GetComponentInChildren<T>(false);
@@ -306,9 +304,6 @@ namespace UnityEngine
             lock (Lifecycle.Coroutines) foreach (var c in coroutines.Where(c => c.root == routine).ToList()) c.Stop();
         }
         public void StopCoroutine(Coroutine routine) => routine?.Stop();
-        public void StopAllCoroutines() { foreach (var c in coroutines.ToList()) c.Stop(); }
-        public void Invoke(string methodName, float time) => StartCoroutine(InvokeLater(methodName, time));
-        private IEnumerator InvokeLater(string m, float t) { yield return new WaitForSeconds(t); Lifecycle.Call(this, m); }
     }
 
     public class YieldInstruction { }
@@ -318,27 +313,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
     public class WaitForFixedUpdate : YieldInstruction { }
-    public class WaitForEndOfFrame : YieldInstruction { }
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
-    }
-    public class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> _p;
-        public WaitUntil(Func<bool> predicate) { _p = predicate; }
-        public override bool keepWaiting => !_p();
-    }
-    public class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> _p;
-        public WaitWhile(Func<bool> predicate) { _p = predicate; }
-        public override bool keepWaiting => _p();
-    }
-
     public class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour owner;
@@ -407,7 +381,6 @@ namespace UnityEngine
         /// <summary>One frame: Start for new behaviours, Update, then the coroutines.</summary>
         public static void Frame()
         {
-            Time.frameCount++;
             Behaviour[] live;
             lock (Object.Live) live = Object.Live.OfType<Behaviour>().ToArray();
             foreach (var b in live)
@@ -427,9 +400,6 @@ namespace UnityEngine
     {
         private static readonly System.Diagnostics.Stopwatch Clock = System.Diagnostics.Stopwatch.StartNew();
         public static float realtimeSinceStartup => (float)Clock.Elapsed.TotalSeconds;
-        public static float time => realtimeSinceStartup;
-        public static float deltaTime => 1f / 60f;
-        public static int frameCount { get; internal set; }
     }
 
     public static class Resources
@@ -443,7 +413,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object m) => Console.WriteLine(m);
-        public static void LogWarning(object m) => Console.WriteLine("[warning] " + m);
         public static void LogError(object m) => Console.Error.WriteLine("[error] " + m);
         public static void LogException(Exception e) => Console.Error.WriteLine("[exception] " + e);
     }
@@ -461,12 +430,8 @@ namespace UnityEngine
         public Quaternion rotation { get; set; }
 
         public Transform parent { get => parentT; set => SetParent(value, true); }
-        public int childCount => children.Count;
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.parentT) if (t == p) return true; return false; }
-        public Transform GetChild(int i) => children[i];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
-        public void SetAsLastSibling() { if (parentT != null) { parentT.children.Remove(this); parentT.children.Add(this); } }
-        public void SetAsFirstSibling() { if (parentT != null) { parentT.children.Remove(this); parentT.children.Insert(0, this); } }
 
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
@@ -506,7 +471,6 @@ namespace UnityEngine
         public Vector2 pivot { get; set; }
         public Vector2 offsetMin { get; set; }
         public Vector2 offsetMax { get; set; }
-        public Rect rect => new Rect(0, 0, sizeDelta.x, sizeDelta.y);
 
         internal override void CopyFrom(Transform t)
         {

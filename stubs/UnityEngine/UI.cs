@@ -99,7 +99,6 @@ namespace UnityEngine.UI
     }
     public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-    public class GridLayoutGroup : LayoutGroup { }
 
     public class LayoutElement : UIBehaviour
     {
@@ -121,7 +120,6 @@ namespace UnityEngine.UI
     }
 
     public class RectMask2D : UIBehaviour { }
-    public class Mask : UIBehaviour { }
 }
 
 namespace UnityEngine.XR

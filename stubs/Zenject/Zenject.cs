@@ -14,7 +14,6 @@ namespace ModestTree
 namespace Zenject
 {
     public interface IInitializable { void Initialize(); }
-    public interface ITickable { void Tick(); }
 
     [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property | AttributeTargets.Method | AttributeTargets.Constructor | AttributeTargets.Parameter)]
     public class InjectAttribute : Attribute { public bool Optional { get; set; } }
@@ -48,7 +47,6 @@ namespace Zenject
     {
         internal ScopeConcreteIdArgConditionCopyNonLazyBinder(Binding b) : base(b) { }
         public ConcreteIdArgConditionCopyNonLazyBinder AsSingle() { binding.Single = true; return this; }
-        public ConcreteIdArgConditionCopyNonLazyBinder AsTransient() => this;
     }
     public class FromBinder : ScopeConcreteIdArgConditionCopyNonLazyBinder
     {
@@ -91,7 +89,6 @@ namespace Zenject
         public ConcreteIdBinderGeneric<T> Bind<T>() => new ConcreteIdBinderGeneric<T>(Add(typeof(T), new[] { typeof(T) }));
         public FromBinderNonGeneric BindInterfacesAndSelfTo<T>() =>
             new FromBinderNonGeneric(Add(typeof(T), new[] { typeof(T) }.Concat(typeof(T).GetInterfaces())));
-        public FromBinderNonGeneric BindInterfacesTo<T>() => new FromBinderNonGeneric(Add(typeof(T), typeof(T).GetInterfaces()));
         public void BindInstance<T>(T instance) => Bind<T>().FromInstance(instance).AsSingle();
 
         private Binding Find(Type t)
@@ -100,9 +97,7 @@ namespace Zenject
             return b ?? ParentContainer?.Find(t);
         }
 
-        public bool HasBinding(Type t) => Find(t) != null;
         public T Resolve<T>() => (T)Resolve(typeof(T));
-        public object TryResolve(Type t) { var b = Find(t); return b == null ? null : Get(b); }
         public object Resolve(Type t)
         {
             var b = Find(t) ?? throw new InvalidOperationException($"Unable to resolve '{t.Name}'.");
@@ -203,15 +198,10 @@ namespace Zenject
         public void ResolveRoots()
         {
             foreach (var b in _bindings.ToList())
-                if (b.NonLazy || b.Contracts.Contains(typeof(IInitializable)) || b.Contracts.Contains(typeof(IDisposable)) || b.Contracts.Contains(typeof(ITickable)))
+                if (b.NonLazy || b.Contracts.Contains(typeof(IInitializable)) || b.Contracts.Contains(typeof(IDisposable)))
                     Get(b);
             foreach (var b in _bindings.ToList())
                 if (b.Contracts.Contains(typeof(IInitializable))) ((IInitializable)Get(b)).Initialize();
-        }
-
-        public void Tick()
-        {
-            foreach (var b in _bindings.Where(b => b.Made && b.Contracts.Contains(typeof(ITickable))).ToList()) ((ITickable)b.Instance).Tick();
         }
 
         public void DisposeAll()
