@@ -63,8 +63,8 @@ namespace Versus
         public bool SRMIntegration { get; set; } = false;
         public bool SRMUseBlacklist { get; set; } = true;
         public bool SRMUseLimits { get; set; } = true;
-        public int ChallengeMinLength { get; set; } = 30;
-        public int ChallengeMaxLength { get; set; } = 480;
+        public int ChallengeMinLength { get; set; } = 0;
+        public int ChallengeMaxLength { get; set; } = 8;
 
         public string LocalFileCache { get; set; } = string.Empty;
 

@@ -23,7 +23,7 @@ namespace Versus.Tests
         {
             var game = new TestGame()
                 .WithJson("host.json", new { steam = new { id = Me, name = "Player" }, mods = new[] { "ChatCore", "SongRequestManager" }, beatSaverFolder = "zips", twitch = new { id = "5000", userName = "streamer", displayName = "Streamer" } })
-                .WithJson("UserData/Versus/settings.json", settings ?? new { twitchChallenges = true, srmIntegration = true, challengeMinLength = 0, showAdditionalGloats = true, additionalGloatsSummary = true })
+                .WithJson("UserData/Versus/settings.json", settings ?? new { twitchChallenges = true, srmIntegration = true, showAdditionalGloats = true, additionalGloatsSummary = true })
                 .WithJson("scores.json", new
                 {
                     players = new object[] { new { steamId = Me, name = "Player", twitch = streamerLinked ? new { id = 5000, userName = "streamer" } : null },
