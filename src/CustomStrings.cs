@@ -93,9 +93,10 @@ namespace Versus
 
             if (settings == null) settings = new CustomStrings();
             settings.AddMissing();
-            settings.Save();
-
+            // The watcher exists before the save, so the change event of this write is the one
+            // that _saving skips.
             settings.SetupWatcher();
+            settings.Save();
 
             return settings;
         }
@@ -123,6 +124,8 @@ namespace Versus
             if (File.Exists(Filename))
             {
                 var temp = JsonConvert.DeserializeObject<CustomStrings>(File.ReadAllText(Filename));
+                // The defaults are added before the dictionary replaces the one readers use.
+                temp.AddMissing();
                 Strings = temp.Strings;
             }
 
@@ -144,6 +147,7 @@ namespace Versus
         {
             if (_customStringsWatcher != null)
                 _customStringsWatcher.Changed -= CustomStringsWatcherOnChanged;
+            _customStringsWatcher?.Dispose();
         }
 
         /// <summary>
@@ -159,7 +163,16 @@ namespace Versus
                 return;
             }
 
-            ReLoad();
+            // An error here would end the game, so a file that is locked, half-written or null
+            // keeps the current texts until its next change.
+            try
+            {
+                ReLoad();
+            }
+            catch (Exception ex)
+            {
+                Plugin.Log.Error($"Unable to reload custom strings: {ex.Message}");
+            }
         }
 
         /// <summary>

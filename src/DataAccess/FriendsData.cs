@@ -85,13 +85,13 @@ namespace Versus.DataAccess
                 string json = File.ReadAllText(friendsPath);
 
                 // Marks every deserialization error as handled, so one malformed member does not
-                // abort loading the whole cache.
+                // abort loading the whole cache. An empty or unreadable file gives an empty list.
                 var settings = new JsonSerializerSettings()
                 {
                     Error = (se, ev) => { ev.ErrorContext.Handled = true; }
                 };
 
-                Friends = JsonConvert.DeserializeObject<List<FriendDetails>>(json, settings);
+                Friends = JsonConvert.DeserializeObject<List<FriendDetails>>(json, settings) ?? new List<FriendDetails>();
 
                 // Older cache files may lack Ignored. It must be non-null before the cleanup loop
                 // below enumerates it.
@@ -221,6 +221,13 @@ namespace Versus.DataAccess
             var newFavourites = fetchedFavouritesIds.Except(currentFavourites).ToList();
             foreach (var steamdId in newFavourites)
             {
+                // A friend who becomes a favourite keeps their one entry.
+                var friendEntry = Friends.FirstOrDefault(x => x.SteamId == steamdId);
+                if (friendEntry != null)
+                {
+                    friendEntry.Twitch = true;
+                    continue;
+                }
                 var favourite = favouritesFromApi[steamdId];
                 var f = new FriendDetails
                 {
@@ -311,7 +318,8 @@ namespace Versus.DataAccess
             Plugin.Log.Info($"Updated names, and wrote avatars ({sw.Elapsed.TotalMilliseconds}ms)");
             sw.Restart();
 
-            var newFriends = friendsFromApiIds.Except(currentFriends).ToList();
+            // A friend who is also a Twitch favourite already has an entry.
+            var newFriends = friendsFromApiIds.Except(currentFriends).Except(Friends.Select(f => f.SteamId)).ToList();
             foreach (var steamdId in newFriends)
             {
                 var friend = friendsFromApi[steamdId];

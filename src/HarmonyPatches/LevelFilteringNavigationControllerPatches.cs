@@ -63,7 +63,7 @@ namespace Versus.HarmonyPatches
 
     // Patch to add a custom button
     [HarmonyPatch(typeof(SelectLevelCategoryViewController), "Setup",
-        new[] { typeof(IReadOnlyList<SelectLevelCategoryViewController.LevelCategory>) })]
+        new[] { typeof(SelectLevelCategoryViewController.LevelCategory), typeof(SelectLevelCategoryViewController.LevelCategory[]) })]
     public class SelectLevelCategoryViewController_Setup
     {
         private const SelectLevelCategoryViewController.LevelCategory VersusLevelCategory = (SelectLevelCategoryViewController.LevelCategory)42;

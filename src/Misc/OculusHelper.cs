@@ -34,8 +34,9 @@ namespace Versus.Misc
             // We have initialized, so now fetch information
             SteamOculusResult csr = new SteamOculusResult();
             bool haveOculusData = false;
-            // The user arrives through a callback, so the flag is polled below until the callback
-            // has filled csr. The flag is set only when the reply is not an error.
+            bool haveOculusReply = false;
+            // The user arrives through a callback, so the reply flag is polled below until the
+            // callback has run. haveOculusData is set only when the reply is not an error.
             Users.GetLoggedInUser().OnComplete((msg) =>
             {
                 if (!msg.IsError)
@@ -44,14 +45,20 @@ namespace Versus.Misc
                     csr.Username = msg.Data.OculusID;
                     haveOculusData = true;
                 }
+                haveOculusReply = true;
             });
 
             // Wait for results
             await Task.Run(async () =>
               {
-                  while (!haveOculusData) await Task.Delay(25);
+                  while (!haveOculusReply) await Task.Delay(25);
                   return;
               });
+            if (!haveOculusData)
+            {
+                Log.Info("Unable to get the oculus user.");
+                return null;
+            }
             totalTime.Stop();
             Log.Info($"Oculus user obtained. ({totalTime.Elapsed.TotalMilliseconds}ms)");
             Log.Info($"Oculus user: {csr.Username} ({csr.OculusId})");

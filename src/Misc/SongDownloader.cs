@@ -195,8 +195,9 @@ namespace Versus.Misc
                     foreach (ZipArchiveEntry entry in archive.Entries)
                     {
                         // entry.Name drops any folder part, so files in subfolders land flat in
-                        // songPath. When two share a name, the later one is skipped unless
-                        // overwrite is set.
+                        // songPath, and a folder entry, whose Name is empty, is skipped. When two
+                        // share a name, the later one is skipped unless overwrite is set.
+                        if (string.IsNullOrEmpty(entry.Name)) continue;
                         string path = Path.Combine(songPath, entry.Name);
                         if (overwrite || !File.Exists(path))
                         {

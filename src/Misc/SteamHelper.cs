@@ -67,6 +67,8 @@ namespace Versus.Misc
             var known = friendsData.Friends.Where(f => f.SteamId != 42 && !f.Twitch).ToDictionary(f => f.SteamId);
             foreach (var friend in steamFriends)
             {
+                // A friend who is also a Twitch favourite keeps the favourite's entry.
+                if (friendsData.Friends.Any(x => x.SteamId == friend.Key && x.Twitch)) continue;
                 if (!known.TryGetValue(friend.Key, out var f))
                 {
                     f = new FriendDetails { SteamId = friend.Key };

@@ -48,7 +48,7 @@ namespace Versus.Models
     public override int GetHashCode()
     {
       // Hash must be set, or this throws.
-      return Hash.GetHashCode();
+      return StringComparer.OrdinalIgnoreCase.GetHashCode(Hash);
     }
 
     public override string ToString()

@@ -131,11 +131,14 @@ namespace Versus.Twitch
         {
             // The hash compares ignoring case; difficulty, characteristic and mode must match
             // exactly.
-            return Challenges.Where(c => string.Equals(c.Hash, songHash, System.StringComparison.OrdinalIgnoreCase) &&
-                c.Difficulty == difficulty &&
-                c.Characteristic == characteristic &&
-                c.GameMode == gameMode)
-                .ToList();
+            lock (_lock)
+            {
+                return Challenges.Where(c => string.Equals(c.Hash, songHash, System.StringComparison.OrdinalIgnoreCase) &&
+                    c.Difficulty == difficulty &&
+                    c.Characteristic == characteristic &&
+                    c.GameMode == gameMode)
+                    .ToList();
+            }
         }
 
         public static ChallengeList Load(ListMode listMode)
@@ -190,8 +193,9 @@ namespace Versus.Twitch
                     ev.ErrorContext.Handled = true;
                 };
 
+                // An empty or unreadable file gives no list, and the empty one is kept.
                 var list = JsonConvert.DeserializeObject<ChallengeList>(listString, jsonSettings);
-                Challenges = list.Challenges;
+                Challenges = list?.Challenges ?? Challenges;
 
                 //Remove null hash entries - probably from the old format, this is just a double check that we don't have some weird things hanging around.
                 var toRemove = Challenges.Where(c => string.IsNullOrEmpty(c.Hash)).ToList();

@@ -277,9 +277,7 @@ namespace Versus.Twitch
                 }
             }
 
-            // IsMatch is unanchored, so any string containing one lowercase hex character passes
-            // here. A key with only uppercase letters, like "ABC", fails. The TryParse below is
-            // what rejects non-hex characters.
+            // The whole key must be 1 to 6 hex characters, in either case.
             if (!SongKeyMatch.IsMatch(songKey)) //length
             {
                 var message = Plugin.strings["invalidsongkey"].Parse(chatUser);
@@ -288,8 +286,7 @@ namespace Versus.Twitch
                 return;
             }
 
-            // HexNumber takes no "0x" prefix. "1a3f" parses to 6719. Up to 8 hex digits fit in an
-            // int ("80000000" becomes negative), and 9 or more fail.
+            // HexNumber takes no "0x" prefix. "1a3f" parses to 6719.
             if (!int.TryParse(songKey, NumberStyles.HexNumber, CultureInfo.CurrentCulture, out var songKeyValue)) //format
             {
                 var message = Plugin.strings["invalidsongkey"].Parse(chatUser);
@@ -616,7 +613,7 @@ namespace Versus.Twitch
         };
 
         /*1-6 digit hex number*/
-        private readonly Regex SongKeyMatch = new Regex(@"[0-9a-f]{1,6}", RegexOptions.CultureInvariant | RegexOptions.Compiled);
+        private readonly Regex SongKeyMatch = new Regex(@"^[0-9a-f]{1,6}$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.Compiled);
 
         #endregion Private variables
     }

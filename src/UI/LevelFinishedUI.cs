@@ -305,9 +305,10 @@ namespace Versus.UI
                     .Select(m => _modifierTranslation.TryGetValue(m.modifierNameLocalizationKey, out var translated) ? translated : Modifiers.None)
                     .Aggregate((prev, next) => (prev | next));
 
-                // NoFail is kept only on failed results. On a cleared run the modifier never took
-                // effect, so it is dropped before the score is uploaded or submitted.
-                if (!SongFailed && _modifiers.HasFlag(Modifiers.NoFail))
+                // NoFail is kept on failed results and on cleared runs whose energy reached zero.
+                // On any other cleared run the modifier never took effect, so it is dropped before
+                // the score is uploaded or submitted.
+                if (!SongFailed && levelResults.energy > 0 && _modifiers.HasFlag(Modifiers.NoFail))
                 {
                     _modifiers &= ~Modifiers.NoFail;
                 }
@@ -622,7 +623,7 @@ namespace Versus.UI
             }
 
             var levelDiff = beatmap.difficulty;
-            var noteCount = beatmap.beatmapData.numberOfLines;
+            var noteCount = beatmap.beatmapData.cuttableNotesType;
             var characteristic = beatmap.parentDifficultyBeatmapSet.beatmapCharacteristic.serializedName;
             var hash = SongCore.Collections.hashForLevelID(beatmap.level.levelID);
 

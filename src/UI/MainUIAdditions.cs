@@ -69,7 +69,6 @@ namespace Versus.UI
                 Plugin.Log.Info("Disabled, not setting up main ui elements.");
                 return;
             }
-            initialized = false;
             this.SetupUI();
         }
 
@@ -123,8 +122,7 @@ namespace Versus.UI
                 {
                     negativeModifers.Add(toggle);
                     // Removing before adding means each toggle has at most one
-                    // NegativeModifierToggle listener, even when SetupUI runs again after OnLoad
-                    // resets initialized.
+                    // NegativeModifierToggle listener.
                     toggle.toggle.onValueChanged.RemoveListener(NegativeModifierToggle);
                     toggle.toggle.onValueChanged.AddListener(NegativeModifierToggle);
 
@@ -412,6 +410,7 @@ namespace Versus.UI
             {
                 if (_config.GolfModeEnabled)
                 {
+                    _golf.isOn = false;
                     this.GolfModeToggle(false);
                     _playButton.SetButtonText(Localization.Get("BUTTON_PLAY"));
                 }

@@ -565,6 +565,8 @@ namespace Versus.VersusRepo
       if (resp.IsSuccessStatusCode)
       {
         var returnVal = resp.ContentToJson<ApiResult<TwitchResponse>>();
+        if (!returnVal.Success)
+          return null;
 
         // Check availability on beatsaver
         if (returnVal.Data.SongInfo != null)

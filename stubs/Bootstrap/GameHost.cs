@@ -96,6 +96,7 @@ namespace Stubs
             Settings = HostSettings.Load(GameFolder);
             _previousContext = SynchronizationContext.Current;
             SynchronizationContext.SetSynchronizationContext(Context);
+            Lifecycle.MainThreadId = Context.ThreadId;
         }
 
         /// <summary>Loads the plugin in the given assembly into the game folder and runs the first frames.</summary>

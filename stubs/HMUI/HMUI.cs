@@ -289,6 +289,7 @@ namespace HMUI
         private ScrollView _scrollView;
         private IDataSource _dataSource;
         private readonly List<TableCell> _cells = new List<TableCell>();
+        private readonly List<TableCell> _reusableCells = new List<TableCell>();
         private int _selected = -1;
 
         public event Action<TableView, int> didSelectCellWithIdxEvent;
@@ -306,7 +307,7 @@ namespace HMUI
         public void ReloadData()
         {
             if (!_isInitialized) LazyInit();
-            foreach (var c in _cells) if (c && c.transform.parent == transform) c.gameObject.SetActive(false);
+            foreach (var c in _cells) if (c && c.transform.parent == transform) { c.gameObject.SetActive(false); _reusableCells.Add(c); }
             _cells.Clear();
             if (_dataSource == null) return;
             int n = _dataSource.NumberOfCells();
@@ -320,6 +321,14 @@ namespace HMUI
                 _cells.Add(cell);
             }
             if (_selected >= n) _selected = -1;
+        }
+
+        /// <summary>A cell an earlier reload put aside under this identifier, or null.</summary>
+        public TableCell DequeueReusableCellForIdentifier(string identifier)
+        {
+            var cell = _reusableCells.FirstOrDefault(c => c && c.reuseIdentifier == identifier);
+            _reusableCells.Remove(cell);
+            return cell;
         }
 
         public void ClearSelection() { _selected = -1; foreach (var c in _cells) c.selected = false; }

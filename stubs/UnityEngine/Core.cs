@@ -294,6 +294,7 @@ namespace UnityEngine
     {
         public Coroutine StartCoroutine(IEnumerator routine)
         {
+            Lifecycle.RequireMainThread(nameof(StartCoroutine));
             var c = new Coroutine(this, routine);
             lock (Lifecycle.Coroutines) { coroutines.Add(c); Lifecycle.Coroutines.Add(c); }
             c.Step();
@@ -301,6 +302,7 @@ namespace UnityEngine
         }
         public void StopCoroutine(IEnumerator routine)
         {
+            Lifecycle.RequireMainThread(nameof(StopCoroutine));
             lock (Lifecycle.Coroutines) foreach (var c in coroutines.Where(c => c.root == routine).ToList()) c.Stop();
         }
         public void StopCoroutine(Coroutine routine) => routine?.Stop();
@@ -357,6 +359,14 @@ namespace UnityEngine
     public static class Lifecycle
     {
         internal static readonly List<Coroutine> Coroutines = new List<Coroutine>();
+        /// <summary>The thread the frames run on; 0 before a game starts.</summary>
+        public static int MainThreadId;
+        /// <summary>Unity refuses these calls from any other thread than the main one.</summary>
+        internal static void RequireMainThread(string call)
+        {
+            if (MainThreadId != 0 && System.Threading.Thread.CurrentThread.ManagedThreadId != MainThreadId)
+                throw new InvalidOperationException(call + " can only be called from the main thread.");
+        }
         public static void Reset() { lock (Coroutines) Coroutines.Clear(); }
         private static readonly Dictionary<(Type, string), MethodInfo> Cache = new Dictionary<(Type, string), MethodInfo>();
 

@@ -113,9 +113,10 @@ namespace Versus.Twitch.Models
         }
 
         /// <summary>
-        /// Built from the same four fields that Equals compares.
+        /// Built from the same four fields that Equals compares, the username without regard to
+        /// case as there.
         /// </summary>
-        public override int GetHashCode() => new { this.SongKey, this.Difficulty, this.GameMode, this.Username }.GetHashCode();
+        public override int GetHashCode() => new { this.SongKey, this.Difficulty, this.GameMode, Username = this.Username?.ToLowerInvariant() }.GetHashCode();
 
         public override string ToString() => $"\"{this.SongName}\" on {Misc.Utilities.DifficultyToString(this.Difficulty)}{this.FormattedGameMode}";
 

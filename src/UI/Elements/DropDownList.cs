@@ -70,7 +70,7 @@ namespace Versus.UI.Elements
       gameObject.SetActive(true);
     }
 
-    public List<object> values;
+    public List<object> values = new List<object>();
     public void UpdateChoices()
     {
       dropdown.SetTexts(values.Select(x => x.ToString()).ToList());
@@ -172,7 +172,7 @@ namespace Versus.UI.Elements
 
       dropdown.SetActive(true);
 
-      // Setup reads values, so a null initialList leaves values unset when it runs.
+      // Without an initialList, Setup reads the empty values list.
       if (initialList != null)
       {
         ddv.values = initialList;

@@ -83,7 +83,7 @@ namespace Versus.UI.FlowCoordinators
       // Runs on every activation, so the friends list is the root again and the about view fills
       // the left screen.
       SetViewControllerToNavigationController(_versusPlaylistNavigationController, _friendsListViewController);
-      ProvideInitialViewControllers(_versusPlaylistNavigationController, null, AbootViewController);
+      ProvideInitialViewControllers(_versusPlaylistNavigationController, AbootViewController);
     }
 
     protected override void DidDeactivate(bool removedFromHierarchy, bool screenSystemDisabling)

@@ -227,6 +227,8 @@ namespace Versus.UI.ViewControllers
             ClearScreen();
             _selectedFriend = friend;
             SetTopButtonIcons();
+            _favouriteToggle.isOn = _selectedFriend.Favourite;
+            _hiddenToggle.isOn = _selectedFriend.Hide;
 
             // A friend without the mod gets only the message screen. No dropdowns or status texts
             // are created, and the buttons stay hidden.
@@ -254,8 +256,6 @@ namespace Versus.UI.ViewControllers
                     }
                 }
             }
-            _favouriteToggle.isOn = _selectedFriend.Favourite;
-            _hiddenToggle.isOn = _selectedFriend.Hide;
 
             DropDownGameMode = Elements.DropDownList.Create(transform, "Game Mode", _gameModes.Cast<object>().ToList(), GameModeSelected);
             (DropDownGameMode.transform as RectTransform).anchoredPosition = new Vector2(0.15f, -22f);
@@ -294,14 +294,16 @@ namespace Versus.UI.ViewControllers
             // Select first game mode
             _selectedGameMode = GameMode.Standard;
             // These track the dropdown selections and are overwritten by GameModeSelected and
-            // DifficultySelected.
+            // DifficultySelected. The setting dropdown shows the stored setting for this pair.
             _selectedDifficulty = BeatmapDifficulty.Easy;
+            RefreshDifficultySetting();
 
             // A SteamId of 42 is shown as "All" with the mod icon instead of a friend's name and
             // avatar.
             if (_selectedFriend.SteamId != 42)
             {
                 _friendName.text = _selectedFriend.Name;
+                _friendImage.sprite = null;
                 if (_selectedFriend.HasAvatar)
                 {
                     Sprite avatar = _selectedFriend.AvatarToSprite();
@@ -576,9 +578,9 @@ namespace Versus.UI.ViewControllers
                     }
                 }
 
-                StopMessageEnumerator();
                 Misc.Dispatcher.RunOnMainThread(() =>
                 {
+                    StopMessageEnumerator();
                     _generatingText.gameObject.SetActive(false);
                     _generatingResultText.gameObject.SetActive(true);
                     _generatingResultText.text = $"{songsFound} songs found across {playlistsCreated} playlists";

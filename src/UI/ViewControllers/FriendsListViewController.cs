@@ -272,10 +272,10 @@ namespace Versus.UI.ViewControllers
         }
 
         /// <summary>
-        /// Static, so the selected index is shared by every instance and kept across activations.
-        /// -1 means nothing has been selected yet.
+        /// Kept across activations, beside _lastSelectedFriend. -1 means nothing has been selected
+        /// yet.
         /// </summary>
-        private static int _lastSelected = -1;
+        private int _lastSelected = -1;
 
         public void Refresh(bool selectNearest=false)
         {
@@ -318,7 +318,10 @@ namespace Versus.UI.ViewControllers
         {
         
             // A fresh copy of the game's level cell is cloned for every row, and its song fields
-            // are reused for friend details.
+            // are reused for friend details. The cell an earlier reload put aside for reuse is
+            // destroyed, so cells don't pile up.
+            var reusableCell = tableView.DequeueReusableCellForIdentifier("VersusPlaylistFriendCell");
+            if (reusableCell != null) Destroy(reusableCell.gameObject);
             LevelListTableCell newFriendListTableCell = Instantiate(_friendListTableCellInstance);
             newFriendListTableCell.reuseIdentifier = "VersusPlaylistFriendCell";
             newFriendListTableCell.SetField("_notOwned", false);

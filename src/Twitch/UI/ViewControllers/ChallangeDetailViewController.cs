@@ -293,10 +293,10 @@ namespace Versus.Twitch.UI.ViewControllers
                     string songPath = _songDownloader.GetSongPath(challenge);
                     try
                     {
-                        // Because of ConfigureAwait(false), the rest of this method may run off
-                        // the Unity thread, which is why the UI work below is dispatched. A failed
-                        // extraction is only logged and the method carries on.
-                        await _songDownloader.ExtractZipAsync(songZip, songPath, false).ConfigureAwait(false);
+                        // Awaited on the Unity thread's context, so the coroutine, text and
+                        // SongCore work below stays on that thread. A failed extraction is only
+                        // logged and the method carries on.
+                        await _songDownloader.ExtractZipAsync(songZip, songPath, false);
                     }
                     catch (Exception e)
                     {
@@ -327,6 +327,11 @@ namespace Versus.Twitch.UI.ViewControllers
                     // failed extraction.
                     customLevel = SongCore.Loader.GetLevelByHash(challenge.Hash);
                     Plugin.Log.Debug($"Level found: {customLevel != null}");
+                    if (customLevel == null)
+                    {
+                        SetError("Error downloading!");
+                        return;
+                    }
                 }
                 else
                 {
