@@ -93,7 +93,10 @@ namespace Versus.Tests
         public void FavouriteAndHideReachFriendsJsonOnBack()
         {
             using var game = Game();
-            game.Do("click Versus Playlist", "row 1", "click VersusFriendFavouriteToggle", "row 2", "click VersusFriendHiddenToggle", "back");
+            var screen = game.Do("click Versus Playlist", "row 1", "click VersusFriendFavouriteToggle", "row 2", "click VersusFriendHiddenToggle");
+            // Bob, hidden, leaves the list, and the About view takes the left screen again.
+            Assert.Contains("-- left: AbootViewController", screen);
+            game.Do("back");
             game.Host.Frames(3);
             var friends = JArray.Parse(File.ReadAllText(game.Data("friends.json"))).ToDictionary(f => (ulong)f["steamId"]);
             Assert.True((bool)friends[Alice]["favourite"]);
@@ -108,6 +111,9 @@ namespace Versus.Tests
             var screen = game.Do("click Using");
             Assert.DoesNotContain("Carol", screen);
             Assert.True((bool)JObject.Parse(File.ReadAllText(game.Data("listsettings.json")))["using"]);
+            // Rows built by earlier reloads don't pile up under the list.
+            game.Do("click Using", "click Using", "click Using");
+            Assert.Equal(4, game.Menu<UI.ViewControllers.FriendsListViewController>().GetComponentsInChildren<LevelListTableCell>(true).Length);
         }
 
         [Fact]
@@ -139,12 +145,14 @@ namespace Versus.Tests
             var song = new { hash = One, songName = "Song One", songAuthor = "Artist" };
             using var game = new TestGame()
                 .WithJson("UserData/Versus/ignored.json", new { songs = new[] { song } })
-                .WithJson("UserData/Versus/friends.json", new[] { new { steamId = Alice, name = "Alice", exists = true, ignored = new { Expert = new[] { song } } } });
+                .WithJson("UserData/Versus/friends.json", new[] { new { steamId = Alice, name = "Alice", exists = true, modeSettings = new { Standard = new { Easy = 1 } }, ignored = new { Expert = new[] { song } } } });
             game.WithJson("host.json", new { steam = new { id = Me, name = "Player", friends = new[] { new { id = Alice, name = "Alice" } } } })
                 .WithJson("scores.json", new { players = new[] { new { steamId = Me, name = "Player" }, new { steamId = Alice, name = "Alice" } } })
                 .StartReady();
 
-            Assert.Contains("Ignored songs on Expert", game.Do("click Versus Playlist", "row 1"));
+            var screen = game.Do("click Versus Playlist", "row 1");
+            Assert.Contains("Ignored songs on Expert", screen);
+            Assert.Contains("[dropdown VersusDropdownSetting] HELL YES", screen);
             Assert.Contains("No Ignored Songs", game.Do("row left 0", "click VersusFriendIgnoredRemove"));
             Assert.Empty(JArray.Parse(File.ReadAllText(game.Data("friends.json"))).Single(f => (ulong)f["steamId"] == Alice)["ignored"]["expert"] ?? new JArray());
 

@@ -20,8 +20,10 @@ namespace Versus.Tests
         [Fact]
         public void SteamSignInSyncsFriendsFavouritesAndAvatars()
         {
+            // An empty friends cache, and Zed both a Steam friend and a favourite, who keeps one entry.
             using var game = new TestGame()
-                .WithJson("host.json", SteamHost((Alice, "Alice"), (Bob, "Bob"), (Carol, "Carol")))
+                .WithFile("UserData/Versus/friends.json", "")
+                .WithJson("host.json", SteamHost((Alice, "Alice"), (Bob, "Bob"), (Carol, "Carol"), (Zed, "Zed")))
                 .WithJson("scores.json", Data(new object[] { new { steamId = Alice, name = "Alice" }, new { steamId = Bob, name = "Bob" }, new { steamId = Zed, name = "Zed" }, new { steamId = Me, name = "Player", favourites = new[] { Zed } } }))
                 .StartReady();
 
@@ -62,13 +64,13 @@ namespace Versus.Tests
         {
             using var game = new TestGame()
                 .WithJson("host.json", new { platform = "oculus", oculus = new { id = 555, name = "questy" } })
-                .WithJson("scores.json", Data(new object[] { new { steamId = Me, oculusId = 555, name = "Player", friends = new[] { Alice } }, new { steamId = Alice, name = "Alice" } }))
+                .WithJson("scores.json", Data(new object[] { new { steamId = Me, oculusId = 555, name = "Player", friends = new[] { Alice }, favourites = new[] { Alice } }, new { steamId = Alice, name = "Alice" } }))
                 .StartReady();
 
             var info = game.App<PlayerInformation>();
             Assert.True(info.IsOculus);
             Assert.Equal(Me, info.SteamId);
-            Assert.Contains(Friends(game), f => (ulong)f["steamId"] == Alice && (bool)f["exists"]);
+            Assert.Single(Friends(game), f => (ulong)f["steamId"] == Alice && (bool)f["exists"]);
         }
 
         [Fact]
@@ -98,10 +100,12 @@ namespace Versus.Tests
         [Theory]
         [InlineData("Unable to authenticate user.")]
         [InlineData("Versus API Error: database down")]
+        [InlineData("Unable to get the oculus user.")]
         public void TokenErrorsLeaveThePlayerNotReady(string logLine)
         {
             var blocked = logLine.StartsWith("Unable");
             using var game = new TestGame()
+                .WithJson("host.json", new { platform = logLine.Contains("oculus") ? "oculus" : "steam" })
                 .WithJson("scores.json", Data(new object[] { new { steamId = Me, name = "Player", blocked } }, outage: blocked ? null : "database down"))
                 .Start();
             Assert.True(game.Host.WaitUntil(() => game.Log.ToString().Contains(logLine)));

@@ -65,6 +65,9 @@ namespace Versus.Tests
         public void IgnoreButtonsWriteTheFilesAndFlipTheGlobalButton()
         {
             using var game = Game();
+            // A later menu load adds nothing twice.
+            game.Menu<Versus.UI.MainUIAdditions>().OnLoad();
+            Assert.Single(UnityEngine.Resources.FindObjectsOfTypeAll<UnityEngine.UI.Button>(), b => b.name == "VersusMainIgnoreGlobally");
             var screen = game.Do("click Solo", "category Versus Lists", "pack Alice", "level Song One");
             Assert.Contains("VersusMainIgnoreForFriend", screen);
             screen = game.Do("click VersusMainIgnoreForFriend");

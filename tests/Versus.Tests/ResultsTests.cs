@@ -57,6 +57,7 @@ namespace Versus.Tests
             Assert.True(game.Host.WaitUntil(() => Uploaded(game) != null));
             var score = Uploaded(game);
             Assert.Equal(700000, (int)score["value"]);
+            Assert.Equal(20, (int)score["noteCount"]);
             Assert.Equal(0x08, (int)score["modifiers"]);
             Assert.Equal(ScoreModel.MaxRawScoreForNumberOfNotes(20), (int)score["maxRawScore"]);
             Assert.Equal((int)(ScoreModel.MaxRawScoreForNumberOfNotes(20) * 1.07f), (int)score["maxScore"]);

@@ -51,20 +51,22 @@ namespace Versus.Tests
             var file = game.Data("customstrings.json");
             game.Host.Wait(0.5);
             var strings = JObject.Parse(File.ReadAllText(file));
+            // Saved in place in one write, as an editor does; the text grows, so nothing is truncated.
+            void Save(string text)
+            {
+                var bytes = System.Text.Encoding.UTF8.GetBytes(text.PadRight((int)new FileInfo(file).Length + 16));
+                using var stream = new FileStream(file, FileMode.Open, FileAccess.Write);
+                stream.Write(bytes, 0, bytes.Length);
+            }
             strings["strings"]["help"] = "Challenge me, %user%!";
             ((JObject)strings["strings"]).Remove("closed");
-            // Saved in place in one write, as an editor does; the text grows, so nothing is truncated.
-            // The file watcher can merge a save with the ones before it, so the player saves again
-            // when the text doesn't change.
-            var text = System.Text.Encoding.UTF8.GetBytes(strings.ToString().PadRight((int)new FileInfo(file).Length + 16));
-            bool reloaded = false;
-            for (int attempt = 0; attempt < 5 && !reloaded; attempt++)
-            {
-                using (var stream = new FileStream(file, FileMode.Open, FileAccess.Write)) stream.Write(text, 0, text.Length);
-                reloaded = game.Host.WaitUntil(() => Plugin.strings.Strings["help"] == "Challenge me, %user%!", 1);
-            }
-            Assert.True(reloaded);
+            // The first edit counts.
+            Save(strings.ToString());
+            Assert.True(game.Host.WaitUntil(() => Plugin.strings.Strings["help"] == "Challenge me, %user%!", 3));
             Assert.Equal("%me% is not accepting challenges at the moment", Plugin.strings.Strings["closed"]);
+            // A file holding null keeps the texts, and the game goes on.
+            Save("null");
+            Assert.True(game.Host.WaitUntil(() => game.Log.ToString().Contains("Unable to reload custom strings"), 3));
             game.Host.Execute("chat viewer1 !challenge");
             Assert.Contains("[twitch] Challenge me, viewer1!", game.Log.ToString());
         }

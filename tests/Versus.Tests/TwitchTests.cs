@@ -19,7 +19,7 @@ namespace Versus.Tests
         /// installed (viewer1 900 000 and the streamer 700 000 on Expert), Three can be downloaded, Four
         /// can't, key 9c9c names two songs.
         /// </summary>
-        private static TestGame Game(bool streamerLinked = true, object settings = null)
+        private static TestGame Game(bool streamerLinked = true, object settings = null, string currentChallenges = null)
         {
             var game = new TestGame()
                 .WithJson("host.json", new { steam = new { id = Me, name = "Player" }, mods = new[] { "ChatCore", "SongRequestManager" }, beatSaverFolder = "zips", twitch = new { id = "5000", userName = "streamer", displayName = "Streamer" } })
@@ -35,6 +35,7 @@ namespace Versus.Tests
                 });
             TestLevels.Install(game, "1a2b (Song One - Mapper)", One);
             TestLevels.Zip(Path.Combine(game.Folder, "zips", "5e6f.zip"), Three);
+            if (currentChallenges != null) game.WithFile("UserData/Versus/challenges.current.json", currentChallenges);
             return game.StartReady();
         }
 
@@ -51,7 +52,8 @@ namespace Versus.Tests
         [Fact]
         public void ViewersChallengeIsRepliedListedSavedAndQueued()
         {
-            using var game = Game();
+            // The challenges file is empty, as an interrupted write leaves it.
+            using var game = Game(currentChallenges: "");
             Assert.Contains("viewer1 has just issued a challenge for Song One on Expert", Say(game, "viewer1", "!challenge 1a2b"));
             Assert.Contains("they're beating you by 200,000 points!", game.Log.ToString());
             Assert.Equal(V1, (ulong)JObject.Parse(File.ReadAllText(game.Data("challenges.current.json")))["challenges"][0]["steamId"]);
@@ -134,7 +136,17 @@ namespace Versus.Tests
         {
             using var game = Game();
             Say(game, "viewer2", "!challenge 5e6f");
+            // A zip that holds another level is no challenge to play.
+            var zip = Path.Combine(game.Folder, "zips", "5e6f.zip");
+            File.Delete(zip);
+            TestLevels.Zip(zip, TestLevels.Level("Not Three", 20));
             OpenChallenge(game);
+            game.Do("click VersusChallengePlay");
+            Assert.True(game.Host.WaitUntil(() => game.Show().Contains("Error downloading!"), 5), game.Show());
+            Assert.Null(game.Menu<Twitch.TwitchChallenge>().CurrentChallenge);
+
+            File.Delete(zip);
+            TestLevels.Zip(zip, Three);
             int before = game.Log.Length;
             game.Do("click VersusChallengePlay");
             Assert.True(game.Host.WaitUntil(() => game.Host.SelectedLevel?.songName == "Song Three", 10), game.Log.ToString().Substring(before));
