@@ -119,7 +119,7 @@ namespace Versus.UI.ViewControllers
                 RectTransform viewportRect = new GameObject("Viewport").AddComponent<RectTransform>();
                 viewportRect.SetParent(gameObject.GetComponent<RectTransform>(), false);
                 gameObject.GetComponent<ScrollRect>().viewport = viewportRect;
-                (viewportRect.transform as RectTransform).sizeDelta = new Vector2(70, 56);
+                viewportRect.sizeDelta = new Vector2(70, 56);
 
                 RectTransform contentRect = new GameObject("Content").AddComponent<RectTransform>();
                 contentRect.SetParent(viewportRect, false);
@@ -224,11 +224,11 @@ namespace Versus.UI.ViewControllers
             _deleteAllButton.interactable = false;
 
             var playlistsToDelete = new List<string>();
-            foreach (var d in _friendsData.Friends)
+            foreach (var friend in _friendsData.Friends)
             {
                 // Only files named "<SteamId>.<anything>.vslist" for current friends match. Other
                 // files in the playlist folder are left alone.
-                playlistsToDelete.AddRange(Directory.GetFiles(Plugin.PlaylistPath, $"{d.SteamId}.*.vslist"));
+                playlistsToDelete.AddRange(Directory.GetFiles(Plugin.PlaylistPath, $"{friend.SteamId}.*.vslist"));
                 yield return null;
             }
 
@@ -333,14 +333,14 @@ namespace Versus.UI.ViewControllers
 
             songAuthorText.overflowMode = TextOverflowModes.Overflow;
             
-            FriendDetails r = FriendsList[row];
+            FriendDetails friend = FriendsList[row];
 
 
-            songNameText.text = r.Name;
-            if (r.SteamId != 42)
+            songNameText.text = friend.Name;
+            if (friend.SteamId != 42)
             {
-                songAuthorText.text = (r.Exists ? "Using" : "Not using")  + " Versus Playlist";
-                favouriteImage.enabled = r.Favourite;
+                songAuthorText.text = (friend.Exists ? "Using" : "Not using")  + " Versus Playlist";
+                favouriteImage.enabled = friend.Favourite;
                 // The duration and BPM texts are removed. The BPM icon is reused as a status icon
                 // and cloned 2.5 units to its left for a second one.
                 Destroy(newFriendListTableCell.GetField<TextMeshProUGUI, LevelListTableCell>("_songDurationText"));
@@ -354,7 +354,7 @@ namespace Versus.UI.ViewControllers
                 // With neither flag set, both icons are removed. Otherwise at least one sprite is
                 // added below, so sprites[0] always exists. With both flags, Hide goes on the
                 // original icon and Twitch on the clone.
-                if (!r.Hide && !r.Twitch)
+                if (!friend.Hide && !friend.Twitch)
                 {
                     Destroy(bpmIcon);
                     Destroy(secondIcon);
@@ -362,11 +362,11 @@ namespace Versus.UI.ViewControllers
                 else
                 {
                     List<Sprite> sprites = new List<Sprite>();
-                    if (r.Hide)
+                    if (friend.Hide)
                     {
                         sprites.Add(Base64Sprites.HideIcon);
                     }
-                    if (r.Twitch)
+                    if (friend.Twitch)
                     {
                         sprites.Add(Base64Sprites.TwitchIcon);
                     }
@@ -390,9 +390,9 @@ namespace Versus.UI.ViewControllers
                 songAuthorText.rectTransform.offsetMax = new Vector2(cellOffsetMaxX, songAuthorText.rectTransform.offsetMax.y);
 
                 // A null avatar sprite leaves the template's cover image in place.
-                if (r.HasAvatar)
+                if (friend.HasAvatar)
                 {
-                    var avatarSprite = r.AvatarToSprite();
+                    var avatarSprite = friend.AvatarToSprite();
                     if (avatarSprite != null)
                     {
                         coverImage.sprite = avatarSprite;

@@ -45,7 +45,7 @@ namespace Versus.UI.ViewControllers
                 go.AddComponent<EventSystemListener>();
                 ScrollView scrollView = go.AddComponent<ScrollView>();
                 _globalIgnoreListTableView = go.AddComponent<TableView>();
-                go.gameObject.AddComponent<RectMask2D>();
+                go.AddComponent<RectMask2D>();
                 _globalIgnoreListTableView.transform.SetParent(container, false);
                 // Private fields are set by reflection. _isInitialized is cleared so LazyInit
                 // builds the table with this scroll view and no preallocated cells.
@@ -55,7 +55,7 @@ namespace Versus.UI.ViewControllers
                 RectTransform viewport = new GameObject("Viewport").AddComponent<RectTransform>();
                 viewport.SetParent(go.GetComponent<RectTransform>(), false);
                 go.GetComponent<ScrollRect>().viewport = viewport;
-                ((viewport.transform as RectTransform)).sizeDelta = new Vector2(70, 56);
+                viewport.sizeDelta = new Vector2(70, 56);
                 RectTransform content = new GameObject("Content").AddComponent<RectTransform>();
                 content.SetParent(viewport, false);
                 scrollView.SetField("_contentRectTransform", content);
@@ -68,8 +68,8 @@ namespace Versus.UI.ViewControllers
                 go.SetActive(true);
 
 
-                ((_globalIgnoreListTableView.transform as RectTransform)).sizeDelta = new Vector2(70, 56);
-                ((_globalIgnoreListTableView.transform as RectTransform)).anchoredPosition = new Vector2(-10, -3);
+                (_globalIgnoreListTableView.transform as RectTransform).sizeDelta = new Vector2(70, 56);
+                (_globalIgnoreListTableView.transform as RectTransform).anchoredPosition = new Vector2(-10, -3);
 
                 _globalIgnoreListTableView.didSelectCellWithIdxEvent += _ignoreListTableView_DidSelectRowEvent;
 
@@ -171,14 +171,14 @@ namespace Versus.UI.ViewControllers
 
             cell.SetField("_notOwned", false);
 
-            var _songNameText = cell.GetField<TextMeshProUGUI, LevelListTableCell>("_songNameText");
-            var _songAuthorText = cell.GetField<TextMeshProUGUI, LevelListTableCell>("_songAuthorText");
-            _songAuthorText.overflowMode = TextOverflowModes.Overflow;
+            var songNameText = cell.GetField<TextMeshProUGUI, LevelListTableCell>("_songNameText");
+            var songAuthorText = cell.GetField<TextMeshProUGUI, LevelListTableCell>("_songAuthorText");
+            songAuthorText.overflowMode = TextOverflowModes.Overflow;
 
             var image = cell.GetField<Image, LevelListTableCell>("_coverImage");
 
-            _songNameText.text = song.SongName;
-            _songAuthorText.text = song.SongAuthor;
+            songNameText.text = song.SongName;
+            songAuthorText.text = song.SongAuthor;
 
             // SongInfo supplies only name, author and hash, so the duration, BPM and favourite
             // elements are removed from the clone.

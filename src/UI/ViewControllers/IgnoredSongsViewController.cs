@@ -73,7 +73,7 @@ namespace Versus.UI.ViewControllers
                 gameObject.AddComponent<EventSystemListener>();
                 ScrollView scrollView = gameObject.AddComponent<ScrollView>();
                 _ignoreListTableView = gameObject.AddComponent<TableView>();
-                gameObject.gameObject.AddComponent<RectMask2D>();
+                gameObject.AddComponent<RectMask2D>();
                 _ignoreListTableView.transform.SetParent(container, false);
                 // The table is built in code rather than from a prefab, so its private setup
                 // fields are set by reflection: no preallocated cells, not yet initialized, and
@@ -81,14 +81,14 @@ namespace Versus.UI.ViewControllers
                 _ignoreListTableView.SetField("_preallocatedCells", new TableView.CellsGroup[0]);
                 _ignoreListTableView.SetField("_isInitialized", false);
                 _ignoreListTableView.SetField("_scrollView", scrollView);
-                RectTransform rectTransform = new GameObject("Viewport").AddComponent<RectTransform>();
-                rectTransform.SetParent(gameObject.GetComponent<RectTransform>(), false);
-                gameObject.GetComponent<ScrollRect>().viewport = rectTransform;
-                (rectTransform.transform as RectTransform).sizeDelta = new Vector2(70, 56);
-                RectTransform rectTransform2 = new GameObject("Content").AddComponent<RectTransform>();
-                rectTransform2.SetParent(rectTransform, false);
-                scrollView.SetField("_contentRectTransform", rectTransform2);
-                scrollView.SetField("_viewport", rectTransform);
+                RectTransform viewport = new GameObject("Viewport").AddComponent<RectTransform>();
+                viewport.SetParent(gameObject.GetComponent<RectTransform>(), false);
+                gameObject.GetComponent<ScrollRect>().viewport = viewport;
+                viewport.sizeDelta = new Vector2(70, 56);
+                RectTransform content = new GameObject("Content").AddComponent<RectTransform>();
+                content.SetParent(viewport, false);
+                scrollView.SetField("_contentRectTransform", content);
+                scrollView.SetField("_viewport", viewport);
 
                 _ignoreListTableView.SetDataSource(this, true);
                 _ignoreListTableView.LazyInit();
@@ -116,7 +116,7 @@ namespace Versus.UI.ViewControllers
                 _ignoreTitle.fontSize = 5;
                 _ignoreTitle.autoSizeTextContainer = true;
                 _ignoreTitle.alignment = TextAlignmentOptions.Center;
-                ((_ignoreTitle.transform as RectTransform)).SetAnchoredPosition(new Vector2(-10, 36));
+                (_ignoreTitle.transform as RectTransform).SetAnchoredPosition(new Vector2(-10, 36));
 
                 // Buttons step down 11 units from y=30. With five difficulties they sit at 30, 19,
                 // 8, -3 and -14.
@@ -260,11 +260,11 @@ namespace Versus.UI.ViewControllers
             // The BPM icon has no field of its own, so it is found by name.
             Object.Destroy(cell.GetComponentsInChildren<Image>().LastOrDefault((Image c) => string.Equals(c.name, "BpmIcon", StringComparison.OrdinalIgnoreCase)));
 
-            var cpbl = Loader.GetLevelByHash(song.Hash);
+            var level = Loader.GetLevelByHash(song.Hash);
 
-            if (cpbl != null)
+            if (level != null)
             {
-                var coverSprite = await cpbl.GetCoverImageAsync(CancellationToken.None);
+                var coverSprite = await level.GetCoverImageAsync(CancellationToken.None);
 
                 coverImage.sprite = coverSprite;
             }

@@ -13,12 +13,12 @@ namespace Versus.UI.ViewControllers
             // The text is built on the first activation only and is kept on later activations.
             if (firstActivation && addedToHierarchy)
             {
-                var _noIgnoredSongsText = BeatSaberUI.CreateText(rectTransform, "No Ignored Songs", UnityEngine.Vector2.zero);
-                _noIgnoredSongsText.fontSize = 9f;
-                _noIgnoredSongsText.alignment = TextAlignmentOptions.Center;
-                _noIgnoredSongsText.autoSizeTextContainer = true;
+                var noIgnoredSongsText = BeatSaberUI.CreateText(rectTransform, "No Ignored Songs", UnityEngine.Vector2.zero);
+                noIgnoredSongsText.fontSize = 9f;
+                noIgnoredSongsText.alignment = TextAlignmentOptions.Center;
+                noIgnoredSongsText.autoSizeTextContainer = true;
                 // Centred on the parent's anchor point.
-                _noIgnoredSongsText.rectTransform.SetAnchoredPosition(new UnityEngine.Vector2(0, 0));
+                noIgnoredSongsText.rectTransform.SetAnchoredPosition(UnityEngine.Vector2.zero);
             }
         }
     }
