@@ -88,12 +88,12 @@ namespace Versus.UI.ViewControllers
         /// Only Standard and Golf are offered, in enum declaration order. Dropdown indices map back
         /// into this list, so its order must match the dropdown entries.
         /// </summary>
-        readonly List<GameMode> _gameModes = ((GameMode[])Enum.GetValues(typeof(GameMode))).Cast<GameMode>().Where(gm => gm == GameMode.Standard || gm == GameMode.Golf).ToList();
+        readonly List<GameMode> _gameModes = ((GameMode[])Enum.GetValues(typeof(GameMode))).Where(gm => gm == GameMode.Standard || gm == GameMode.Golf).ToList();
         /// <summary>
         /// Every difficulty is listed, and the difficulty dropdown is built from this list in the
         /// same order.
         /// </summary>
-        readonly List<BeatmapDifficulty> _difficulties = ((BeatmapDifficulty[])Enum.GetValues(typeof(BeatmapDifficulty))).Cast<BeatmapDifficulty>().ToList();
+        readonly List<BeatmapDifficulty> _difficulties = ((BeatmapDifficulty[])Enum.GetValues(typeof(BeatmapDifficulty))).ToList();
         #endregion
         protected override void DidActivate(bool firstActivation, bool addedToHierarchy, bool screenSystemEnabling)
         {
@@ -247,12 +247,12 @@ namespace Versus.UI.ViewControllers
                     _selectedFriend.ModeSettings.Add(mode, new Dictionary<BeatmapDifficulty, DifficultySetting>());
                 }
 
-                Dictionary<BeatmapDifficulty, DifficultySetting> ModeSettings = _selectedFriend.ModeSettings[mode];
+                Dictionary<BeatmapDifficulty, DifficultySetting> modeSettings = _selectedFriend.ModeSettings[mode];
                 foreach (BeatmapDifficulty diff in _difficulties)
                 {
-                    if (!ModeSettings.ContainsKey(diff))
+                    if (!modeSettings.ContainsKey(diff))
                     {
-                        ModeSettings.Add(diff, DifficultySetting.No);
+                        modeSettings.Add(diff, DifficultySetting.No);
                     }
                 }
             }
@@ -265,10 +265,10 @@ namespace Versus.UI.ViewControllers
 
             DropDownDifficultySetting = Elements.DropDownList.Create(transform, "Setting", PlaylistSettingWording.Cast<object>().ToList(), DifficultySettingSelected);
             (DropDownDifficultySetting.transform as RectTransform).anchoredPosition = new Vector2(0.15f, -36f);
-            Elements.DropDownList DropDownDifficultySettingList = DropDownDifficultySetting.GetComponentInChildren<Elements.DropDownList>();
+            Elements.DropDownList difficultySettingList = DropDownDifficultySetting.GetComponentInChildren<Elements.DropDownList>();
             // The hint starts with the text for index 0 and is updated whenever the setting or
             // selection changes.
-            DropDownDifficultySettingHoverHint = ((RectTransform)DropDownDifficultySettingList.dropdown.transform).AddHintText(PlaylistSettingHintText[0]);
+            DropDownDifficultySettingHoverHint = ((RectTransform)difficultySettingList.dropdown.transform).AddHintText(PlaylistSettingHintText[0]);
 
             // The generating text and the result text share a position, and only one of them is
             // shown at a time.
@@ -342,10 +342,10 @@ namespace Versus.UI.ViewControllers
 
         void RefreshDifficultySetting()
         {
-            Elements.DropDownList DropDownDifficultySettingList = DropDownDifficultySetting.GetComponentInChildren<Elements.DropDownList>();
+            Elements.DropDownList difficultySettingList = DropDownDifficultySetting.GetComponentInChildren<Elements.DropDownList>();
             // GetSetting returns No's value when the mode or difficulty has no entry.
             int settingIdx = GetSetting(_selectedGameMode, _selectedDifficulty);
-            DropDownDifficultySettingList.SetIdx(settingIdx);
+            difficultySettingList.SetIdx(settingIdx);
             DropDownDifficultySettingHoverHint.text = PlaylistSettingHintText[settingIdx];
         }
         void SetTopButtonIcons()
@@ -436,7 +436,7 @@ namespace Versus.UI.ViewControllers
             {
                 return;
             }
-            await GenereatePlaylistsAsync();
+            await GeneratePlaylistsAsync();
         }
         private void StopMessageEnumerator()
         {
@@ -447,7 +447,7 @@ namespace Versus.UI.ViewControllers
             }
         }
 
-        private async Task GenereatePlaylistsAsync()
+        private async Task GeneratePlaylistsAsync()
         {
             // Controls are locked before the await because generateFinishedEffect reads
             // ModeSettings later, and the settings must not change while the request is pending.
@@ -468,7 +468,7 @@ namespace Versus.UI.ViewControllers
             ulong localSteamId = _playerInformation.SteamId;
             string username = _playerInformation.Username;
             // Null entries are skipped, and only the song hashes are sent to the service.
-            List<string> ignoredSongs = IgnoredSongs.Songs.Where(s => s != null).Select(s => (s.Hash)).ToList();
+            List<string> ignoredSongs = IgnoredSongs.Songs.Where(s => s != null).Select(s => s.Hash).ToList();
 
             // Ignored shared songs are sent per difficulty as hash lists, with nulls dropped.
             Dictionary<BeatmapDifficulty, List<string>> ignoredSharedSongs = _selectedFriend.Ignored.ToDictionary(i => i.Key, i => i.Value.Where(s => s != null).Select(s => s.Hash).ToList());
@@ -507,7 +507,7 @@ namespace Versus.UI.ViewControllers
                             // is No, when the service returned no entry for the difficulty, or
                             // when that entry is empty. This stops a file from an earlier run from
                             // lingering.
-                            if ((int)modeSettings[difficulty] == 0 || // No
+                            if (modeSettings[difficulty] == DifficultySetting.No ||
                                 !songLists.ContainsKey(difficulty) ||
                                 (songLists.ContainsKey(difficulty) && songLists[difficulty].Count == 0))
                             {
@@ -521,7 +521,7 @@ namespace Versus.UI.ViewControllers
                                 // played, and the true flag builds the list of new songs. Each
                                 // setting fills one or both of them.
                                 BeatSaberPlaylist playlist = new BeatSaberPlaylist(_selectedFriend.Name, _selectedFriend.SteamId, _selectedFriend.Base64Avatar(), mode, difficulty, false);
-                                BeatSaberPlaylist playlistnew = new BeatSaberPlaylist(_selectedFriend.Name, _selectedFriend.SteamId, _selectedFriend.Base64Avatar(), mode, difficulty, true);
+                                BeatSaberPlaylist newPlaylist = new BeatSaberPlaylist(_selectedFriend.Name, _selectedFriend.SteamId, _selectedFriend.Base64Avatar(), mode, difficulty, true);
                                 System.Diagnostics.Stopwatch sw = System.Diagnostics.Stopwatch.StartNew();
 
                                 if (modeSettings[difficulty] == DifficultySetting.Yes) // Playable
@@ -530,7 +530,7 @@ namespace Versus.UI.ViewControllers
                                 }
                                 else if (modeSettings[difficulty] == DifficultySetting.New) // New only
                                 {
-                                    playlistnew.Songs.AddRange(songLists[difficulty].New);
+                                    newPlaylist.Songs.AddRange(songLists[difficulty].New);
                                 }
                                 else if (modeSettings[difficulty] == DifficultySetting.IncludeNew) // Include new
                                 {
@@ -540,7 +540,7 @@ namespace Versus.UI.ViewControllers
                                 else if (modeSettings[difficulty] == DifficultySetting.NewSeperated) // New Separated
                                 {
                                     playlist.Songs.AddRange(songLists[difficulty].Existing);
-                                    playlistnew.Songs.AddRange(songLists[difficulty].New);
+                                    newPlaylist.Songs.AddRange(songLists[difficulty].New);
                                 }
                                 // An empty list deletes its file instead of saving. Switching a
                                 // difficulty from +NEW SEP to HELL YES therefore removes the old
@@ -558,18 +558,18 @@ namespace Versus.UI.ViewControllers
                                     playlist.DeleteIfExists();
                                 }
 
-                                if (playlistnew.Songs.Count > 0)
+                                if (newPlaylist.Songs.Count > 0)
                                 {
-                                    playlistnew.Save();
+                                    newPlaylist.Save();
                                     playlistsCreated++;
-                                    Plugin.Log.Info($"Found {playlistnew.Songs.Count} new song{(playlistnew.Songs.Count == 1 ? "" : "s")} to try on {mode}, {difficulty}");
+                                    Plugin.Log.Info($"Found {newPlaylist.Songs.Count} new song{(newPlaylist.Songs.Count == 1 ? "" : "s")} to try on {mode}, {difficulty}");
                                 }
                                 else
                                 {
-                                    playlistnew.DeleteIfExists();
+                                    newPlaylist.DeleteIfExists();
                                 }
                                 songsFound += playlist.Songs.Count;
-                                songsFound += playlistnew.Songs.Count;
+                                songsFound += newPlaylist.Songs.Count;
 
                                 sw.Stop();
                                 Plugin.Log.Debug($"Took {sw.Elapsed.TotalMilliseconds}ms to generate {mode}, {difficulty} playlist(s).");
