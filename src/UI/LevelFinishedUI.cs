@@ -204,8 +204,8 @@ namespace Versus.UI
                 return ScoreFormatter.Format(friendScore);
             }
 
-            var beforeScore = Math.Abs(myScore - friendScore);
-            return ColourizeText(ScoreFormatter.Format(beforeScore), beat ? Plugin.cfg.BeatTextColour : Plugin.cfg.FailedTextColour);
+            var difference = Math.Abs(myScore - friendScore);
+            return ColourizeText(ScoreFormatter.Format(difference), beat ? Plugin.cfg.BeatTextColour : Plugin.cfg.FailedTextColour);
         }
 
         private void _standardLevelResultsViewController_restartButtonPressedEvent(ResultsViewController obj)
@@ -262,7 +262,7 @@ namespace Versus.UI
 
             // Evaluated before the skip check, and the value shown here is reused for the upload
             // and display decisions below.
-            bool TwitchChallengeActive = Plugin.cfg.TwitchChallenges && Plugin.ChatCorePresent && TwitchChallenge_IsActive();
+            bool twitchChallengeActive = Plugin.cfg.TwitchChallenges && Plugin.ChatCorePresent && TwitchChallenge_IsActive();
 
             if (_skip || _isOst || _isPractice)
             {
@@ -292,7 +292,7 @@ namespace Versus.UI
             var isTwitchChallenge = false;
 
             // Aggregate without a seed throws on an empty sequence, which is why the zero-modifier
-            // case is handled separately above. Any localization key missing from
+            // case is handled separately. Any localization key missing from
             // _modifierTranslation maps to None and adds nothing to the combined flags.
             var gameplayModifierParams = _gameplayModifiersModelSO.CreateModifierParamsList(levelResults.gameplayModifiers);
             if (gameplayModifierParams.Count == 0)
@@ -326,11 +326,11 @@ namespace Versus.UI
                 && (levelResults.levelEndStateType == LevelEndStateType.Cleared
                 || levelResults.levelEndStateType == LevelEndStateType.Failed))
             {
-                additionalComplete = TwitchChallenge_ResolveAdditionalChallenges(levelResults, modifiedScore, rawScore, TwitchChallengeActive, ref challenges, out isTwitchChallenge);
+                additionalComplete = TwitchChallenge_ResolveAdditionalChallenges(levelResults, modifiedScore, rawScore, twitchChallengeActive, ref challenges, out isTwitchChallenge);
             }
 
             // Only submit score when not in Twitch mode or Twitch Challenge
-            if (!TwitchChallengeActive && !isTwitchChallenge
+            if (!twitchChallengeActive && !isTwitchChallenge
                 && levelResults.levelEndStateType == LevelEndStateType.Cleared && modifiedScore >= 0)
             {
                 Plugin.Log.Debug("Submitting score to VersusAPI");
@@ -338,7 +338,7 @@ namespace Versus.UI
                     _modifiers, fullCombo, goodCuts, _lastNoteCount);
             }
 
-            if (_presentIgnoreOptions || TwitchChallengeActive)
+            if (_presentIgnoreOptions || twitchChallengeActive)
             {
                 Plugin.Log.Debug(string.Format("Level State: {0}", levelResults.levelEndStateType));
                 Plugin.Log.Debug(string.Format("Score: {0}", modifiedScore));
@@ -379,7 +379,7 @@ namespace Versus.UI
                     {
                         Plugin.Log.Info("Womp, womp, womp, didn't beat any friends this time.");
                         // failed gloats
-                        if (Plugin.cfg.ShowFailedGloat && !TwitchChallengeActive)
+                        if (Plugin.cfg.ShowFailedGloat && !twitchChallengeActive)
                         {
                             // _friendFromPlaylistId indexes friendsToBeat, not friendsToDisplay,
                             // so it is range-checked against that list.
@@ -433,13 +433,13 @@ namespace Versus.UI
 
                             // The playlist friend was already mentioned above, so they are left
                             // out of the beaten list.
-                            var beatCount = beaten.Where(f => f.SteamId != friendsDetails.SteamId).OrderBy(f => f.Score).ToList();
-                            if (Plugin.cfg.ShowBeatGloat && beatCount.Count > 0)
+                            var otherBeaten = beaten.Where(f => f.SteamId != friendsDetails.SteamId).OrderBy(f => f.Score).ToList();
+                            if (Plugin.cfg.ShowBeatGloat && otherBeaten.Count > 0)
                             {
                                 gloatMessage.Append(beatPlaylistFriend ? "Also, " : "But you did beat ");
-                                var beatList = string.Join(", ", beatCount.Select(f => $"{ColourizeText(f.Name, Plugin.cfg.BeatTextColour)} ({FormatScore(modifiedScore, f.Score, true)})").Take(2));
-                                if (beatCount.Count > 2)
-                                    beatList += $", and {beatCount.Count - 2} more friends";
+                                var beatList = string.Join(", ", otherBeaten.Select(f => $"{ColourizeText(f.Name, Plugin.cfg.BeatTextColour)} ({FormatScore(modifiedScore, f.Score, true)})").Take(2));
+                                if (otherBeaten.Count > 2)
+                                    beatList += $", and {otherBeaten.Count - 2} more friends";
                                 gloatMessage.AppendLine(beatList);
                             }
 
@@ -474,7 +474,7 @@ namespace Versus.UI
                             }
 
                             // failed gloats
-                            if (Plugin.cfg.ShowFailedGloat && !TwitchChallengeActive)
+                            if (Plugin.cfg.ShowFailedGloat && !twitchChallengeActive)
                             {
                                 var closestFriends = friendsToDisplay.OrderBy(f => f.Score).ToList();
                                 if (Plugin.cfg.FailedGloatThreshold > 0f)
@@ -500,7 +500,7 @@ namespace Versus.UI
                         _gloatText.enabled = true;
                     }
                 }
-                else if (TwitchChallengeActive && Plugin.ChatCorePresent && levelResults.levelEndStateType == LevelEndStateType.Failed)
+                else if (twitchChallengeActive && Plugin.ChatCorePresent && levelResults.levelEndStateType == LevelEndStateType.Failed)
                 {
                     TwitchChallenge_FailedSong(ref challenges);
                 }
@@ -530,12 +530,12 @@ namespace Versus.UI
                     }
                     // The first callback updates the hint without showing it. Later selections
                     // show it.
-                    bool _showHint = false;
+                    bool showHint = false;
                     _friendListSettingGO = ListSetting.CreateObject(_floatingScreenRectTransform, friendsToDisplay.Select(f => f.Name).Cast<object>().ToList(), (idx) =>
                     {
                         _selectedFriend = idx;
-                        _friendListHint.UpdateHintText($"{friendsToDisplay[_selectedFriend].Name} ({FormatScore(modifiedScore, friendsToDisplay[_selectedFriend].Score, false)})", _showHint);
-                        _showHint = true;
+                        _friendListHint.UpdateHintText($"{friendsToDisplay[_selectedFriend].Name} ({FormatScore(modifiedScore, friendsToDisplay[_selectedFriend].Score, false)})", showHint);
+                        showHint = true;
                         var selectedFriend = _friendsData.GetFriendBySteamId(friendsToDisplay[_selectedFriend].SteamId);
                         // The button is disabled when the selected friend already has this song
                         // and difficulty ignored.
@@ -852,8 +852,8 @@ namespace Versus.UI
 
                 var damage = Math.Abs(modifiedScore - challenge.TwitchUserScore);
 
-                var cI = new ChallengeItem() { Status = beat ? ChallengeStatus.Beat : ChallengeStatus.Lost, Key = challenge.ChallengeKey };
-                challenges.Add(cI);
+                var challengeItem = new ChallengeItem() { Status = beat ? ChallengeStatus.Beat : ChallengeStatus.Lost, Key = challenge.ChallengeKey };
+                challenges.Add(challengeItem);
                 // The returned task is not awaited.
                 _versusApi.SubmitTwitchChallenge(challenge.Hash, challenge.Difficulty, challenge.Characteristic, challenge.GameMode, modifiedScore, rawScore, _maxModifiedScore, _maxRawScore,
                     _modifiers, fullCombo ? 1 : 0, cutCount, noteCount, challenges);
@@ -881,7 +881,7 @@ namespace Versus.UI
         /// <summary>
         /// Every matching queued challenge is removed from the queue before it is resolved, so each
         /// one is settled only once. Failed ones go into FailedChallenges so a restart can queue
-        /// them again. The isTwitchChallenge parameter receives TwitchChallengeActive. When that is
+        /// them again. The isTwitchChallenge parameter receives twitchChallengeActive. When that is
         /// true, the shared challenges list is submitted later by TwitchChallenge_ResolveChallenge
         /// instead of here. scoreSubmitted is true whenever anything matched.
         /// </summary>
@@ -900,12 +900,12 @@ namespace Versus.UI
                 List<string> failed = new List<string>();
                 foreach (var challenge in matchingChallenges)
                 {
-                    var cI = new ChallengeItem() { Key = challenge.ChallengeKey };
+                    var challengeItem = new ChallengeItem() { Key = challenge.ChallengeKey };
                     if (levelResults.levelEndStateType == LevelEndStateType.Cleared)
                     {
                         challenge.NewScore = modifiedScore;
                         var beatTwitch = _lastGameMode == GameMode.Golf ? modifiedScore < challenge.TwitchUserScore : modifiedScore > challenge.TwitchUserScore;
-                        cI.Status = beatTwitch ? ChallengeStatus.Beat : ChallengeStatus.Lost;
+                        challengeItem.Status = beatTwitch ? ChallengeStatus.Beat : ChallengeStatus.Lost;
                         if (beatTwitch)
                         {
                             beat.Add(challenge.Username);
@@ -927,7 +927,7 @@ namespace Versus.UI
                     }
                     else
                     {
-                        cI.Status = ChallengeStatus.Failed;
+                        challengeItem.Status = ChallengeStatus.Failed;
                         failed.Add(challenge.Username);
                         if (Plugin.cfg.ShowAdditionalGloats && !Plugin.cfg.AdditionalGloatsSummary)
                         {
@@ -936,7 +936,7 @@ namespace Versus.UI
                         }
                         FailedChallenges.Add(challenge);
                     }
-                    challenges.Add(cI);
+                    challenges.Add(challengeItem);
                 }
 
                 if (Plugin.cfg.ShowAdditionalGloats && Plugin.cfg.AdditionalGloatsSummary)
@@ -1011,8 +1011,8 @@ namespace Versus.UI
                 return;
 
             var challenge = _twitchChallenge.CurrentChallenge;
-            var cI = new ChallengeItem() { Status = ChallengeStatus.Failed, Key = challenge.ChallengeKey };
-            challenges.Add(cI);
+            var challengeItem = new ChallengeItem() { Status = ChallengeStatus.Failed, Key = challenge.ChallengeKey };
+            challenges.Add(challengeItem);
             _versusApi.SubmitTwitchChallenge(challenge.Hash, challenge.Difficulty, challenge.Characteristic, challenge.GameMode, 0, 0, _maxModifiedScore, _maxRawScore,
                 _modifiers, -1, -1, -1, challenges);
 

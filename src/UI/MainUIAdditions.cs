@@ -115,12 +115,12 @@ namespace Versus.UI
             var golfIgnoreSet = false;
             // The list is rebuilt on every setup pass, so it only holds toggles found in this
             // pass.
-            negativeModifers.Clear();
+            negativeModifiers.Clear();
             foreach (var toggle in toggles)
             {
                 if (negativeModifierNames.Contains(toggle.gameplayModifier.name))
                 {
-                    negativeModifers.Add(toggle);
+                    negativeModifiers.Add(toggle);
                     // Removing before adding means each toggle has at most one
                     // NegativeModifierToggle listener.
                     toggle.toggle.onValueChanged.RemoveListener(NegativeModifierToggle);
@@ -143,7 +143,7 @@ namespace Versus.UI
             }
 
             _golf = this.CreateToggle("VersusGolfToggle", new Vector2(ignoreXOffset + 18, -24f), new Vector2(10f, 14f), GolfModeToggle_OnToggle, Base64Sprites.GolfIcon, Base64Sprites.GolfIcon, Color.red);
-            ((_golf.gameObject.transform as RectTransform)).AddHintText("Toggle golf mode!");
+            (_golf.gameObject.transform as RectTransform).AddHintText("Toggle golf mode!");
             // Calling the handler directly applies the play-button text and the SongCore
             // capability for the stored state, whatever setting isOn did.
             _golf.isOn = _config.GolfModeEnabled;
@@ -176,7 +176,7 @@ namespace Versus.UI
         }
 
         private readonly List<String> negativeModifierNames = new List<String>() { "NoFailOn0EnergyModifierParams", "NoObstaclesGameplayModifierParams", "NoBombsGameplayModifierParams", "SlowerSongGameplayModifierParams", "NoArrowsGameplayModifierParams" };
-        private readonly List<GameplayModifierToggle> negativeModifers = new List<GameplayModifierToggle>();
+        private readonly List<GameplayModifierToggle> negativeModifiers = new List<GameplayModifierToggle>();
 
         private void LevelSelectionNavigationController_didActivateEvent(bool firstActivation, bool addedToHierarchy, bool screenSystemEnabling)
         {
@@ -261,9 +261,9 @@ namespace Versus.UI
             this.RefreshButtons();
         }
 
-        private void LevelFilteringNavigationControllerDidSelectAnnotatedBeatmapLevelCollectionEvent(LevelFilteringNavigationController levelFilteringNavigationController, IAnnotatedBeatmapLevelCollection iAnnotatedBeatmapLevelCollection, GameObject gameObject, BeatmapCharacteristicSO beatmapCharacteristicSO)
+        private void LevelFilteringNavigationControllerDidSelectAnnotatedBeatmapLevelCollectionEvent(LevelFilteringNavigationController levelFilteringNavigationController, IAnnotatedBeatmapLevelCollection annotatedBeatmapLevelCollection, GameObject gameObject, BeatmapCharacteristicSO beatmapCharacteristicSO)
         {
-            VersusLevelPack versusLevelPack = iAnnotatedBeatmapLevelCollection as VersusLevelPack;
+            VersusLevelPack versusLevelPack = annotatedBeatmapLevelCollection as VersusLevelPack;
             if (versusLevelPack != null)
             {
                 // Makes the filtering controller reselect this pack by id the next time it is
@@ -428,7 +428,7 @@ namespace Versus.UI
             {
                 // Switching these toggles off raises NegativeModifierToggle with false, which does
                 // nothing, so this does not loop back into golf mode.
-                this.negativeModifers.ForEach(t => t.toggle.isOn = false);
+                this.negativeModifiers.ForEach(t => t.toggle.isOn = false);
                 _playButton.SetButtonText("FORE!");
             }
             else

@@ -36,7 +36,7 @@ namespace Versus.UI
         }
 
         [UIValue("results-failed-gloat")]
-        public bool ResulatsFailedGloat
+        public bool ResultsFailedGloat
         {
             get => Plugin.cfg.ShowFailedGloat;
             set => Plugin.cfg.Set(nameof(Plugin.cfg.ShowFailedGloat), value);

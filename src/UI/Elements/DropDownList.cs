@@ -166,8 +166,8 @@ namespace Versus.UI.Elements
       components.Add(layout);
 
 
-      var ddv = inst.gameObject.AddComponent<DropDownList>();
-      ddv.dropdown = inst;
+      var dropDownList = inst.gameObject.AddComponent<DropDownList>();
+      dropDownList.dropdown = inst;
       inst.gameObject.SetActive(true);
 
       dropdown.SetActive(true);
@@ -175,15 +175,15 @@ namespace Versus.UI.Elements
       // Without an initialList, Setup reads the empty values list.
       if (initialList != null)
       {
-        ddv.values = initialList;
+        dropDownList.values = initialList;
       }
 
       if (onSelected != null)
       {
-        ddv.SelectedIndexChanged += onSelected;
+        dropDownList.SelectedIndexChanged += onSelected;
       }
 
-      ddv.Setup();
+      dropDownList.Setup();
       return dropdown;
     }
   }

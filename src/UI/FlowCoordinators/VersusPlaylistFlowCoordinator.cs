@@ -166,7 +166,7 @@ namespace Versus.UI.FlowCoordinators
     /// </summary>
     private void SetLeft(ViewController viewController)
     {
-      if (!(viewController.isInViewControllerHierarchy))
+      if (!viewController.isInViewControllerHierarchy)
         SetLeftScreenViewController(viewController, ViewController.AnimationType.In);
     }
   }

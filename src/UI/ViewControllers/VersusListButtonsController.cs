@@ -160,13 +160,13 @@ namespace Versus.UI.ViewControllers
                 // coverTexture then stays null and the image shows no texture.
                 if (!SongCoverCache.TryGetValue(song.SongKey, out coverTexture))
                 {
-                    var upSideDown = await _versusApi.GetSongCover(song.SongKey);
-                    if (upSideDown != null)
+                    var coverBytes = await _versusApi.GetSongCover(song.SongKey);
+                    if (coverBytes != null)
                     {
                         // The 2x2 size is only a starting size, because LoadImage resizes the
                         // texture to the decoded image.
                         var tex = new Texture2D(2, 2);
-                        tex.LoadImage(upSideDown);
+                        tex.LoadImage(coverBytes);
                         SongCoverCache.TryAdd(song.SongKey, tex);
                         coverTexture = tex;
                         coverTexture.wrapMode = TextureWrapMode.Repeat;
