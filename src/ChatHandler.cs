@@ -20,7 +20,7 @@ namespace Versus
     /// </summary>
     public class ChatHandler : PersistentSingleton<ChatHandler>
     {
-        private static ChatCoreInstance _sc;
+        private static ChatCoreInstance _chatCoreInstance;
         private bool initialized;
         private static TwitchService _twitchService;
         public static event EventHandler<ChatMessage> TwitchMessage;
@@ -44,8 +44,8 @@ namespace Versus
             // Repeat calls return early, so Init never starts a second instance or subscribes
             // twice.
             if (initialized) return;
-            _sc = ChatCoreInstance.Create();
-            _twitchService = _sc.RunTwitchServices();
+            _chatCoreInstance = ChatCoreInstance.Create();
+            _twitchService = _chatCoreInstance.RunTwitchServices();
             _twitchService.OnTextMessageReceived += _services_OnTextMessageReceived;
             _twitchService.OnLogin += _twitchService_OnLogin;
             initialized = true;
@@ -56,9 +56,9 @@ namespace Versus
             if (!initialized) return;
             _twitchService.OnTextMessageReceived -= _services_OnTextMessageReceived;
             _twitchService.OnLogin -= _twitchService_OnLogin;
-            _sc.StopTwitchServices();
+            _chatCoreInstance.StopTwitchServices();
             _twitchService = null;
-            _sc = null;
+            _chatCoreInstance = null;
             initialized = false;
         }
 
@@ -70,7 +70,7 @@ namespace Versus
         private void _services_OnTextMessageReceived(IChatService chatService, IChatMessage msg)
         {
             // Only Twitch messages pass, which keeps the TwitchUser cast below valid.
-            if (!(chatService is TwitchService tservice)) return;
+            if (!(chatService is TwitchService)) return;
             if (!msg.Message.StartsWith("!")) return;
             // TrimStart strips every leading "!", and splitting on single spaces keeps empty
             // words: "!challenge 1a2b  Expert" gives command "challenge" and arguments "1a2b", "",
@@ -104,7 +104,7 @@ namespace Versus
                     else
                         _twitchService.SendTextMessage(message, channel.Value);
             }
-            catch (global::System.Exception)
+            catch (Exception)
             {
             }
         }

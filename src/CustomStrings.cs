@@ -72,13 +72,13 @@ namespace Versus
             CustomStrings settings = null;
             if (File.Exists(Filename))
             {
-                TextReader tr = null;
+                TextReader reader = null;
                 try
                 {
-                    tr = new StreamReader(Filename);
+                    reader = new StreamReader(Filename);
                     // JObject.Parse also throws JsonReaderException when the text is not a JSON
                     // object, such as a bare array, so that case falls back to defaults as well.
-                    settings = JObject.Parse(tr.ReadToEnd()).ToObject<CustomStrings>(Serializer);
+                    settings = JObject.Parse(reader.ReadToEnd()).ToObject<CustomStrings>(Serializer);
                 }
                 catch (JsonReaderException)
                 {
@@ -87,7 +87,7 @@ namespace Versus
                 finally
                 {
                     // Closes the reader on every path, including a parse failure.
-                    tr?.Close();
+                    reader?.Close();
                 }
             }
 
@@ -123,10 +123,10 @@ namespace Versus
         {
             if (File.Exists(Filename))
             {
-                var temp = JsonConvert.DeserializeObject<CustomStrings>(File.ReadAllText(Filename));
+                var loaded = JsonConvert.DeserializeObject<CustomStrings>(File.ReadAllText(Filename));
                 // The defaults are added before the dictionary replaces the one readers use.
-                temp.AddMissing();
-                Strings = temp.Strings;
+                loaded.AddMissing();
+                Strings = loaded.Strings;
             }
 
             AddMissing();

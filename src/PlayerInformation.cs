@@ -73,34 +73,34 @@ namespace Versus
             Plugin.Log.Debug($"hasVRMode: {hasVrMode}");
             Plugin.Log.Debug($"inSteamApps: {inSteamApps}");
 
-            SteamOculusResult playerinfo = null;
+            SteamOculusResult playerInfo = null;
             // Steam hints are checked first, so a session started with "-vrmode oculus", from a
             // steamapps path, or under OpenVR counts as Steam even on an Oculus headset.
             if (hasVrMode || inSteamApps || vrPlatformSdk == VRPlatformSDK.OpenVR)
             {
                 IsSteam = true;
-                playerinfo = await SteamHelper.GetSteamUser(_versusApi, _friendsData);
+                playerInfo = await SteamHelper.GetSteamUser(_versusApi, _friendsData);
             }
             else if (vrPlatformSdk == VRPlatformSDK.Oculus || XRSettings.loadedDeviceName.IndexOf("oculus", StringComparison.OrdinalIgnoreCase) >= 0 || !hasSteamDll)
             {
                 // Oculus is chosen when the SDK or loaded device name says Oculus, or when the
                 // Steam DLL is absent.
                 IsOculus = true;
-                playerinfo = await OculusHelper.GetOculusUser(_versusApi, _friendsData);
+                playerInfo = await OculusHelper.GetOculusUser(_versusApi, _friendsData);
             }
             else
             {
                 // Fallback: the Steam DLL is present but nothing else identified the platform.
                 IsSteam = true;
-                playerinfo = await SteamHelper.GetSteamUser(_versusApi, _friendsData);
+                playerInfo = await SteamHelper.GetSteamUser(_versusApi, _friendsData);
             }
 
             // A null lookup leaves PlayerIsReady false and never raises PlayerReady, while IsSteam
             // or IsOculus stays set.
-            if (playerinfo == null) return;
-            Username = playerinfo.Username;
-            SteamId = playerinfo.SteamId;
-            OculusId = playerinfo.OculusId;
+            if (playerInfo == null) return;
+            Username = playerInfo.Username;
+            SteamId = playerInfo.SteamId;
+            OculusId = playerInfo.OculusId;
             // The flag is set before the event, so code that checks PlayerIsReady and otherwise
             // subscribes sees one or the other.
             PlayerIsReady = true;
