@@ -88,7 +88,7 @@ namespace Versus.DataAccess
                 // abort loading the whole cache. An empty or unreadable file gives an empty list.
                 var settings = new JsonSerializerSettings()
                 {
-                    Error = (se, ev) => { ev.ErrorContext.Handled = true; }
+                    Error = (sender, args) => { args.ErrorContext.Handled = true; }
                 };
 
                 Friends = JsonConvert.DeserializeObject<List<FriendDetails>>(json, settings) ?? new List<FriendDetails>();
@@ -219,20 +219,20 @@ namespace Versus.DataAccess
             // Uses the list captured before removal, so favourites that were already present are
             // updated above rather than added again.
             var newFavourites = fetchedFavouritesIds.Except(currentFavourites).ToList();
-            foreach (var steamdId in newFavourites)
+            foreach (var steamId in newFavourites)
             {
                 // A friend who becomes a favourite keeps their one entry.
-                var friendEntry = Friends.FirstOrDefault(x => x.SteamId == steamdId);
+                var friendEntry = Friends.FirstOrDefault(x => x.SteamId == steamId);
                 if (friendEntry != null)
                 {
                     friendEntry.Twitch = true;
                     continue;
                 }
-                var favourite = favouritesFromApi[steamdId];
+                var favourite = favouritesFromApi[steamId];
                 var f = new FriendDetails
                 {
                     Name = favourite.Username,
-                    SteamId = steamdId,
+                    SteamId = steamId,
                     Exists = true,
                     Twitch = true,
                 };
@@ -320,13 +320,13 @@ namespace Versus.DataAccess
 
             // A friend who is also a Twitch favourite already has an entry.
             var newFriends = friendsFromApiIds.Except(currentFriends).Except(Friends.Select(f => f.SteamId)).ToList();
-            foreach (var steamdId in newFriends)
+            foreach (var steamId in newFriends)
             {
-                var friend = friendsFromApi[steamdId];
+                var friend = friendsFromApi[steamId];
                 var f = new FriendDetails
                 {
                     Name = friend.Username,
-                    SteamId = steamdId,
+                    SteamId = steamId,
                     Exists = true
                 };
                 byte[] imageData = await _versusWebClient.DownloadImage(friend.Avatar, CancellationToken.None);

@@ -62,7 +62,7 @@ namespace Versus.DataAccess
         // broken file still loads. The result can be null or contain null items.
         JsonSerializerSettings serializerSettings = new JsonSerializerSettings()
         {
-          Error = (se, ev) => { ev.ErrorContext.Handled = true; }
+          Error = (sender, args) => { args.ErrorContext.Handled = true; }
         };
 
         var ignored = JsonConvert.DeserializeObject<JsonData>(json, serializerSettings);

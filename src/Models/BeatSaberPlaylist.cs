@@ -76,17 +76,16 @@ namespace Versus.Models
             fileNames.Add(Path.Combine(Plugin.PlaylistPath, $"{steamId}{(mode == GameMode.Standard ? "" : $".{mode}")}.{difficulty}.vslist"));
             fileNames.Add(Path.Combine(Plugin.PlaylistPath, $"{steamId}{(mode == GameMode.Standard ? "" : $".{mode}")}.{difficulty}.new.vslist"));
 
-            foreach (var fn in fileNames)
-                if(File.Exists(fn))
-                    File.Delete(fn);
+            foreach (var fileName in fileNames)
+                if(File.Exists(fileName))
+                    File.Delete(fileName);
         }
 
         public static BeatSaberPlaylist LoadPlaylist(string filename)
         {
             // Uses default settings; Newtonsoft matches property names ignoring case, so camelCase
             // files load back.
-            var pl = JsonConvert.DeserializeObject<BeatSaberPlaylist>(File.ReadAllText(filename));
-            return pl;
+            return JsonConvert.DeserializeObject<BeatSaberPlaylist>(File.ReadAllText(filename));
         }
     }
 }

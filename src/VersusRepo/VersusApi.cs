@@ -203,7 +203,7 @@ namespace Versus.VersusRepo
       }
       else
       {
-        Plugin.Log.Info($"Error getting twitch link state for user ({(int)(resp.StatusCode)})");
+        Plugin.Log.Info($"Error getting twitch link state for user ({(int)resp.StatusCode})");
       }
     }
 
@@ -245,16 +245,16 @@ namespace Versus.VersusRepo
     /// Sends your steam friends steamids to versusapi and makes a note of which friends have versus installed
     /// </summary>
     /// <param name="steamId"></param>
-    /// <param name="FriendSteamIds"></param>
+    /// <param name="friendSteamIds"></param>
     /// <returns></returns>
-    public async Task<FriendCheck> CheckFriends(ulong steamId, List<ulong> FriendSteamIds)
+    public async Task<FriendCheck> CheckFriends(ulong steamId, List<ulong> friendSteamIds)
     {
       const string FRIENDS = VERSUS_API + "/user/friends";
 
       var data = new
       {
         SteamId = steamId,
-        FriendSteamIds = FriendSteamIds
+        FriendSteamIds = friendSteamIds
       };
 
       var resp = await _versusWebClient.PostAsync(FRIENDS, data, CancellationToken.None, AuthHeader).ConfigureAwait(false);
@@ -266,7 +266,7 @@ namespace Versus.VersusRepo
         if (returnVal.Success)
         {
           // The count logged is of the ids sent, not of those returned.
-          Plugin.Log.Debug($"Retrieved status of {FriendSteamIds.Count} friend(s).");
+          Plugin.Log.Debug($"Retrieved status of {friendSteamIds.Count} friend(s).");
           return returnVal.Data;
         }
       }

@@ -34,8 +34,8 @@ namespace Versus.VersusRepo
       if (File.Exists(Filename))
       {
         Plugin.Log.Info("Loading VersusAPI cache.");
-        var decompressed = File.ReadAllText(Filename);
-        var cache = JsonConvert.DeserializeObject<VersusApiCache>(decompressed);
+        var json = File.ReadAllText(Filename);
+        var cache = JsonConvert.DeserializeObject<VersusApiCache>(json);
 
         //Remove scores with invalid hashes
         var invalids = cache.Scores.Keys.Where(k => k.Split('-').First().Length != 40).ToList();
@@ -133,7 +133,7 @@ namespace Versus.VersusRepo
       if (shouldSave) Save();
     }
 
-    public void AddOrUpdateScore(string songHash, BeatmapDifficulty difficulty, int score, GameMode gameMode, bool shoudlSave = true)
+    public void AddOrUpdateScore(string songHash, BeatmapDifficulty difficulty, int score, GameMode gameMode, bool shouldSave = true)
     {
       var scoreData = new ScoreEntry()
       {
@@ -142,15 +142,15 @@ namespace Versus.VersusRepo
         Score = score
       };
 
-      AddOrUpdateScore(scoreData, gameMode, shoudlSave);
+      AddOrUpdateScore(scoreData, gameMode, shouldSave);
     }
 
     public void Save()
     {
       Plugin.Log.Info("Saving VersusAPI cache.");
       var contractResolver = new CamelCasePropertyNamesContractResolver();
-      var decompressed = JsonConvert.SerializeObject(this, new JsonSerializerSettings { ContractResolver = contractResolver });
-      File.WriteAllText(Filename, decompressed);
+      var json = JsonConvert.SerializeObject(this, new JsonSerializerSettings { ContractResolver = contractResolver });
+      File.WriteAllText(Filename, json);
     }
 
   }
