@@ -23,10 +23,10 @@ namespace Versus.Extensions
         {
             // The localiser component is removed before the text is set, so the localisation key
             // no longer drives this label.
-            var locOld = btn.GetComponentInChildren<LocalizedTextMeshProUGUI>();
-            if (locOld != null)
+            var localizedText = btn.GetComponentInChildren<LocalizedTextMeshProUGUI>();
+            if (localizedText != null)
             {
-                Object.Destroy(locOld);
+                Object.Destroy(localizedText);
             }
 
             TextMeshProUGUI tmpGUI = btn.GetComponentInChildren<TextMeshProUGUI>();
@@ -92,8 +92,7 @@ namespace Versus.Extensions
         {
             // Includes inactive children. First throws when no child is named "Text", and the
             // Text's parent must carry a HorizontalLayoutGroup.
-            var paddingConstraints = ((LayoutGroup)btn.GetComponentsInChildren<RectTransform>(true).First(c => c.name == "Text").parent.GetComponent<HorizontalLayoutGroup>()).padding;
-            return paddingConstraints;
+            return btn.GetComponentsInChildren<RectTransform>(true).First(c => c.name == "Text").parent.GetComponent<HorizontalLayoutGroup>().padding;
         }
 
         public static void SetToggleState(this Button button, bool state)

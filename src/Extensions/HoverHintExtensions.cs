@@ -13,8 +13,8 @@ namespace Versus.Extensions
         {
             var hoverHintController = hoverHint.GetField<HoverHintController, HoverHint>("_hoverHintController");
             hoverHint.text = hint;
-            var extraPanel = hoverHintController.GetField<HoverHintPanel, HoverHintController>("_hoverHintPanel");
-            if (reShow || extraPanel.isShown)
+            var hoverHintPanel = hoverHintController.GetField<HoverHintPanel, HoverHintController>("_hoverHintPanel");
+            if (reShow || hoverHintPanel.isShown)
             {
                 hoverHintController.ShowHint(hoverHint); // updates text
             }

@@ -260,10 +260,10 @@ namespace Versus.Extensions
 
             //add components container and comp
             ExternalComponents externalComponents = button.gameObject.AddComponent<ExternalComponents>();
-            TMPro.TextMeshProUGUI textReaf = button.GetComponentInChildren<TMPro.TextMeshProUGUI>();
+            TMPro.TextMeshProUGUI textMesh = button.GetComponentInChildren<TMPro.TextMeshProUGUI>();
             // Lets rich-text markup in buttonText render.
-            textReaf.richText = true;
-            externalComponents.components.Add(textReaf);
+            textMesh.richText = true;
+            externalComponents.components.Add(textMesh);
 
             LayoutElement destroyLayout = button.transform.Find("Content").GetComponent<LayoutElement>();
             if (destroyLayout != null) GameObject.Destroy(destroyLayout);

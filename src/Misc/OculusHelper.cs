@@ -32,7 +32,7 @@ namespace Versus.Misc
             totalTime.Restart();
 
             // We have initialized, so now fetch information
-            SteamOculusResult csr = new SteamOculusResult();
+            SteamOculusResult oculusResult = new SteamOculusResult();
             bool haveOculusData = false;
             bool haveOculusReply = false;
             // The user arrives through a callback, so the reply flag is polled below until the
@@ -41,8 +41,8 @@ namespace Versus.Misc
             {
                 if (!msg.IsError)
                 {
-                    csr.OculusId = msg.Data.ID;
-                    csr.Username = msg.Data.OculusID;
+                    oculusResult.OculusId = msg.Data.ID;
+                    oculusResult.Username = msg.Data.OculusID;
                     haveOculusData = true;
                 }
                 haveOculusReply = true;
@@ -61,9 +61,9 @@ namespace Versus.Misc
             }
             totalTime.Stop();
             Log.Info($"Oculus user obtained. ({totalTime.Elapsed.TotalMilliseconds}ms)");
-            Log.Info($"Oculus user: {csr.Username} ({csr.OculusId})");
+            Log.Info($"Oculus user: {oculusResult.Username} ({oculusResult.OculusId})");
 
-            csr.SteamId = await versusApi.InitOculus(csr.Username, csr.OculusId);
+            oculusResult.SteamId = await versusApi.InitOculus(oculusResult.Username, oculusResult.OculusId);
             if (!versusApi.IsInit)
             {
                 Log.Info("Unable to initialize VersusApi for oculus user.");
@@ -76,7 +76,7 @@ namespace Versus.Misc
 
             // A Steam id of zero or less means no linked Steam account, so friend data is not
             // loaded for this user.
-            if (csr.SteamId > 0)
+            if (oculusResult.SteamId > 0)
             {
                 Log.Info("Oculus user has linked steam account");
                 await versusApi.GetTwitchLinkStatus();
@@ -92,7 +92,7 @@ namespace Versus.Misc
 
             Log.Info("Oculus player ready");
 
-            return csr;
+            return oculusResult;
         }
     }
 }

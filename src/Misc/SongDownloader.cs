@@ -87,7 +87,7 @@ namespace Versus.Misc
                 {
                     // Tries the cache first, then BeatSaver. If both give null, the loop ends
                     // without raising songDownloaded.
-                    var zip = await CheckLocalCache(song.Key, song.Hash, token) ?? await DownloadFromBeatSaver(song.Key, token, progress) ?? null!;
+                    var zip = await CheckLocalCache(song.Key, song.Hash, token) ?? await DownloadFromBeatSaver(song.Key, token, progress);
 
                     if (zip == null)
                         break;
@@ -179,12 +179,12 @@ namespace Versus.Misc
                 // If "X" and "X (1)" exist, the files go to "X (2)".
                 if (!overwrite && Directory.Exists(songPath))
                 {
-                    int num = 1;
-                    while (Directory.Exists(songPath + $" ({num})"))
+                    int suffix = 1;
+                    while (Directory.Exists(songPath + $" ({suffix})"))
                     {
-                        num++;
+                        suffix++;
                     }
-                    songPath += $" ({num})";
+                    songPath += $" ({suffix})";
                 }
                 if (!Directory.Exists(songPath))
                 {

@@ -78,13 +78,13 @@ namespace Versus.Misc
                 return "";
             }
             // Users with no tracker entry are always allowed.
-            if (SongRequestManager.RequestBot.RequestTracker.TryGetValue(user.Id.ToString(), out var v))
+            if (SongRequestManager.RequestBot.RequestTracker.TryGetValue(user.Id.ToString(), out var tracker))
             {
-                if (v.numRequests < limit)
+                if (tracker.numRequests < limit)
                 {
                     return "";
                 }
-                var arg = new { requests = v.numRequests, requestLimit = limit };
+                var arg = new { requests = tracker.numRequests, requestLimit = limit };
                 if (SongRequestManager.RequestBotConfig.Instance.LimitUserRequestsToSession)
                 {
                     return DynamicText.Parse(Plugin.strings["srmlimituserrequeststosession"], user, arg);
