@@ -61,7 +61,7 @@ namespace Versus.Twitch
             {
                 Challenges.Add(challenge);
                 Save();
-            };
+            }
         }
 
         public void Remove(ChallengeModel challenge)
@@ -97,34 +97,28 @@ namespace Versus.Twitch
 
         public bool Contains(ChallengeModel challenge)
         {
-            bool ret = false;
             lock(_lock)
             {
-                ret = Challenges.Contains(challenge);
+                return Challenges.Contains(challenge);
             }
-            return ret;
         }
 
         public ChallengeModel ElementAt(int idx)
         {
-            ChallengeModel ret = null;
             lock (_lock)
             {
                 // Throws ArgumentOutOfRangeException when idx is outside the list.
-                ret = Challenges.ElementAt(idx);
+                return Challenges.ElementAt(idx);
             }
-            return ret;
         }
 
         public int GetChallengeCountFor(int twitchId)
         {
-            int ret = 0;
             lock (_lock)
             {
                 // Counts the challenges whose Id equals this viewer id.
-                ret = Challenges.Count(c => c.Id == twitchId);
+                return Challenges.Count(c => c.Id == twitchId);
             }
-            return ret;
         }
 
         public List<ChallengeModel> GetMatchingChallenges(string songHash, BeatmapDifficulty difficulty, Characteristic characteristic, GameMode gameMode)
@@ -143,9 +137,9 @@ namespace Versus.Twitch
 
         public static ChallengeList Load(ListMode listMode)
         {
-            var ret = new ChallengeList(listMode);
-            ret.Load();
-            return ret;
+            var list = new ChallengeList(listMode);
+            list.Load();
+            return list;
         }
 
         public void Save()
@@ -188,9 +182,9 @@ namespace Versus.Twitch
                 var jsonSettings = new JsonSerializerSettings();
                 // Marks each error handled so unreadable entries are skipped instead of failing
                 // the whole load.
-                jsonSettings.Error = delegate (object se, Newtonsoft.Json.Serialization.ErrorEventArgs ev)
+                jsonSettings.Error = delegate (object sender, Newtonsoft.Json.Serialization.ErrorEventArgs args)
                 {
-                    ev.ErrorContext.Handled = true;
+                    args.ErrorContext.Handled = true;
                 };
 
                 // An empty or unreadable file gives no list, and the empty one is kept.

@@ -77,9 +77,9 @@ namespace Versus.Twitch
             var values = new List<RouteValue>();
             for (int i = 0; i < segments.Length; i++)
             {
-                var s = Segments[i];
-                if (s.IsParameter) values.Add(new RouteValue(s.Value, segments[i]));
-                else if (!string.Equals(s.Value, segments[i], StringComparison.OrdinalIgnoreCase)) return null;
+                var segment = Segments[i];
+                if (segment.IsParameter) values.Add(new RouteValue(segment.Value, segments[i]));
+                else if (!string.Equals(segment.Value, segments[i], StringComparison.OrdinalIgnoreCase)) return null;
             }
             return values;
         }

@@ -3,8 +3,7 @@ namespace Versus.Twitch.Models
     using Versus.Twitch.Enums;
 
     /// <summary>
-    /// Its Status is Versus.Twitch.Enums.ChallengeStatus, a different type from
-    /// ChallengeModel.Status.
+    /// Its Status is Versus.Twitch.Enums.ChallengeStatus, the same type as ChallengeModel.Status.
     /// </summary>
     public class ChallengeItem
     {
