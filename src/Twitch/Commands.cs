@@ -308,8 +308,8 @@ namespace Versus.Twitch
             BeatmapDifficulty? diffValue = null; //aka Any
             if (!string.IsNullOrEmpty(difficulty))
             {
-                var tuple = ValidDifficulties.First(s => s.Key.Equals(difficulty, StringComparison.OrdinalIgnoreCase));
-                diffValue = tuple.Value;
+                var entry = ValidDifficulties.First(s => s.Key.Equals(difficulty, StringComparison.OrdinalIgnoreCase));
+                diffValue = entry.Value;
             }
 
             if (!string.IsNullOrEmpty(gameMode) //has game mode param
@@ -321,25 +321,25 @@ namespace Versus.Twitch
                 return;
             }
 
-            var _gameMode = GameMode.Standard;
+            var gameModeValue = GameMode.Standard;
             if (!string.IsNullOrEmpty(gameMode))
             {
-                var tuple = ValidGameModes.First(s => s.Key.Equals(gameMode, StringComparison.OrdinalIgnoreCase));
-                _gameMode = tuple.Value;
+                var entry = ValidGameModes.First(s => s.Key.Equals(gameMode, StringComparison.OrdinalIgnoreCase));
+                gameModeValue = entry.Value;
             }
 
             // The setting name is built from the enum name, for example "ChallengeGolf". Standard
             // needs "ChallengeStandard" enabled as well, and renaming an enum member changes which
             // setting is read.
-            if (!Plugin.cfg.Get<bool>("Challenge" + _gameMode.ToString()))
+            if (!Plugin.cfg.Get<bool>("Challenge" + gameModeValue.ToString()))
             {
-                var message = Plugin.strings["modedisabled"].Parse(chatUser, new { mode = _gameMode.ToString() });
+                var message = Plugin.strings["modedisabled"].Parse(chatUser, new { mode = gameModeValue.ToString() });
                 _twitchChallenge.SendChatMessage(message);
                 Plugin.Log.Debug("Challenges for " + gameMode + " are disabled");
                 return;
             }
 
-            if (_gameMode == GameMode.Claws && !Plugin.ClawsPresent)
+            if (gameModeValue == GameMode.Claws && !Plugin.ClawsPresent)
             {
                 var message = Plugin.strings["noclawsmod"].Parse(chatUser);
                 _twitchChallenge.SendChatMessage(message);
@@ -347,7 +347,7 @@ namespace Versus.Twitch
                 return;
             }
 
-            if (_gameMode == GameMode.Maul && !Plugin.AlternativePlayPresent)
+            if (gameModeValue == GameMode.Maul && !Plugin.AlternativePlayPresent)
             {
                 var message = Plugin.strings["nomaulmod"].Parse(chatUser);
                 _twitchChallenge.SendChatMessage(message);
@@ -357,7 +357,7 @@ namespace Versus.Twitch
 
             // Null means the comparison could not be made. That is only logged, and the viewer
             // gets no reply.
-            var twitchResponse = await _versusApi.CompareTwitch(twitchId, twitchName, songKeyValue, diffValue, _gameMode);
+            var twitchResponse = await _versusApi.CompareTwitch(twitchId, twitchName, songKeyValue, diffValue, gameModeValue);
             if (twitchResponse == null)
             {
                 Plugin.Log.Error("Unable to do twitch comparison.");
@@ -366,7 +366,7 @@ namespace Versus.Twitch
 
             // Per-mode replies use suffixed string keys, for example "alreadyissuedgolf". Standard
             // uses the bare key, so every suffixed key must exist for each non-Standard mode.
-            var gm = _gameMode == GameMode.Standard ? string.Empty : _gameMode.ToString().ToLowerInvariant();
+            var modeKey = gameModeValue == GameMode.Standard ? string.Empty : gameModeValue.ToString().ToLowerInvariant();
             if (twitchResponse.Valid)
             {
                 // not over time limits etc
@@ -380,20 +380,20 @@ namespace Versus.Twitch
                 }
                 else if (_twitchChallenge.CurrentChallenge == challengeModel)
                 {
-                    var message = Plugin.strings["currentchallenge" + gm].Parse(challengeModel);
+                    var message = Plugin.strings["currentchallenge" + modeKey].Parse(challengeModel);
                     _twitchChallenge.SendChatMessage(message);
                 }
                 else if (_twitchChallenge.Challenges.Contains(challengeModel))
                 {
-                    var message = Plugin.strings["alreadyissued" + gm].Parse(chatUser, challengeModel);
+                    var message = Plugin.strings["alreadyissued" + modeKey].Parse(chatUser, challengeModel);
                     _twitchChallenge.SendChatMessage(message);
                 }
                 else if (twitchResponse.UserScore != 0 && //has a score
-                         ((_gameMode == GameMode.Golf)
+                         ((gameModeValue == GameMode.Golf)
                                  ? twitchResponse.UserScore < twitchResponse.TwitchUserScore //if golf, is user lower
                                  : twitchResponse.UserScore >= twitchResponse.TwitchUserScore))//if not golf, is user higher or eq
                 {
-                    var message = Plugin.strings["alreadybeating" + gm].Parse(chatUser, challengeModel);
+                    var message = Plugin.strings["alreadybeating" + modeKey].Parse(chatUser, challengeModel);
                     _twitchChallenge.SendChatMessage(message);
                 }
                 else
@@ -422,12 +422,12 @@ namespace Versus.Twitch
                     {
                         if (twitchResponse.UserScore == 0)
                         {
-                            var message = Plugin.strings["issuednotplayed" + gm].Parse(chatUser, challengeModel);
+                            var message = Plugin.strings["issuednotplayed" + modeKey].Parse(chatUser, challengeModel);
                             _twitchChallenge.SendChatMessage(message);
                         }
                         else
                         {
-                            var message = Plugin.strings["issuedplayed" + gm].Parse(chatUser, challengeModel);
+                            var message = Plugin.strings["issuedplayed" + modeKey].Parse(chatUser, challengeModel);
                             _twitchChallenge.SendChatMessage(message);
                         }
 
@@ -455,25 +455,25 @@ namespace Versus.Twitch
                         case UserValidationError.StreamerNotLinked:
                             if (!_settings.ShowLinkMessage)
                                 break;
-                            var message0 = Plugin.strings["streamernotlinked"].Parse(chatUser);
-                            _twitchChallenge.SendChatMessage(message0);
+                            var streamerNotLinkedMessage = Plugin.strings["streamernotlinked"].Parse(chatUser);
+                            _twitchChallenge.SendChatMessage(streamerNotLinkedMessage);
                             break;
 
                         case UserValidationError.UserNotLinked:
                             if (!_settings.ShowLinkMessage)
                                 break;
-                            var message00 = Plugin.strings["notlinked"].Parse(chatUser);
-                            _twitchChallenge.SendChatMessage(message00);
+                            var notLinkedMessage = Plugin.strings["notlinked"].Parse(chatUser);
+                            _twitchChallenge.SendChatMessage(notLinkedMessage);
                             break;
 
                         case UserValidationError.InvalidSong:
-                            var message1 = Plugin.strings["invalidsong"].Parse(chatUser, new { songKey });
-                            _twitchChallenge.SendChatMessage(message1);
+                            var invalidSongMessage = Plugin.strings["invalidsong"].Parse(chatUser, new { songKey });
+                            _twitchChallenge.SendChatMessage(invalidSongMessage);
                             break;
 
                         case UserValidationError.UserHasNotPlayed:
-                            var message2 = Plugin.strings["usernotplayed" + gm].Parse(chatUser, twitchResponse.SongInfo);
-                            _twitchChallenge.SendChatMessage(message2);
+                            var notPlayedMessage = Plugin.strings["usernotplayed" + modeKey].Parse(chatUser, twitchResponse.SongInfo);
+                            _twitchChallenge.SendChatMessage(notPlayedMessage);
                             break;
 
                         case UserValidationError.MultipleSongs:
@@ -482,8 +482,8 @@ namespace Versus.Twitch
                             var keys = string.Join(",", twitchResponse.Songs.Select(s => s.SongKey));
                             var names = string.Join(",", twitchResponse.Songs.Select(s => s.SongName + " (" + s.SongKey + ")"));
                             var example = twitchResponse.Songs.First().SongName;
-                            var message3 = Plugin.strings["multiplesongs"].Parse(chatUser, new { validSongKeys = keys, validSongs = names, songName = example });
-                            _twitchChallenge.SendChatMessage(message3);
+                            var multipleSongsMessage = Plugin.strings["multiplesongs"].Parse(chatUser, new { validSongKeys = keys, validSongs = names, songName = example });
+                            _twitchChallenge.SendChatMessage(multipleSongsMessage);
                             break;
                     }
                 }
@@ -494,10 +494,10 @@ namespace Versus.Twitch
         /// Hours appear only when nonzero. For example, 3725 gives "1h02m05s", 95 gives "1m35s",
         /// and 0 gives "0m00s".
         /// </summary>
-        internal static string FormatTimeFromSeconds(int _time)
+        internal static string FormatTimeFromSeconds(int seconds)
         {
-            var hours = _time / 3600;
-            var remainingTime = _time % 3600;
+            var hours = seconds / 3600;
+            var remainingTime = seconds % 3600;
             var mins = remainingTime / 60;
             var secs = remainingTime % 60;
 
