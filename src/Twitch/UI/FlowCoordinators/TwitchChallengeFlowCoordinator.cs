@@ -53,7 +53,7 @@ namespace Versus.Twitch.UI.FlowCoordinators
             this._challengeDetailViewController.ChallengeConceded += this._challengeDetailViewController_ChallengeConceded;
             this._challengeDetailViewController.PlaySong += this._challengeDetailViewController_PlaySong;
 
-            this._twitchChallenge.ChallengeAdded += this.RefreshChallangeList;
+            this._twitchChallenge.ChallengeAdded += this.RefreshChallengeList;
         }
         public void OnDestroy()
         {
@@ -62,7 +62,7 @@ namespace Versus.Twitch.UI.FlowCoordinators
             this._challengeDetailViewController.PlaySong -= this._challengeDetailViewController_PlaySong;
             this._challengeListViewController.didSelectRow -= this._challengeListViewController_didSelectRow;
 
-            this._twitchChallenge.ChallengeAdded -= this.RefreshChallangeList;
+            this._twitchChallenge.ChallengeAdded -= this.RefreshChallengeList;
         }
 
         private void _challengeDetailViewController_PlaySong(ChallengeModel challenge, CustomPreviewBeatmapLevel customLevel)
@@ -165,7 +165,7 @@ namespace Versus.Twitch.UI.FlowCoordinators
                 int idx = this._selectLevelCategoryViewController
                     .GetField<SelectLevelCategoryViewController.LevelCategoryInfo[], SelectLevelCategoryViewController>("_levelCategoryInfos")
                     .ToList()
-                    .FindIndex(lci => lci.levelCategory == SelectLevelCategoryViewController.LevelCategory.CustomSongs);
+                    .FindIndex(categoryInfo => categoryInfo.levelCategory == SelectLevelCategoryViewController.LevelCategory.CustomSongs);
                 levelFilterCategoryIconSegmentedControl.SelectCellWithNumber(idx);
                 this._selectLevelCategoryViewController.LevelFilterCategoryIconSegmentedControlDidSelectCell(
                     levelFilterCategoryIconSegmentedControl, idx);
@@ -217,8 +217,8 @@ namespace Versus.Twitch.UI.FlowCoordinators
             CustomPreviewBeatmapLevel level = SongCore.Loader.GetLevelByHash(challenge.Hash.ToUpper());
             if (level != null)
             {
-                AudioClip _previewAudioClip = await level.GetPreviewAudioClipAsync(CancellationToken.None);
-                this._songPreviewPlayer.CrossfadeTo(_previewAudioClip, level.previewStartTime, level.previewDuration);
+                AudioClip previewAudioClip = await level.GetPreviewAudioClipAsync(CancellationToken.None);
+                this._songPreviewPlayer.CrossfadeTo(previewAudioClip, level.previewStartTime, level.previewDuration);
             }
             else
             {
@@ -246,7 +246,7 @@ namespace Versus.Twitch.UI.FlowCoordinators
                 "DismissFlowCoordinator",
                 this,
                 ViewController.AnimationDirection.Horizontal,
-                (Action)null,
+                null,
                 false);
         }
 
@@ -262,11 +262,11 @@ namespace Versus.Twitch.UI.FlowCoordinators
             }
 
             this._songPreviewPlayer.CrossfadeToDefault();
-            this.RefreshChallangeList();
+            this.RefreshChallengeList();
             this._twitchChallenge.UpdateChallengeUI();
         }
 
-        private void RefreshChallangeList()
+        private void RefreshChallengeList()
         {
             if (this._challengeListViewController != null)
             {

@@ -148,8 +148,8 @@ namespace Versus.Twitch.UI.ViewControllers
             }
             // Standard picks the plain "concede" string. Any other mode appends its lower-cased
             // enum name, so a string with that suffixed key must exist for every mode.
-            string gameMode = _selectedChallenge.GameMode == Versus.Enums.GameMode.Standard ? string.Empty : _selectedChallenge.GameMode.ToString().ToLowerInvariant();
-            var message = DynamicText.Parse(Plugin.strings["concede" + gameMode], _selectedChallenge);
+            string modeKey = _selectedChallenge.GameMode == Versus.Enums.GameMode.Standard ? string.Empty : _selectedChallenge.GameMode.ToString().ToLowerInvariant();
+            var message = DynamicText.Parse(Plugin.strings["concede" + modeKey], _selectedChallenge);
             _twitchChallenge.SendChatMessage(message);
 
             _selectedChallenge.Status = ChallengeStatus.Conceded;
@@ -192,7 +192,7 @@ namespace Versus.Twitch.UI.ViewControllers
         {
             SetButtonState(false);
             cts = new CancellationTokenSource();
-            await AcceptChallengeCoroutine(_selectedChallenge, _selectedLevel, cts.Token);
+            await AcceptChallengeAsync(_selectedChallenge, _selectedLevel, cts.Token);
         }
 
         /// <summary>
@@ -230,7 +230,7 @@ namespace Versus.Twitch.UI.ViewControllers
             });
         }
 
-        private async Task AcceptChallengeCoroutine(ChallengeModel challenge, CustomPreviewBeatmapLevel customLevel, CancellationToken token)
+        private async Task AcceptChallengeAsync(ChallengeModel challenge, CustomPreviewBeatmapLevel customLevel, CancellationToken token)
         {
             // Fix for rapid queue of songs from challenges, stalling game
             if (_twitchChallenge.CurrentChallenge != null)
@@ -265,11 +265,11 @@ namespace Versus.Twitch.UI.ViewControllers
                         songZip = await _songDownloader.DownloadFromBeatSaver(challenge.SongKey, token);
                     }
                 }
-                catch (RateLimitExceededException t)
+                catch (RateLimitExceededException rateLimitException)
                 {
                     // If the reset time is 30.4 s after now, the text reads "wait 30 seconds". It
                     // goes negative if the reset has already passed.
-                    double seconds = (t.RateLimit.Reset - DateTime.Now).TotalSeconds;
+                    double seconds = (rateLimitException.RateLimit.Reset - DateTime.Now).TotalSeconds;
                     Plugin.Log.Warn($"BeatSaver rate limit exceeded, {seconds}seconds remaining next");
                     SetError($"Rate limited, wait {seconds:N0} seconds");
                     return;
@@ -352,8 +352,8 @@ namespace Versus.Twitch.UI.ViewControllers
             if (token.IsCancellationRequested)
                 return;
 
-            string gameMode = challenge.GameMode == Versus.Enums.GameMode.Standard ? string.Empty : challenge.GameMode.ToString().ToLowerInvariant();
-            var message = DynamicText.Parse(Plugin.strings["accept" + gameMode], challenge);
+            string modeKey = challenge.GameMode == Versus.Enums.GameMode.Standard ? string.Empty : challenge.GameMode.ToString().ToLowerInvariant();
+            var message = DynamicText.Parse(Plugin.strings["accept" + modeKey], challenge);
             _twitchChallenge.SendChatMessage(message);
             // The challenge becomes current and then leaves the pending list. The earlier
             // ReAddChallenge handles one that was already current.

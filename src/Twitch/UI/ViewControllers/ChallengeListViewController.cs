@@ -25,7 +25,6 @@ namespace Versus.Twitch.UI.ViewControllers
     using Versus.VersusRepo;
 
     using Zenject;
-    using Plugin = Plugin;
 
     /// <summary>
     /// List of viewer challenges that is also its own TableView data source. Rows map one to one,
@@ -94,7 +93,7 @@ namespace Versus.Twitch.UI.ViewControllers
                 viewport.SetParent(go.GetComponent<RectTransform>(), false);
                 go.GetComponent<ScrollRect>().viewport = viewport;
 
-                (viewport.transform as RectTransform).sizeDelta = new Vector2(70f, 56f);
+                viewport.sizeDelta = new Vector2(70f, 56f);
 
                 var content = new GameObject("Content").AddComponent<RectTransform>();
                 content.SetParent(viewport, false);
@@ -218,17 +217,17 @@ namespace Versus.Twitch.UI.ViewControllers
         {
             // A fresh clone is made for each call. No cell is dequeued for reuse.
             LevelListTableCell levelListTableCell = Instantiate(this._challengeListTableCellInstance);
-            ChallengeModel info = this._twitchChallenge.Challenges.ElementAt(row);
-            this.SetDataFromLevelAsync(levelListTableCell, info);
+            ChallengeModel challenge = this._twitchChallenge.Challenges.ElementAt(row);
+            this.SetDataFromLevelAsync(levelListTableCell, challenge);
 
             return levelListTableCell;
         }
 
         /// <summary> Sets the data for a cell to use from a ChallengeModel. </summary>
         /// <param name="cell"> The cell the data is for. </param>
-        /// <param name="info"> The ChallengeModel info. </param>
+        /// <param name="challenge"> The challenge shown in the cell. </param>
         /// <returns> Waits for the cover image to be loaded, and then sets the cover image of <paramref name="cell"/>. </returns>
-        private async void SetDataFromLevelAsync(LevelListTableCell cell, ChallengeModel info)
+        private async void SetDataFromLevelAsync(LevelListTableCell cell, ChallengeModel challenge)
         {
             cell.reuseIdentifier = "TwitchChallengeCell";
             cell.SetField("_notOwned", false);
@@ -250,10 +249,10 @@ namespace Versus.Twitch.UI.ViewControllers
             }
 
             // Set text content
-            songNameText.text = info.SongName;
-            songAuthorText.text = info.Author;
-            songDuration.text = info.Duration;
-            bpmText.text = info.SongKey;
+            songNameText.text = challenge.SongName;
+            songAuthorText.text = challenge.Author;
+            songDuration.text = challenge.Duration;
+            bpmText.text = challenge.SongKey;
 
             // Show the song key in place of the BPM
             var bpmRect = bpmText.transform as RectTransform;
@@ -262,33 +261,33 @@ namespace Versus.Twitch.UI.ViewControllers
             bpmRect.sizeDelta += new Vector2(15f, 0f);
             cell.GetField<Image, LevelListTableCell>("_favoritesBadgeImage").enabled = false;
 
-            await this.LoadCoverImage(cell, info);
+            await this.LoadCoverImage(cell, challenge);
 
             // Create combined hint text
             string formattedNewline = Environment.NewLine;
             StringBuilder combinedHintText = new StringBuilder();
 
             // Add challenge info
-            combinedHintText.Append($"Challenged by {info.Username}{formattedNewline}");
-            combinedHintText.Append($"Difficulty {Misc.Utilities.DifficultyToString(info.Difficulty)}{formattedNewline}");
+            combinedHintText.Append($"Challenged by {challenge.Username}{formattedNewline}");
+            combinedHintText.Append($"Difficulty {Misc.Utilities.DifficultyToString(challenge.Difficulty)}{formattedNewline}");
 
-            if (info.GameMode != GameMode.Standard)
+            if (challenge.GameMode != GameMode.Standard)
             {
-                combinedHintText.Append($"{info.GameMode}{formattedNewline}");
+                combinedHintText.Append($"{challenge.GameMode}{formattedNewline}");
             }
 
             // A Score of 0 counts as no score posted. The constructor also stores 0 when the
             // response had no score.
-            if (info.Score > 0)
+            if (challenge.Score > 0)
             {
                 // For example, 950000 against 1000000 prints "Losing by 50,000 points!".
-                combinedHintText.Append($"Losing by {info.PointDiff:#,###,##0} points!{formattedNewline}");
+                combinedHintText.Append($"Losing by {challenge.PointDiff:#,###,##0} points!{formattedNewline}");
             }
             else
             {
                 combinedHintText.Append($"No score posted{formattedNewline}");
             }
-            combinedHintText.Append($"{formattedNewline}<size=60%>Requested At: {info.RequestedAt}</size>");
+            combinedHintText.Append($"{formattedNewline}<size=60%>Requested At: {challenge.RequestedAt}</size>");
 
             // Add the combined text as hint
             cell.AddHintText(combinedHintText.ToString());
@@ -298,31 +297,31 @@ namespace Versus.Twitch.UI.ViewControllers
         /// Lookup order is the sprite cache, then the locally installed level, then a download. The
         /// cache key is the upper-cased hash, and ToUpper throws if Hash is null.
         /// </summary>
-        private async System.Threading.Tasks.Task LoadCoverImage(LevelListTableCell cell, ChallengeModel info)
+        private async System.Threading.Tasks.Task LoadCoverImage(LevelListTableCell cell, ChallengeModel challenge)
         {
             Image coverImage = cell.GetField<Image, LevelListTableCell>("_coverImage");
 
             // Check if we already have the sprite cached
-            if (this._twitchChallenge.SongSprites.TryGetValue(info.Hash.ToUpper(), out Sprite cachedSprite))
+            if (this._twitchChallenge.SongSprites.TryGetValue(challenge.Hash.ToUpper(), out Sprite cachedSprite))
             {
                 coverImage.sprite = cachedSprite;
                 return;
             }
 
             // Try to get cover from local levels first
-            CustomPreviewBeatmapLevel customLevel = Loader.GetLevelByHash(info.Hash.ToUpper());
+            CustomPreviewBeatmapLevel customLevel = Loader.GetLevelByHash(challenge.Hash.ToUpper());
             if (customLevel != null)
             {
                 Sprite sprite = await customLevel.GetCoverImageAsync(CancellationToken.None);
                 coverImage.sprite = sprite;
                 // TryAdd keeps whichever sprite was cached first when two cells load the same song
                 // at once.
-                this._twitchChallenge.SongSprites.TryAdd(info.Hash.ToUpper(), sprite);
+                this._twitchChallenge.SongSprites.TryAdd(challenge.Hash.ToUpper(), sprite);
                 return;
             }
 
             // Fallback to downloading cover from URL
-            byte[] imgBytes = await this._versusApi.GetSongCover(info.CoverUrl);
+            byte[] imgBytes = await this._versusApi.GetSongCover(challenge.CoverUrl);
             // If the download returns null, the cell keeps the template's cover.
             if (imgBytes != null)
             {
@@ -330,7 +329,7 @@ namespace Versus.Twitch.UI.ViewControllers
                 Texture2D tex = new Texture2D(2, 2);
                 ImageConversion.LoadImage(tex, imgBytes);
                 Sprite sprite = Base64Sprites.Texture2DToSprite(tex);
-                this._twitchChallenge.SongSprites.TryAdd(info.Hash.ToUpper(), sprite);
+                this._twitchChallenge.SongSprites.TryAdd(challenge.Hash.ToUpper(), sprite);
                 coverImage.sprite = sprite;
             }
         }
