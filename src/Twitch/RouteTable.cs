@@ -77,9 +77,9 @@ namespace Versus.Twitch
             var values = new List<RouteValue>();
             for (int i = 0; i < segments.Length; i++)
             {
-                var segment = Segments[i];
-                if (segment.IsParameter) values.Add(new RouteValue(segment.Value, segments[i]));
-                else if (!string.Equals(segment.Value, segments[i], StringComparison.OrdinalIgnoreCase)) return null;
+                var templateSegment = Segments[i];
+                if (templateSegment.IsParameter) values.Add(new RouteValue(templateSegment.Value, segments[i]));
+                else if (!string.Equals(templateSegment.Value, segments[i], StringComparison.OrdinalIgnoreCase)) return null;
             }
             return values;
         }
